@@ -1,0 +1,12 @@
+using EVRENO;
+using EVRENO.Contracts;
+
+namespace BasicFeatures
+{
+    public class FactorAnalysis
+    {
+        public FactorAnalysis()
+        {
+        }
+    }
+}
