@@ -109,7 +109,7 @@ namespace SnippetEngine
                             object a = stack.Pop();
                             object b = stack.Pop();
 
-                            a = ExpressionExecutionEngine._LessEQUAL(a, b);
+                            a = ExpressionExecutionEngine._LessEQUAL(b, a);
 
                             stack.Push(a);
                         }
@@ -120,7 +120,7 @@ namespace SnippetEngine
                             object a = stack.Pop();
                             object b = stack.Pop();
 
-                            a = ExpressionExecutionEngine._MoreEQUAL(a, b);
+                            a = ExpressionExecutionEngine._MoreEQUAL(b, a);
 
                             stack.Push(a);
                         }

@@ -241,7 +241,7 @@ namespace SnippetEngine
             }
         }
 
-        static bool LoadFromStreamReader(BinaryReader br, out object[] Ressources, out SnippetExecutionInstruction[] CodeSegment)
+        bool LoadFromStreamReader(BinaryReader br, out object[] Ressources, out SnippetExecutionInstruction[] CodeSegment)
         {
             var res = new List<object>();
             var cs = new List<SnippetExecutionInstruction>();
@@ -273,6 +273,8 @@ namespace SnippetEngine
 
             var ttl = br.ReadString();
             bool isMainSheet = br.ReadBoolean();
+            Title = ttl;
+            _isMainSheet = isMainSheet;
             int count;
 
             count = br.ReadInt32();
@@ -367,6 +369,7 @@ namespace SnippetEngine
         {
             bool _Terminated = false;
             int inptr = 0;
+            var _stack = new List<object>();
             do
             {
                 var Instr = _Code[inptr];
@@ -398,7 +401,7 @@ namespace SnippetEngine
                                 throw new ExpressionExecutionEngineException("Der Ausdruck lieferte keine boolsches Ergebnis.\nFehler:" + Enum.GetName(typeof(ErrorStats), cls.errors));
                             else
                             {
-                                if (result.Value)
+                                if (!result.Value)
                                     inptr += Instr.p2 - 1;
                             }
                         }
@@ -417,6 +420,19 @@ namespace SnippetEngine
                         {
                             var cls = _Ressources[Instr.p1] as ExpressionClass;
                             _LastResult = cls.Execute();
+                        }
+                        break;
+
+                    case SnippetExecutionInstruction.InstructionOpCode.ioLoadStackBase:
+                        _stack.Add((_Ressources[Instr.p1] as ExpressionClass).Execute());
+                        break;
+
+                    case SnippetExecutionInstruction.InstructionOpCode.ioInvokeFunction:
+                        {
+                            int count = (int)_Ressources[Instr.p2];
+                            object[] args = _stack.GetRange(_stack.Count - count, count).ToArray();
+                            _stack.RemoveRange(_stack.Count - count, count);
+                            _LastResult = ExpressionExecutionEngine._Invoke(_Ressources[Instr.p1] as string, args);
                         }
                         break;
 

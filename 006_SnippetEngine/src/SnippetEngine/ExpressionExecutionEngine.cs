@@ -40,6 +40,13 @@ namespace SnippetEngine
                 Externals.Remove(name.ToLower());
         }
 
+        internal static object _Invoke(string func, object[] fparams)
+        {
+            if (!Externals.ContainsKey(func.ToLower()))
+                throw new ExpressionExecutionEngineException("Funktion mit dem Namen \"" + func + "\" wurde nicht im ExpressionExecutionEngine hinterlegt.");
+            return Externals[func.ToLower()](fparams);
+        }
+
         #region OperatorLogic
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
         internal static object _AND(object a, object b)

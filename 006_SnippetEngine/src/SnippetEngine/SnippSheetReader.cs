@@ -49,6 +49,7 @@ namespace SnippetEngine
 			AddCompilerSnippetClass(typeof(CWireNodeSnippet));
 			AddCompilerSnippetClass(typeof(CCalcSnippet));
 			AddCompilerSnippetClass(typeof(CJumpSnippet));
+			AddCompilerSnippetClass(typeof(CFunctionCallSnippet));
 		}
 
 		/// <summary>

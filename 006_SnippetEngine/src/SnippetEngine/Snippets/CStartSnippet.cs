@@ -46,7 +46,7 @@ namespace SnippetEngine.Snippets
 
 		public override bool WriteInstructions(List<SnippetExecutionInstruction> Code, SafeRessource safeRessource)
 		{
-			return true;
+			return getPlugs(1)[0].connectedClass.WriteInstructions(Code, safeRessource);
 		}
 	}
 }

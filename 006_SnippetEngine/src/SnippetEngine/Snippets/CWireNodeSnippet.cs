@@ -1,90 +1,137 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 
 namespace SnippetEngine.Snippets
 {
-	public class CWireNodeSnippet : CompilerSnippetClass
-	{
-		public long OwnID = -1;
-		public override Guid Kennung
-		{
-			get { return Guid.Parse("85ED683A-BE26-47C6-BB69-05D750BE8A7C"); }
-		}
+    /// <summary>
+    /// Typ des CWireNodeSnippet.
+    /// </summary>
+    public enum WireNodeType
+    {
+        /// <summary>
+        /// Knoten
+        /// </summary>
+        Node, 
+        /// <summary>
+        /// Start eines Kabelsatz.
+        /// </summary>
+        PlugStart,
+        /// <summary>
+        /// Ende eines Kabelsatz.
+        /// </summary>
+        PlugEnd,
+        /// <summary>
+        /// Bereits gesteckter Knoten, am Ende des Kabelsatz.
+        /// </summary>
+        Plugged
+    }
 
-		public WireTransformationMode TransformationMode { get; private set; }
-		public WireColorDes ColorDes { get; private set; }
+    /// <summary>
+    /// CompilerSnippet, das einen Knoten im Kabelsatz beschreibt.
+    /// </summary>
+    public class CWireNodeSnippet : CompilerSnippetClass
+    {
+        /// <summary>
+        /// Funktion, die im Compiler bereitgestellt wird, um ein Knoten eines Kabelsatzes zu finden.
+        /// </summary>
+        /// <param name="id">ID des Knotens.</param>
+        /// <returns>CWireNodeSnippet-Klasse, oder Null, wenn nichts gefunden wurde.</returns>
+        public delegate CWireNodeSnippet findSnippetID(long id);
 
-		public override bool ReadFromSnippet(byte[] data)
-		{
-			using (MemoryStream m = new MemoryStream(data))
-			{
-				using (BinaryReader br = new BinaryReader(m))
-				{
-					br.ReadDouble();
-					br.ReadDouble();
-					br.ReadDouble();
-					br.ReadDouble();
-					OwnID = br.ReadInt64();
-					ColorDes = (WireColorDes)br.ReadByte();
-					TransformationMode = (WireTransformationMode)(br.ReadByte());
-					var plugc = br.ReadInt32();
-					for (int i = 0; i < plugc; i++)
-					{
-						AddPlug(new Plugs(0, br.ReadInt64(), Plugs.PlugboxType.pt_Inbox | Plugs.PlugboxType.pt_Multi));
-					}
-					var plugoc = br.ReadInt32();
-					for (int i = 0; i < plugoc; i++)
-					{
-						AddPlug(new Plugs(1, br.ReadInt64(), Plugs.PlugboxType.pt_Outbox));
-					}
-				}
-			}
-			return true;
-		}
+        /// <summary>
+        /// Typ des Snippets.
+        /// </summary>
+        public WireNodeType NodeType { get; private set; }
+        /// <summary>
+        /// ID des Snippets.
+        /// </summary>
+        public long OwnID;
+        /// <summary>
+        /// ID des Snippets, das als vorherigen Knoten gilt.
+        /// </summary>
+        public long left;
+        /// <summary>
+        /// ID des SNippets, das als nächstfolgenden Knoten gilt.
+        /// </summary>
+        public long right;
 
-		public override bool Prepare(out string[] Informations)
-		{
-			//wenn keine verbindug bestehet dann werfe Warnung.
-			var b = !getPlugs().Any((Plugs p) => { return p.connectedClass != null; });
-			if (b)
-			{
-				throw new SnippetCompilationException("Warnung: WireNode hat keine zugewiesenen Verbindungen.\nDieses Snippet wird entfernt, so kann der Server die daraus ergebenen konsequenzen wohl austragen.", new CompilationErrorPosition("legacy wire", Id, CompilationErrorPosition.CompilationErrorType.LegacyLink));
-			}
+        /// <summary>
+        /// Kennung des Snippet.
+        /// </summary>
+        public override Guid Kennung { get { return Guid.Parse("{00E8CD7F-1A4E-46D7-93AA-9D94D8ACAB78}"); } }
 
-			Informations = new string[] { };
-			return true;
-		}
+        /// <summary>
+        /// Lade das Snippet aus dem Snippet-Sheet.
+        /// </summary>
+        /// <param name="data">Daten aus dem Snippet-Sheet.</param>
+        /// <returns>true bei Erfolg</returns>
+        public override bool ReadFromSnippet(byte[] data)
+        {
+            using (MemoryStream str = new MemoryStream(data))
+            using (BinaryReader rdr = new BinaryReader(str))
+            {
+                rdr.ReadDouble();
+                rdr.ReadDouble();
+                rdr.ReadDouble();
+                rdr.ReadDouble();
 
-		public enum WireColorDes
-		{
-			wcol_Normal = 0,
-			wcol_Error = 1,
-			wcol_Good = 2,
-			wcol_Failed = 3
-		}
+                int _TypeNr = rdr.ReadInt32();
+                this.NodeType = (WireNodeType)_TypeNr;
+                this.OwnID = rdr.ReadInt64();
+                this.left = rdr.ReadInt64();
+                this.right = rdr.ReadInt64();
+            }
 
-		public enum WireTransformationMode
-		{
-			wtmInput,
-			wtmOutput,
-			wtmReInputReAligned,
-			wtmReOutputReAligned
-		}
+            return true;
+        }
 
-		public override bool WriteInstructions(List<SnippetExecutionInstruction> Code, SafeRessource safeRessource)
-		{
-			throw new SnippetCompilationException("Schwerer unerwarteter Fehler. Ein Drahtnode wurde nicht richtig umgewandelt!", new CompilationErrorPosition("invalid wireNodePtr", Id, CompilationErrorPosition.CompilationErrorType.CorruptIntermediateForm));
-		}
-		public delegate CWireNodeSnippet findSnippetID(long l);
+        public bool NormalizeWire(findSnippetID callback)
+        {
+            if (this.left == -1 || this.right == -1) return false;
 
-		/// <summary>
-		/// Gibt an, ob sich der Node selbst aus der Liste entfernen kann.
-		/// </summary>
-		public bool NormalizeWire(findSnippetID findSnippetID)
-		{
-			return false;
-		}
-	}
+            CWireNodeSnippet _left = callback(this.left);
+            CWireNodeSnippet _right = callback(this.right);
+
+            if (_left == null && _right == null)
+            {
+                throw new SnippetCompilationException("Ungülte Verbindung im Kabelsatz!\nLinke und rechte Seite eines Knoten sind null.",
+                    new CompilationErrorPosition("Verwaister Node im Kabelsatz. Left und Right ist null", this.OwnID, CompilationErrorPosition.CompilationErrorType.WrongWireSetting));
+            }
+
+            if (_left != null && _right != null)
+            {
+                _left.right = this.right;
+                _right.left = this.left;
+
+                return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Funktion, die immer nach dem Laden aller Snippetsheets aufgerufen wird. Sie ist dafür da, dass Verbindungen
+        /// in den StecknetzCodes aufgelöst, oder Informationen des Snippet zurückgegeben werden.
+        /// <para>Es ist verpflichtend, diese Funktion zu definieren.</para>
+        /// </summary>
+        /// <param name="Informations">Informationen, die das Snippet bereitstellen will.</param>
+        /// <returns>true bei Erfolg</returns>
+        public override bool Prepare(out string[] Informations)
+        {
+            Informations = new string[0];
+            return true;
+        }
+
+        /// <summary>
+        /// Knoten im Kabelsatz erzeugen selbst keine Instruktionen.
+        /// </summary>
+        /// <param name="Code">Genericode-Code, wobei sich das Snippet reinschreiben soll.</param>
+        /// <param name="safeRessource">Funktion, um externe Ressource aus der VM aufzurufen.</param>
+        /// <returns></returns>
+        public override bool WriteInstructions(List<SnippetExecutionInstruction> Code, SafeRessource safeRessource)
+        {
+            throw new NotSupportedException();
+        }
+    }
 }

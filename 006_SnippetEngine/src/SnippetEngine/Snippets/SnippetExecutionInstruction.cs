@@ -241,7 +241,15 @@ namespace SnippetEngine.Snippets
             /// <summary>
             /// Aufruf einer externen Dll-Funktion.
             /// </summary>
-            ioLongCall          = 0x00000447
+            ioLongCall          = 0x00000447,
+            /// <summary>
+            /// Berechnet den Ausdruck der registrierten Ressource p1 und legt das Ergebnis als Parameter auf den Stapel.
+            /// </summary>
+            ioLoadStackBase     = 0x00000450,
+            /// <summary>
+            /// Ruft die registrierte Funktion mit dem Namen aus Ressource p1 auf; Ressource p2 ist die Anzahl der Parameter vom Stapel.
+            /// </summary>
+            ioInvokeFunction    = 0x00000C51
         }
 
         /// <summary>

@@ -6,9 +6,30 @@ using System.Linq;
 namespace SnippetEngine.Snippets
 {
 	/// <summary>
+	/// Zustand eines Funktionsaufrufs der VMM.
+	/// </summary>
+	public enum status
+	{
+		stat_Okay = 0
+	}
+
+	/// <summary>
+	/// Ein Snippet ist im Snippet-Sheet fehlerhaft beschrieben.
+	/// </summary>
+	public class SnippetFormatException : Exception
+	{
+		public long SnippetId { get; private set; }
+
+		public SnippetFormatException(string message, long snippetId) : base(message)
+		{
+			SnippetId = snippetId;
+		}
+	}
+
+	/// <summary>
 	/// Dieses Snippet führt Funktionen der VMM aus.
 	/// </summary>
-	public class CMessageSnippet : CompilerSnippetClass
+	public class CFunctionCallSnippet : CompilerSnippetClass
 	{
 		public status VmmFuncCallStatus = status.stat_Okay;
 		public string FunctionName = "";
@@ -67,24 +88,22 @@ namespace SnippetEngine.Snippets
 						}
 						expb.Add(ec);
 					}
+					pp = "";
 				}
-				pp += i;
+				else pp += i;
 			}
 
-			if (expb.Count > 0)
+			if(pp.Length > 0)
 			{
-				if(pp.Length > 1)
+				ExpressionClass ec = null;
+				bool b = ExpressionCompiler.CompileExpression(pp, out ec);
+				if (!b)
 				{
-					ExpressionClass ec = null;
-					bool b = ExpressionCompiler.CompileExpression(pp, out ec);
-					if (!b)
-					{
-						throw new SnippetFormatException("Ungültiger Parameter eines Snippets.", 0);
-					}
-					expb.Add(ec);
+					throw new SnippetFormatException("Ungültiger Parameter eines Snippets.", 0);
 				}
-				codedParams = expb.ToArray();
+				expb.Add(ec);
 			}
+			codedParams = expb.ToArray();
 
 			return true;
 		}
