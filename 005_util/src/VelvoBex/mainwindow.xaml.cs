@@ -155,8 +155,8 @@ namespace VelvoBex
             foreach (TaskAnalyzer ta in TaskAnalyzers)
             {
                 EVRENO_PluginAnalyzer_Type[] t = ta.UseableFor();
-                if (t.Contains(EVRENO_PluginAnalyzer_Type.ptaStatisticTest)
-                    || t.Contains(EVRENO_PluginAnalyzer_Type.ptaOrderedList))
+                if (t.Contains(EVRENO_PluginAnalyzer_Type.ptTestAuswertung)
+                    || t.Contains(EVRENO_PluginAnalyzer_Type.ptAufgabenCollection))
                 {
                     MenuItem item = new MenuItem();
                     item.Header = ta.getMenuItemString();
@@ -164,7 +164,7 @@ namespace VelvoBex
                     item.Click += new RoutedEventHandler(AnalyzeTestData);
                     TestAnalyseMenu.Items.Add(item);
                 }
-                if (t.Contains(EVRENO_PluginAnalyzer_Type.ptaKompetenz))
+                if (t.Contains(EVRENO_PluginAnalyzer_Type.ptKompAuswertung))
                 {
                     MenuItem item = new MenuItem();
                     item.Header = ta.getMenuItemString();
@@ -172,8 +172,8 @@ namespace VelvoBex
                     item.Click += new RoutedEventHandler(AnalyzeKompAufg);
                     KompAufgAnalyse.Items.Add(item);
                 }
-                if (t.Contains(EVRENO_PluginAnalyzer_Type.ptaGuete) 
-                    || t.Contains(EVRENO_PluginAnalyzer_Type.ptaGroupGuete))
+                if (t.Contains(EVRENO_PluginAnalyzer_Type.ptKompGüteDiag) 
+                    || t.Contains(EVRENO_PluginAnalyzer_Type.ptKompGüteDiagEx))
                 {
                     MenuItem item = new MenuItem();
                     item.Header = ta.getMenuItemString();
@@ -321,12 +321,12 @@ namespace VelvoBex
 
         private EVRENO.EVRENO_Kompetenz getKompById(Int32 id)
         {
-            return Projekt.Kompetenzen.First(a => a.ID == id);
+            return Projekt.Kompetenzen.FirstOrDefault(a => a.ID == id);
         }
 
         private EVRENO.EVRENO_Kompetenz getKompByName(String name)
         {
-            return Projekt.Kompetenzen.First(a => a.Name.ToLower() == name.ToLower());
+            return Projekt.Kompetenzen.FirstOrDefault(a => a.Name.ToLower() == name.ToLower());
         }
 
         private EVRENO.EVRENO_Kompetenz[] getKompetenzen()
@@ -702,7 +702,7 @@ namespace VelvoBex
             EVRENO_Kompetenz kk = null;
             if ((kk = KompList.SelectedItem as EVRENO_Kompetenz) != null)
             {
-                if (att.UseableFor().Contains(EVRENO_PluginAnalyzer_Type.ptaGroupGuete))
+                if (att.UseableFor().Contains(EVRENO_PluginAnalyzer_Type.ptKompGüteDiagEx))
                 {
                     att.getExtendendIntf().needSTAThread();
                 }
@@ -723,7 +723,7 @@ namespace VelvoBex
                 para = new object[] { att, aufId, teilId, data, kk.Name, pb };
                 
             }
-            else if (att.UseableFor().Contains((EVRENO_PluginAnalyzer_Type.ptaGroupGuete)))
+            else if (att.UseableFor().Contains((EVRENO_PluginAnalyzer_Type.ptKompGüteDiagEx)))
             {
                 att.getExtendendIntf().needSTAThread();
                 if (att.getExtendendIntf().canUseEmptyData())
@@ -762,7 +762,7 @@ namespace VelvoBex
 
         private void AnalyzeKompWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            AnalyzerResult erg = (e.Result as object[])[0] as AnalyzerResult;
+            EVRENO_ResultData erg = (e.Result as object[])[0] as EVRENO_ResultData;
 
             VisualizeData(erg, _storage.GetLocalMessage("Bericht") + ": " + (e.Result as object[])[1]);
 
@@ -783,7 +783,7 @@ namespace VelvoBex
                 visTyp = EVRENO_PluginVisulizer_Type.ptvEmptyResult;
             }
 
-            ResultVisulizer[] vis = Visualizer.Where(d => d.UseableFor().Contains(visTyp) || d.UseableFor().Contains(EVRENO_PluginVisulizer_Type.ptvCustom)).ToArray();
+            ResultVisulizer[] vis = Visualizer.Where(d => d.UseableFor().Contains(visTyp) || d.UseableFor().Contains(EVRENO_PluginVisulizer_Type.ptvAll)).ToArray();
 
             if (vis.Count() == 0)
             {

@@ -119,7 +119,7 @@ namespace VelvoBex.Automatization
 
            
             var j = jobs.SelectedItem as JobClass;
-            if( j.Job.WizzType == PluginWizzards.Xaml)//Xaml
+            if( j.Job.WizzType == AutoWizzType.XamlWizzard)//Xaml
             {
                 JobArea.Children.Add(j.Job.getXamlWizzard() as UIElement);
             }

@@ -294,6 +294,10 @@ namespace VelvoBex.Dialogs
                 variables.Add("Mail", u.Mail);
                 variables.Add("Datum", DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() );
 
+                body = u.FilePath != null ? File.ReadAllText(u.FilePath) : "";
+                foreach (var variable in variables)
+                    body = body.Replace("{" + variable.Key + "}", variable.Value);
+
                 //create mail
                 MailMessage mail = new MailMessage(sender, u.Mail);
 

@@ -90,7 +90,7 @@ namespace VelvoBex
 
         private void setValue(StatusCommunicator_PartIdentifier part, StatusCommunicator_ValueIdentifier vid, object value)
         {
-            if (part == StatusCommunicator_PartIdentifier.ALL)
+            if (part == StatusCommunicator_PartIdentifier.all)
             {
                 if (vid == StatusCommunicator_ValueIdentifier.Visibility)
                 {
@@ -232,6 +232,42 @@ namespace VelvoBex
                         break;
                 }
             }
+        }
+
+        public object getValue(StatusCommunicator_PartIdentifier part, StatusCommunicator_ValueIdentifier vid)
+        {
+            Control element = part == StatusCommunicator_PartIdentifier.Caption ? theCaption
+                : part == StatusCommunicator_PartIdentifier.ProgressBar ? (Control)theBar
+                : part == StatusCommunicator_PartIdentifier.StatusLabel ? theLabel : null;
+            if (element == null)
+            {
+                return null;
+            }
+
+            object result = null;
+            element.Dispatcher.Invoke(new Action(() =>
+            {
+                ProgressBar bar = element as ProgressBar;
+                switch (vid)
+                {
+                    case StatusCommunicator_ValueIdentifier.Visibility:
+                        result = element.Visibility == Visibility.Visible;
+                        break;
+                    case StatusCommunicator_ValueIdentifier.Value:
+                        result = bar != null ? (object)(int)bar.Value : (element as Label).Content;
+                        break;
+                    case StatusCommunicator_ValueIdentifier.MaxValue:
+                        if (bar != null) result = (int)bar.Maximum;
+                        break;
+                    case StatusCommunicator_ValueIdentifier.MinValue:
+                        if (bar != null) result = (int)bar.Minimum;
+                        break;
+                    case StatusCommunicator_ValueIdentifier.Intermediate:
+                        if (bar != null) result = bar.IsIndeterminate;
+                        break;
+                }
+            }));
+            return result;
         }
 
         public void setValue(StatusCommunicator_PartIdentifier part, StatusCommunicator_ValueIdentifier vid, bool value)
