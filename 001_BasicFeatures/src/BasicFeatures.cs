@@ -51,8 +51,8 @@ namespace BasicFeatures
         public EVRENO_ResultData AnalyzeTestTasks(int[] aufgabenID, int[] teilnehmerID, TestDataSet[] data, EVRENO_getDelegate callback)
         {
                     AnalyzerResult erg = new AnalyzerResult();
-                    EVRENO_getTaskById getAuftagbe = (EVRENO_getTaskById)callback(EVRENO_CallbackTypes.getTask);
-                    EVRENO_getTeilnehmerById getTeilnehmer = (EVRENO_getTeilnehmerById)callback(EVRENO_CallbackTypes.getTeilnehmer);
+                    EVRENO_getTaskById getAuftagbe = (EVRENO_getTaskById)callback(EVRENO_CallbackTypes.ptgetTaskById);
+                    EVRENO_getTeilnehmerById getTeilnehmer = (EVRENO_getTeilnehmerById)callback(EVRENO_CallbackTypes.ptgetTeilnehmerById);
                     erg.ColumNames = new string[aufgabenID.Count() + 1];
                     erg.RowNames = new string[teilnehmerID.Count() + 1];
                         double[] mw = new double[aufgabenID.Count()];
@@ -66,7 +66,7 @@ namespace BasicFeatures
                                 mw[i] = daten.Max(a => a.Punkte);
                                 ew[i] = daten.Sum(a => a.Punkte / mw[i]) / daten.Count();
                                 sig[i] = daten.Sum(a => (a.Punkte / mw[i] - ew[i]) * (a.Punkte / mw[i] - ew[i]));
-                                sig[i] = Math.Sqrt(sig[i]);
+                                sig[i] = Math.Sqrt(sig[i] / daten.Count());
                             }
                             else
                             {
@@ -146,9 +146,9 @@ namespace BasicFeatures
                                 }
                                 else
                                 {
-                                    ((object[,])erg.Data)[tid, aid] = (sig[aid-1] != 0) ? ((daten.Max(a => a.Punkte) - ew[aid - 1]) / sig[aid - 1]) : 0; 
-                                    ((object[,])erg.NextResult.Data)[tid, aid] = (sig[aid - 1] != 0) ? ((daten.Min(a => a.Punkte) - ew[aid - 1]) / sig[aid - 1]) : 0; ;
-                                    ((object[,])erg.NextResult.NextResult.Data)[tid, aid] = (sig[aid - 1] != 0) ? ((daten.Average(a => a.Punkte) - ew[aid - 1]) / sig[aid - 1]) : 0; ;
+                                    ((object[,])erg.Data)[tid, aid] = (sig[aid-1] != 0) ? ((daten.Max(a => a.Punkte) / mw[aid - 1] - ew[aid - 1]) / sig[aid - 1]) : 0; 
+                                    ((object[,])erg.NextResult.Data)[tid, aid] = (sig[aid - 1] != 0) ? ((daten.Min(a => a.Punkte) / mw[aid - 1] - ew[aid - 1]) / sig[aid - 1]) : 0; ;
+                                    ((object[,])erg.NextResult.NextResult.Data)[tid, aid] = (sig[aid - 1] != 0) ? ((daten.Average(a => a.Punkte) / mw[aid - 1] - ew[aid - 1]) / sig[aid - 1]) : 0; ;
                                 }
 
 
@@ -194,6 +194,11 @@ namespace BasicFeatures
 
 
             return erg;
+        }
+
+        public EVRENO_PluginAnalyzer_Type[] UseableFor()
+        {
+            return new EVRENO_PluginAnalyzer_Type[] { EVRENO_PluginAnalyzer_Type.ptTestAuswertung };
         }
 
         public string getMenuItemString()
@@ -266,7 +271,7 @@ namespace BasicFeatures
 
                 if (target == null)
                 {
-                    target = ((EVRENO_NewTask)callback(EVRENO_CallbackTypes.addNewTask))();
+                    target = ((EVRENO_NewTask)callback(EVRENO_CallbackTypes.ptnewTask))();
                     target.Name = window.Target;
                     if (target.Name.Length == 0)
                         target.Name = "Neue kombinierte Aufgabe";
@@ -278,12 +283,12 @@ namespace BasicFeatures
 
         private EVRENO_Task getTheConcatenateTaskType(EVRENO_getDelegate callback)
         {
-            EVRENO_Task[] currentTaskTypes = ((EVRENO_getTaskTypes)callback(EVRENO_CallbackTypes.getTaskTypes))();
+            EVRENO_Task[] currentTaskTypes = ((EVRENO_getTaskTypes)callback(EVRENO_CallbackTypes.ptgetTaskTypes))();
             if (currentTaskTypes.Any(x => x.Name == "Combined Result"))
                 return currentTaskTypes.First(x => x.Name == "Combined Result");
             else
             {
-                EVRENO_Task t = ((EVRENO_addNewTaskType)callback(EVRENO_CallbackTypes.addTaskType))();
+                EVRENO_Task t = ((EVRENO_addNewTaskType)callback(EVRENO_CallbackTypes.ptaddNewTaskType))();
                 t.Name = "Combined Result";
                 t.Beschreibung = "Mehrere Datensätze wurden über einen Filter kombiniert.";
 
@@ -300,8 +305,8 @@ namespace BasicFeatures
             srcIds = srcIds.Substring(0, srcIds.Length - 2);
             target.Beschreibung = "Aufgaben: " + srcIds;
 
-            EVRENO_GetDataCore getAll = (callback(EVRENO_CallbackTypes.CoreGetData) as EVRENO_GetDataCore);
-            EVRENO_SetDataCore setAll = (callback(EVRENO_CallbackTypes.CoreSetData) as EVRENO_SetDataCore);
+            EVRENO_GetDataCore getAll = (callback(EVRENO_CallbackTypes.ptgetDataCore) as EVRENO_GetDataCore);
+            EVRENO_SetDataCore setAll = (callback(EVRENO_CallbackTypes.ptsetDataCore) as EVRENO_SetDataCore);
 
             TestDataSet[] all = getAll();
             List<TestDataSet> target_data = new List<TestDataSet>();
@@ -340,7 +345,7 @@ namespace BasicFeatures
             all = all.Concat(target_data).ToArray();
             setAll(all);
             target.UpdateStatistics();
-            (callback(EVRENO_CallbackTypes.UpdateUI) as EVRENO_UpdateUI)(EVRENO_UpdateUIVis.UpdateData);
+            (callback(EVRENO_CallbackTypes.ptUpdateUI) as EVRENO_UpdateUI)(EVRENO_UpdateUIVis.Aufgaben);
         }
 
     public EVRENO_ResultData Execute(EVRENO_ResultData data, int subIndex, string Instance, EVRENO_getDelegate callback)
@@ -350,7 +355,7 @@ namespace BasicFeatures
 
         public EVRENO_AnalyzeFilter_RequireFlags Flags()
         {
-            return EVRENO_AnalyzeFilter_RequireFlags.None;
+            return EVRENO_AnalyzeFilter_RequireFlags.none;
         }
 
         public string[,] getAdditionalRows()
@@ -395,7 +400,7 @@ namespace BasicFeatures
 
         public EVRENO_AnalyzeFilter_Source Sources()
         {
-            return EVRENO_AnalyzeFilter_Source.Task;
+            return EVRENO_AnalyzeFilter_Source.EVRENO_Task;
         }
     }
 }

@@ -24,9 +24,9 @@ namespace ExtendedInteropFeatures
 
         public EVRENO_ResultData doTheDirtyJob(EVRENO_ResultData data, int subIndex, string Instance, EVRENO_getDelegate callback)
         {
-            EVRENO_getVar MyGetVar = callback(EVRENO_CallbackTypes.C_GetVar) as EVRENO_getVar;
-            EVRENO_CreateStatusCommunicator getStatCom = callback(EVRENO_CallbackTypes.C_CreateStatusCommunicator) as EVRENO_CreateStatusCommunicator;
-            EVRENO_FileDialog MyDialog = callback(EVRENO_CallbackTypes.C_OpenDialogBox) as EVRENO_FileDialog;
+            EVRENO_getVar MyGetVar = callback(EVRENO_CallbackTypes.ptgetVar) as EVRENO_getVar;
+            EVRENO_CreateStatusCommunicator getStatCom = callback(EVRENO_CallbackTypes.ptStatusCommunicator) as EVRENO_CreateStatusCommunicator;
+            EVRENO_FileDialog MyDialog = callback(EVRENO_CallbackTypes.ptFileDialog) as EVRENO_FileDialog;
 
             StatusCommunicator statCom = null;
             try
@@ -36,7 +36,7 @@ namespace ExtendedInteropFeatures
                 if (I.HasValue)
                 {
                     AnalyzerResult TheData = data as AnalyzerResult;
-                    string Lcoation = MyDialog(EVRENO_DialogTyp.D_SaveAs, @"Berichte als xlsx speichern...", @"Excel-Arbeitsmappe (*.xlsx)|*.xlsx|Alle Dateien (*.*)|*.*");
+                    string Lcoation = MyDialog(EVRENO_DialogTyp.FileSave, @"Berichte als xlsx speichern...", @"Excel-Arbeitsmappe (*.xlsx)|*.xlsx|Alle Dateien (*.*)|*.*");
                     if (Lcoation != null)
                     {
                         AnalyzerResult I2 = TheData;
@@ -115,7 +115,7 @@ namespace ExtendedInteropFeatures
 
         public EVRENO_AnalyzeFilter_RequireFlags Flags()
         {
-            return EVRENO_AnalyzeFilter_RequireFlags.AF_NO_FLAGS;
+            return EVRENO_AnalyzeFilter_RequireFlags.none;
         }
 
         public string[,] getAdditionalRows()
@@ -156,7 +156,7 @@ namespace ExtendedInteropFeatures
 
         public EVRENO_AnalyzeFilter_Source Sources()
         {
-            return EVRENO_AnalyzeFilter_Source.AF_SOURCE_BackendResult;
+            return EVRENO_AnalyzeFilter_Source.EVRENO_ResultData;
         }
 
         public void Execute(EVRENO_TestTask task, int ID, EVRENO_getDelegate callback)

@@ -25,8 +25,8 @@ namespace ExtendedInteropFeatures
         public EVRENO_ResultData DirtyJob(EVRENO_ResultData data, int subIndex, string Instance, EVRENO_getDelegate callback)
         {
 
-            EVRENO_getVar MyGetVar = callback(EVRENO_CallbackTypes.C_GetVar) as EVRENO_getVar;
-            EVRENO_FileDialog MyDialog = callback(EVRENO_CallbackTypes.C_OpenDialogBox) as EVRENO_FileDialog;
+            EVRENO_getVar MyGetVar = callback(EVRENO_CallbackTypes.ptgetVar) as EVRENO_getVar;
+            EVRENO_FileDialog MyDialog = callback(EVRENO_CallbackTypes.ptFileDialog) as EVRENO_FileDialog;
 
 
             int? I = MyGetVar("visIndex", Instance) as int?;
@@ -37,7 +37,7 @@ namespace ExtendedInteropFeatures
                 {
                     TheData = TheData.NextResult != null ? TheData.NextResult : TheData;
                 }
-                string NameOfFile = MyDialog(EVRENO_DialogTyp.D_SaveAs, TheData.Title ?? @" als xlsx speichern...", @"Excel-Arbeitsmappe (*.xlsx)|*.xlsx|Alle Dateien (*.*)|*.*");
+                string NameOfFile = MyDialog(EVRENO_DialogTyp.FileSave, TheData.Title ?? @" als xlsx speichern...", @"Excel-Arbeitsmappe (*.xlsx)|*.xlsx|Alle Dateien (*.*)|*.*");
                 if (NameOfFile != null)
                 {
                     DirtyXlsxWriter dw = DirtyXlsxWriter.Create(NameOfFile);
@@ -90,7 +90,7 @@ namespace ExtendedInteropFeatures
 
         public EVRENO_AnalyzeFilter_RequireFlags Flags()
         {
-            return EVRENO_AnalyzeFilter_RequireFlags.AF_ISSINGLE;
+            return EVRENO_AnalyzeFilter_RequireFlags.Instanced;
         }
 
         public string[,] getAdditionalRows()
@@ -131,7 +131,7 @@ namespace ExtendedInteropFeatures
 
         public EVRENO_AnalyzeFilter_Source Sources()
         {
-            return EVRENO_AnalyzeFilter_Source.AF_SOURCE_BackendResult;
+            return EVRENO_AnalyzeFilter_Source.EVRENO_ResultData;
         }
 
         public void Execute(EVRENO_TestTask task, int ID, EVRENO_getDelegate callback)

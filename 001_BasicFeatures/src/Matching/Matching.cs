@@ -87,8 +87,8 @@ namespace BasicFeatures
 			};
             List<string> nList = new List<string>();
 
-			EVRENO_getTaskById getTask = callback(EVRENO_CallbackTypes.EVRENO_getTaskById) as EVRENO_getTaskById;
-			EVRENO_getTeilnehmerById resolve = callback(EVRENO_CallbackTypes.EVRENO_getTeilnehmerById) as EVRENO_getTeilnehmerById;
+			EVRENO_getTaskById getTask = callback(EVRENO_CallbackTypes.ptgetTaskById) as EVRENO_getTaskById;
+			EVRENO_getTeilnehmerById resolve = callback(EVRENO_CallbackTypes.ptgetTeilnehmerById) as EVRENO_getTeilnehmerById;
 			for (int i = 0; i < 1; i++)
 				nList.Add(s.item.Name);
 			r.ColumNames = nList.ToArray();
@@ -178,8 +178,8 @@ namespace BasicFeatures
 			};
 			List<string> nList = new List<string>();
 
-			EVRENO_getTaskById getTask = callback(EVRENO_CallbackTypes.EVRENO_getTaskById) as EVRENO_getTaskById;
-			EVRENO_getTeilnehmerById resolve = callback(EVRENO_CallbackTypes.EVRENO_getTeilnehmerById) as EVRENO_getTeilnehmerById;
+			EVRENO_getTaskById getTask = callback(EVRENO_CallbackTypes.ptgetTaskById) as EVRENO_getTaskById;
+			EVRENO_getTeilnehmerById resolve = callback(EVRENO_CallbackTypes.ptgetTeilnehmerById) as EVRENO_getTeilnehmerById;
 			for (int i = 0; i < dlg.Count(); i++)
 				nList.Add(dlg[i].Name);
 			r.ColumNames = nList.ToArray();

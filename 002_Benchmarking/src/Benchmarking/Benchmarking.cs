@@ -31,7 +31,7 @@ namespace Benchmarking
 
         public EVRENO_ResultData AnalyzeTestTasks(int[] aufgabenID, int[] teilnehmerID, TestDataSet[] data, EVRENO_getDelegate callback)
         {
-            callback(EVRENO_CallbackTypes.getAll_Kompetenzen);
+            callback(EVRENO_CallbackTypes.ptgetKomps);
             BenchmarkWizzard dlg = new BenchmarkWizzard(callback);
             bool? answ = dlg.ShowDialog();
             if (answ == true && dlg.Result != null)
@@ -236,7 +236,7 @@ namespace Benchmarking
             _done = true;
             _running = false;
 
-            var filters = (_callback(EVRENO_CallbackTypes.Event_getFilter) as EVRENO_getFilters)();
+            var filters = (_callback(EVRENO_CallbackTypes.ptGetFilters) as EVRENO_getFilters)();
             FileInfo fi = new FileInfo(jobView.SavePath);
             if (fi.Extension == ".csv")
                 filters.First(x => (x.isApplicable(data) && x.getPluginName() == "Export to CSV")).Execute(data, 0, null, _getDelegate);
@@ -246,11 +246,11 @@ namespace Benchmarking
 
         Delegate _getDelegate(EVRENO_CallbackTypes type)
         {
-            if(type==EVRENO_CallbackTypes.Event_SelectResults)
+            if(type==EVRENO_CallbackTypes.ptInvokeResult)
             {
                 return Delegate.CreateDelegate(typeof(EVRENO_InvokeResult), this, "FetchResult");
             }
-            if(type==EVRENO_CallbackTypes.Event_FileDialog)
+            if(type==EVRENO_CallbackTypes.ptFileDialog)
             {
                 return Delegate.CreateDelegate(typeof(EVRENO_FileDialog),this, new Func<EVRENO_DialogTyp, string, string, string>((x1, x2, x3) => { return jobView.SavePath; }).Method);
             }
@@ -301,8 +301,8 @@ namespace Benchmarking
 
         internal void LoadVersion01(byte[] buffer)
         {
-            var get_komp_ByID=_callback(EVRENO_CallbackTypes.GetKompetenz_ByID) as EVRENO_getKompetenzByID;
-            var get_komp_ByName=_callback(EVRENO_CallbackTypes.getKompetenz_ByName) as EVRENO_getKompetenzByName;
+            var get_komp_ByID=_callback(EVRENO_CallbackTypes.ptgetKompById) as EVRENO_getKompetenzByID;
+            var get_komp_ByName=_callback(EVRENO_CallbackTypes.ptgetKompByName) as EVRENO_getKompetenzByName;
 
             jobView.komps.Clear();
             using (MemoryStream stream = new MemoryStream(buffer))

@@ -90,12 +90,12 @@ namespace WpfFeatures
 
         public override EVRENO_Visualization_PresentationMode[] AvailablePresentationModes()
         {
-            return new EVRENO_Visualization_PresentationMode[] { EVRENO_Visualization_PresentationMode.HoverWindow };
+            return new EVRENO_Visualization_PresentationMode[] { EVRENO_Visualization_PresentationMode.pmWindow };
         }
 
         public override EVRENO_Visualization_PresentationMode PreferedPresentationModes()
         {
-            return EVRENO_Visualization_PresentationMode.HoverWindow;
+            return EVRENO_Visualization_PresentationMode.pmWindow;
         }
 
         public override System.Windows.Size getBounds()

@@ -156,7 +156,7 @@ namespace WpfFeatures
         {
             GridVisPage vis = new GridVisPage(data);
             Localizer.Localize(_cataloge.getCataloge(vis.GetType()), vis);
-            (_callback(EVRENO_CallbackTypes.Set_GlobalVar) as EVRENO_setVar)("visIndex", _UniqueID.ToString(), 0);
+            (_callback(EVRENO_CallbackTypes.ptsetVar) as EVRENO_setVar)("visIndex", _UniqueID.ToString(), 0);
 
             _visData = vis;
             return vis;
@@ -174,7 +174,7 @@ namespace WpfFeatures
         public void MenuVisClick(Object sender, String ItemName)
         {
             EVRENO.Contracts.AnalyzerResult d = this.data; int index = 0;
-            var f = _callback(EVRENO_CallbackTypes.Set_GlobalVar) as EVRENO_setVar;
+            var f = _callback(EVRENO_CallbackTypes.ptsetVar) as EVRENO_setVar;
 
             if (ItemName == _storage.GetLocalMessage("bester"))
             {
@@ -278,12 +278,12 @@ namespace WpfFeatures
 
         public override EVRENO_Visualization_PresentationMode[] AvailablePresentationModes()
         {
-            return new EVRENO_Visualization_PresentationMode[] { EVRENO_Visualization_PresentationMode.Main_Window, EVRENO_Visualization_PresentationMode.HoverWindow };
+            return new EVRENO_Visualization_PresentationMode[] { EVRENO_Visualization_PresentationMode.pmTabbed, EVRENO_Visualization_PresentationMode.pmWindow };
         }
 
         public override EVRENO_Visualization_PresentationMode PreferedPresentationModes()
         {
-            return EVRENO_Visualization_PresentationMode.Main_Window;
+            return EVRENO_Visualization_PresentationMode.pmTabbed;
         }
 
         public override System.Windows.Size getBounds()
@@ -302,7 +302,7 @@ namespace WpfFeatures
             if (data == null)
                 return;
 
-            var getIndex = _callback(EVRENO_CallbackTypes.Get_GlobalVar) as EVRENO_getVar;
+            var getIndex = _callback(EVRENO_CallbackTypes.ptgetVar) as EVRENO_getVar;
             int? index = getIndex("visIndex", _UniqueID.ToString()) as int?;
 
             AnalyzerResult run = this.data;

@@ -45,8 +45,8 @@ namespace BasicFeatures
         public EVRENO_ResultData AnalyzeTestTasks(int[] aufgabenID, int[] teilnehmerID, TestDataSet[] data, EVRENO_getDelegate callback)
         {
             AnalyzerResult res = new AnalyzerResult();
-            EVRENO_getTaskById taskInf = (EVRENO_getTaskById)callback(EVRENO_CallbackTypes.EVRENO_type_getTaskById);
-            EVRENO_getTeilnehmerById teilInf = (EVRENO_getTeilnehmerById)callback(EVRENO_CallbackTypes.EVRENO_type_getTeilnehmerById);
+            EVRENO_getTaskById taskInf = (EVRENO_getTaskById)callback(EVRENO_CallbackTypes.ptgetTaskById);
+            EVRENO_getTeilnehmerById teilInf = (EVRENO_getTeilnehmerById)callback(EVRENO_CallbackTypes.ptgetTeilnehmerById);
 
             res.ColumNames = new string[aufgabenID.Count() + 1];
             res.RowNames = new string[teilnehmerID.Count() + 1];
@@ -166,6 +166,11 @@ namespace BasicFeatures
 
             return res;
 
+        }
+
+        public EVRENO_PluginAnalyzer_Type[] UseableFor()
+        {
+            return new EVRENO_PluginAnalyzer_Type[] { EVRENO_PluginAnalyzer_Type.ptTestAuswertung };
         }
 
         public string getMenuItemString()

@@ -221,11 +221,9 @@ namespace BasicFeatures
                 if (csv[i, 10].Length > 0)
                 {
                     lastDateTime = Convert.ToDateTime(csv[i, 10]);
-                    dates.Add(lastDateTime);
                 }
-                else
+                if (dates.Count < clients.Count)
                 {
-                    
                     dates.Add(lastDateTime);
                 }
                 NumberFormatInfo provider = CultureInfo.GetCultureInfo("DE-de").NumberFormat;
@@ -321,11 +319,9 @@ namespace BasicFeatures
                     if (csv[i, 10].Length > 0)
                     {
                         lastDateTime = Convert.ToDateTime(csv[i, 10]);
-                        dates.Add(lastDateTime);
                     }
-                    else
+                    if (dates.Count < clients.Count)
                     {
-
                         dates.Add(lastDateTime);
                     }
                     NumberFormatInfo provider = CultureInfo.GetCultureInfo("DE-de").NumberFormat;

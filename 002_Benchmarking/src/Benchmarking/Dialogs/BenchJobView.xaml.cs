@@ -23,7 +23,7 @@ namespace Benchmarking.Dialogs
         {
             InitializeComponent();
             _callback = callback;
-            var kompcol = (callback(EVRENO_CallbackTypes.getAll_Kompetenzen) as EVRENO_enumKompetenz)();
+            var kompcol = (callback(EVRENO_CallbackTypes.ptgetKomps) as EVRENO_enumKompetenz)();
             foreach (var komp in kompcol)
             {
                 BenchJobItem test = new BenchJobItem(komp);
@@ -86,7 +86,7 @@ namespace Benchmarking.Dialogs
 
         public EVRENO_ResultData[] getValiKomp(BenchmarkWizzard.ConfigClass cfg)
         {
-            var Dispatcher = _callback(EVRENO_CallbackTypes.Event_ExecuteCommand) as EVRENO_ExecuteCommand;
+            var Dispatcher = _callback(EVRENO_CallbackTypes.ptExecuteCmd) as EVRENO_ExecuteCommand;
             List<EVRENO_ResultData> Vali = new List<EVRENO_ResultData>();
             foreach (var komp in komps.Where(x=>x.Cont))
             {
@@ -110,8 +110,8 @@ namespace Benchmarking.Dialogs
 
         EVRENO_ResultData GenerateResultData(BenchmarkWizzard.ConfigClass.ValidationSource source, BenchmarkWizzard.ConfigClass.TrialProcessing processing, bool realMax, TestDataSet[] Data, bool Aufgabenweise)
         {
-            _callback(EVRENO_CallbackTypes.getAll_Aufgaben);
-            var getTN_ByID = _callback(EVRENO_CallbackTypes.getTN_ByID) as EVRENO_getTeilnehmerById;
+            _callback(EVRENO_CallbackTypes.ptgetTasks);
+            var getTN_ByID = _callback(EVRENO_CallbackTypes.ptgetTeilnehmerById) as EVRENO_getTeilnehmerById;
             int[] TNIDs = Data.Select(x => x.Teilnehmer).Distinct().ToArray();
             string[] TNKennungen = TNIDs.Select(x => getTN_ByID(x).Kennung).ToArray();
             int[] AufgabenIDs = Data.Select(x => x.Aufgaben).Distinct().ToArray();

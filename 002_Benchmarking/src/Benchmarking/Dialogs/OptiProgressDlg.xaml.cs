@@ -477,7 +477,7 @@ namespace Benchmarking.Dialogs
         {
             pBar.IsIndeterminate = true;
 
-            var exec = _callback(EVRENO_CallbackTypes.COMMAND) as EVRENO.Contracts.EVRENO_ExecuteCommand;
+            var exec = _callback(EVRENO_CallbackTypes.ptExecuteCmd) as EVRENO.Contracts.EVRENO_ExecuteCommand;
 
             // Fill:
 
@@ -561,7 +561,7 @@ namespace Benchmarking.Dialogs
 
             results[results.Count() - 1].NextResult = null;
 
-            var invoke = _callback(EVRENO_CallbackTypes.INVOKE) as EVRENO_InvokeResult;
+            var invoke = _callback(EVRENO_CallbackTypes.ptInvokeResult) as EVRENO_InvokeResult;
 
             invoke("Benchmark", results[0]);
 

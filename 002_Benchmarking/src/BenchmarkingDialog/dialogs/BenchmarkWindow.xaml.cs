@@ -120,7 +120,7 @@ namespace Benchmarking.Dialogs
 
         private void LadeKomp()
         {
-            var fenum = _callback(EVRENO.Contracts.EVRENO_CallbackTypes.enumKompetenzen) as EVRENO.Contracts.EVRENO_enumKompetenz;
+            var fenum = _callback(EVRENO.Contracts.EVRENO_CallbackTypes.ptgetKomps) as EVRENO.Contracts.EVRENO_enumKompetenz;
             var krits = fenum();
 
             grund.Clear();
@@ -222,7 +222,7 @@ namespace Benchmarking.Dialogs
         {
             _callback(EVRENO.Contracts.EVRENO_CallbackTypes.enumTeilnehmer);
 
-            var efun = _callback(EVRENO.Contracts.EVRENO_CallbackTypes.getTeilnehmerByID) as EVRENO.Contracts.EVRENO_getTeilnehmerById;
+            var efun = _callback(EVRENO.Contracts.EVRENO_CallbackTypes.ptgetTeilnehmerById) as EVRENO.Contracts.EVRENO_getTeilnehmerById;
 
             int[] dataTN = Data.Select(x => x.Teilnehmer).Distinct().ToArray();
             string[] dataTNKennung = dataTN.Select(x => efun(x).Kennung).ToArray();
@@ -478,8 +478,8 @@ namespace Benchmarking.Dialogs
 
         public EVRENO.Contracts.EVRENO_ResultData[] ValiData()
         {
-            var fenum = _callback(EVRENO.Contracts.EVRENO_CallbackTypes.getKompetenzByName) as EVRENO.Contracts.EVRENO_getKompetenzByName;
-            var ret = _callback(EVRENO.Contracts.EVRENO_CallbackTypes.ExecuteCommand) as EVRENO.Contracts.EVRENO_ExecuteCommand;
+            var fenum = _callback(EVRENO.Contracts.EVRENO_CallbackTypes.ptgetKompByName) as EVRENO.Contracts.EVRENO_getKompetenzByName;
+            var ret = _callback(EVRENO.Contracts.EVRENO_CallbackTypes.ptExecuteCmd) as EVRENO.Contracts.EVRENO_ExecuteCommand;
 
             List<EVRENO.Contracts.EVRENO_ResultData> retList = new List<EVRENO.Contracts.EVRENO_ResultData>();
 
@@ -517,7 +517,7 @@ namespace Benchmarking.Dialogs
 
         private bool ValidateParams()
         {
-            var ret = (_callback(EVRENO.Contracts.EVRENO_CallbackTypes.ExecuteCommand) as EVRENO.Contracts.EVRENO_ExecuteCommand);
+            var ret = (_callback(EVRENO.Contracts.EVRENO_CallbackTypes.ptExecuteCmd) as EVRENO.Contracts.EVRENO_ExecuteCommand);
 
             List<DatenStore> dataGrund = new List<DatenStore>();
 
@@ -537,7 +537,7 @@ namespace Benchmarking.Dialogs
                 }
             }
 
-            var fenum = _callback(EVRENO.Contracts.EVRENO_CallbackTypes.getKompetenzByName) as EVRENO.Contracts.EVRENO_getKompetenzByName;
+            var fenum = _callback(EVRENO.Contracts.EVRENO_CallbackTypes.ptgetKompByName) as EVRENO.Contracts.EVRENO_getKompetenzByName;
             List<DatenStore> dataCont = new List<DatenStore>();
             // Get data for all Controlling competencies:
             foreach (var krit in cont)

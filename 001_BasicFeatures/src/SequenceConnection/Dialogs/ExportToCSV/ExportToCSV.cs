@@ -22,13 +22,13 @@ namespace BasicFeatures
 
         public EVRENO.Contracts.EVRENO_ResultData DoTheJob(EVRENO.Contracts.EVRENO_ResultData data, int subIndex, string Instance, EVRENO.Contracts.EVRENO_getDelegate callback)
         {
-            EVRENO.Contracts.EVRENO_getVar getVar = callback(EVRENO.Contracts.EVRENO_CallbackTypes.Callback_GetVar) as EVRENO.Contracts.EVRENO_getVar;
-            EVRENO.Contracts.EVRENO_FileDialog dialog = callback(EVRENO.Contracts.EVRENO_CallbackTypes.Callback_FileDialog) as EVRENO.Contracts.EVRENO_FileDialog;
-            EVRENO.Contracts.EVRENO_CreateStatusCommunicator statcomm_creator = callback(EVRENO.Contracts.EVRENO_CallbackTypes.Callback_CreateStatusComm) as EVRENO.Contracts.EVRENO_CreateStatusCommunicator;
+            EVRENO.Contracts.EVRENO_getVar getVar = callback(EVRENO.Contracts.EVRENO_CallbackTypes.ptgetVar) as EVRENO.Contracts.EVRENO_getVar;
+            EVRENO.Contracts.EVRENO_FileDialog dialog = callback(EVRENO.Contracts.EVRENO_CallbackTypes.ptFileDialog) as EVRENO.Contracts.EVRENO_FileDialog;
+            EVRENO.Contracts.EVRENO_CreateStatusCommunicator statcomm_creator = callback(EVRENO.Contracts.EVRENO_CallbackTypes.ptStatusCommunicator) as EVRENO.Contracts.EVRENO_CreateStatusCommunicator;
 
             var statComm = statcomm_creator();
-            statComm.setValue(EVRENO.Contracts.StatusCommunicator_PartIdentifier.File, 
-                                EVRENO.Contracts.StatusCommunicator_ValueIdentifier.Label, 
+            statComm.setValue(EVRENO.Contracts.StatusCommunicator_PartIdentifier.StatusLabel, 
+                                EVRENO.Contracts.StatusCommunicator_ValueIdentifier.Value, 
                                 "Speichern...");
 
             int? processIndex = null;
@@ -43,18 +43,18 @@ namespace BasicFeatures
                     if (result.NextResult != null) result = result.NextResult;
                 }
 
-                statComm.setValue(EVRENO.Contracts.StatusCommunicator_PartIdentifier.ProcessBar,
-                                EVRENO.Contracts.StatusCommunicator_ValueIdentifier.progMax,
+                statComm.setValue(EVRENO.Contracts.StatusCommunicator_PartIdentifier.ProgressBar,
+                                EVRENO.Contracts.StatusCommunicator_ValueIdentifier.MaxValue,
                                 result.Data.GetLength(0));
-                statComm.setValue(EVRENO.Contracts.StatusCommunicator_PartIdentifier.ProcessBar,
-                                EVRENO.Contracts.StatusCommunicator_ValueIdentifier.IsVisible,
+                statComm.setValue(EVRENO.Contracts.StatusCommunicator_PartIdentifier.ProgressBar,
+                                EVRENO.Contracts.StatusCommunicator_ValueIdentifier.Visibility,
                                 true);
-                statComm.setValue(EVRENO.Contracts.StatusCommunicator_PartIdentifier.File,
-                                EVRENO.Contracts.StatusCommunicator_ValueIdentifier.IsVisible,
+                statComm.setValue(EVRENO.Contracts.StatusCommunicator_PartIdentifier.StatusLabel,
+                                EVRENO.Contracts.StatusCommunicator_ValueIdentifier.Visibility,
                                 true);
 
 
-                string filename = dialog(EVRENO.Contracts.EVRENO_DialogTyp.dlgType_Save, 
+                string filename = dialog(EVRENO.Contracts.EVRENO_DialogTyp.FileSave, 
                                         result.Title + " als CSV speichern...", 
                                         "comma separated values (*.csv)|*.csv|Alle Dateien (*.*)|*.*");
                 if (filename != null) 
@@ -108,7 +108,7 @@ namespace BasicFeatures
 
         public EVRENO.Contracts.EVRENO_AnalyzeFilter_RequireFlags Flags()
         {
-            return EVRENO.Contracts.EVRENO_AnalyzeFilter_RequireFlags.NoMultithreading;
+            return EVRENO.Contracts.EVRENO_AnalyzeFilter_RequireFlags.Instanced;
         }
 
         #endregion
@@ -159,7 +159,7 @@ namespace BasicFeatures
 
         public EVRENO.Contracts.EVRENO_AnalyzeFilter_Source Sources()
         {
-            return EVRENO.Contracts.EVRENO_AnalyzeFilter_Source.Overview;
+            return EVRENO.Contracts.EVRENO_AnalyzeFilter_Source.EVRENO_ResultData;
         }
 
         #endregion

@@ -10,6 +10,7 @@ using System.Windows;
 
 namespace BasicFeatures
 {
+    [Export(typeof(TaskAnalyzer))]
     public class EstimateQuality : TaskAnalyzer, BasicPlugin, LocalizeInterface
     {
         private  LocalizationStorageCataloge _cataloge;
@@ -48,6 +49,11 @@ namespace BasicFeatures
         public  string getCatalogFolder()
         {
             return "BasicFeatures\\EstimateQuality";
+        }
+
+        public EVRENO_PluginAnalyzer_Type[] UseableFor()
+        {
+            return new EVRENO_PluginAnalyzer_Type[] { EVRENO_PluginAnalyzer_Type.ptKompGüteDiagEx };
         }
 
         public  string getMenuItemString()

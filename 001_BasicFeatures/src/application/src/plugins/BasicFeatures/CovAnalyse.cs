@@ -49,7 +49,7 @@ namespace BasicFeatures
 
     public EVRENO_ResultData AnalyzeTestTasks(int[] aufgabenID, int[] teilnehmerID, TestDataSet[] data, EVRENO_getDelegate callback)
     {
-      EVRENO_getTaskById f = callback(EVRENO_CallbackTypes.getTaskById) as EVRENO_getTaskById;
+      EVRENO_getTaskById f = callback(EVRENO_CallbackTypes.ptgetTaskById) as EVRENO_getTaskById;
 
       string[] TaskNames = new string[aufgabenID.Count()];
       for (int j = 0; j < TaskNames.Count(); j++)
@@ -103,6 +103,11 @@ namespace BasicFeatures
       i.NextResult.NextResult.NextResult.RowNames = TaskNames;
 
       return i;
+    }
+
+    public EVRENO_PluginAnalyzer_Type[] UseableFor()
+    {
+        return new EVRENO_PluginAnalyzer_Type[] { EVRENO_PluginAnalyzer_Type.ptTestAuswertung, EVRENO_PluginAnalyzer_Type.ptKompAuswertung };
     }
 
     public string getMenuItemString()
