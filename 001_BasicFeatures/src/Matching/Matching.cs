@@ -125,6 +125,8 @@ namespace BasicFeatures
         {
 			bool add;
 			ScoreTaskItem[] dlg = NewMatchingScoreDlg.Show(out add);
+			if (dlg == null)
+				return null;
 
 			List<ScoreTask> Sets = new List<ScoreTask>();
 
@@ -225,6 +227,11 @@ namespace BasicFeatures
 			r.NextResult.RowNames = nList.ToArray();
 			return r;
 		}
+
+        public EVRENO_PluginAnalyzer_Type[] UseableFor()
+        {
+			return new EVRENO_PluginAnalyzer_Type[] { EVRENO_PluginAnalyzer_Type.ptKompAuswertung };
+        }
 
         public string getMenuItemString()
         {
@@ -925,7 +932,7 @@ namespace BasicFeatures
 				}
 
 				Tasks = d2.ToArray();
-				Users = d1.ToArray();
+				User = d1.ToArray();
 			}
 
 			private void DoWholeHistory(TestDataSet[] data, ref ScoreData[] User, ref ScoreData[] Tasks)
@@ -1060,9 +1067,9 @@ namespace BasicFeatures
 				{
 					if (User.Any(x => x.ID == (int) kvp.Key.Id))
                     {
-						int i = Array.IndexOf(Users, Users.First(x => x.ID == (int) kvp.Key.Id));
-						Users[i].Score = kvp.Value.Mean;
-						Users[i].temp1 = kvp.Value.StandardDeviation;
+						int i = Array.IndexOf(User, User.First(x => x.ID == (int) kvp.Key.Id));
+						User[i].Score = kvp.Value.Mean;
+						User[i].temp1 = kvp.Value.StandardDeviation;
                     } else
                     {
 						ScoreData sd = new ScoreData();
@@ -1070,7 +1077,7 @@ namespace BasicFeatures
 						sd.Score = kvp.Value.Mean;
 						sd.temp1 = kvp.Value.StandardDeviation;
 						sd.Games = data.Where(x => x.Teilnehmer == sd.ID).Count();
-						Users = Users.Concat(new ScoreData[] { sd }).ToArray();
+						User = User.Concat(new ScoreData[] { sd }).ToArray();
 					}
 				}
 				foreach (var kvp in listOfTasks)
@@ -1244,9 +1251,9 @@ namespace BasicFeatures
 				{
 					if (User.Any(x => x.ID == (int)kvp.Key.Id))
 					{
-						int i = Array.IndexOf(Users, Users.First(x => x.ID == (int)kvp.Key.Id));
-						Users[i].Score = kvp.Value.Mean;
-						Users[i].temp1 = kvp.Value.StandardDeviation;
+						int i = Array.IndexOf(User, User.First(x => x.ID == (int)kvp.Key.Id));
+						User[i].Score = kvp.Value.Mean;
+						User[i].temp1 = kvp.Value.StandardDeviation;
 					}
 					else
 					{
@@ -1255,7 +1262,7 @@ namespace BasicFeatures
 						sd.Score = kvp.Value.Mean;
 						sd.temp1 = kvp.Value.StandardDeviation;
 						sd.Games = data.Where(x => x.Teilnehmer == sd.ID).Count();
-						Users = Users.Concat(new ScoreData[] { sd }).ToArray();
+						User = User.Concat(new ScoreData[] { sd }).ToArray();
 					}
 				}
 				foreach (var kvp in listOfTasks)
@@ -1445,9 +1452,9 @@ namespace BasicFeatures
 				{
 					if (User.Any(x => x.ID == (int)kvp.Key.Id))
 					{
-						int i = Array.IndexOf(Users, Users.First(x => x.ID == (int)kvp.Key.Id));
-						Users[i].Score = kvp.Value.Mean;
-						Users[i].temp1 = kvp.Value.StandardDeviation;
+						int i = Array.IndexOf(User, User.First(x => x.ID == (int)kvp.Key.Id));
+						User[i].Score = kvp.Value.Mean;
+						User[i].temp1 = kvp.Value.StandardDeviation;
 					}
 					else
 					{
@@ -1456,7 +1463,7 @@ namespace BasicFeatures
 						sd.Score = kvp.Value.Mean;
 						sd.temp1 = kvp.Value.StandardDeviation;
 						sd.Games = data.Where(x => x.Teilnehmer == sd.ID).Count();
-						Users = Users.Concat(new ScoreData[] { sd }).ToArray();
+						User = User.Concat(new ScoreData[] { sd }).ToArray();
 					}
 				}
 				foreach (var kvp in listOfTasks)
