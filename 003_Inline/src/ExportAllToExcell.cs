@@ -48,10 +48,10 @@ namespace ExtendedInteropFeatures
                         }
 
                         DirtyXlsxWriter MyWriter = DirtyXlsxWriter.Create(Lcoation);
-                        statCom.setValue(StatCommPartID.Prog, StatCommValueID.String, "Speichere Arbeitsblätter");
-                        statCom.setValue(StatCommPartID.Prog, StatCommValueID.Clean, true);
-                        statCom.setValue(StatCommPartID.SubProg, StatCommValueID.Clean, true);
-                        statCom.setValue(StatCommPartID.SubProg, StatCommValueID.Max, ammount);
+                        statCom.setValue(StatCommPartID.StatusLabel, StatCommValueID.Value, "Speichere Arbeitsblätter");
+                        statCom.setValue(StatCommPartID.StatusLabel, StatCommValueID.Visibility, true);
+                        statCom.setValue(StatCommPartID.ProgressBar, StatCommValueID.Visibility, true);
+                        statCom.setValue(StatCommPartID.ProgressBar, StatCommValueID.MaxValue, ammount);
                         while (TheData != null)
                         {
                             WriteDataToFile(TheData, MyWriter, statCom);

@@ -80,7 +80,7 @@ namespace DirtyXlsx
                         }
 
                         _Writer.WriteLine(">");
-                        _Writer.WriteLine("<x:v>" + Convert.ToString(value, new CultureInfo("EN-en").NumberFormat) + "</x:v>");
+                        _Writer.WriteLine("<x:v>" + Convert.ToString(value, CultureInfo.InvariantCulture.NumberFormat) + "</x:v>");
                     }
                     else
                     {
@@ -203,7 +203,7 @@ namespace DirtyXlsx
 
         public DirtyXlsxSheet AddSheet(string Title)
         {
-            string fileName = "xl\\worksheets\\sheet" + (_sheets.Count() + 1).ToString() + ".xml";
+            string fileName = "xl/worksheets/sheet" + (_sheets.Count() + 1).ToString() + ".xml";
             System.IO.Stream s = _Archiv.CreateEntry(fileName).Open();
 
             DirtyXlsxSheet Sheet = new DirtyXlsxSheet(s, fileName, this);
@@ -221,7 +221,7 @@ namespace DirtyXlsx
                 return;
             }
 
-            SharedStringLocation = "xl\\sharedStrings.xml";
+            SharedStringLocation = "xl/sharedStrings.xml";
             using (System.IO.StreamWriter writeer = new System.IO.StreamWriter(_Archiv.CreateEntry(SharedStringLocation).Open(), Encoding.UTF8))
             {
                 writeer.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
@@ -238,7 +238,7 @@ namespace DirtyXlsx
 
         private void WriteRelations()
         {
-            using (System.IO.StreamWriter root = new System.IO.StreamWriter(_Archiv.CreateEntry("_rels\\.rels").Open(), Encoding.UTF8))
+            using (System.IO.StreamWriter root = new System.IO.StreamWriter(_Archiv.CreateEntry("_rels/.rels").Open(), Encoding.UTF8))
             {
                 root.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
                 root.WriteLine("<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">");
@@ -246,7 +246,7 @@ namespace DirtyXlsx
                 root.WriteLine("</Relationships>");
             }
 
-            using (System.IO.StreamWriter workbookRelations = new System.IO.StreamWriter(_Archiv.CreateEntry("xl\\_rels\\workbook.xml.rels").Open(), Encoding.UTF8))
+            using (System.IO.StreamWriter workbookRelations = new System.IO.StreamWriter(_Archiv.CreateEntry("xl/_rels/workbook.xml.rels").Open(), Encoding.UTF8))
             {
                 workbookRelations.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
                 workbookRelations.WriteLine("<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">");
@@ -301,7 +301,7 @@ namespace DirtyXlsx
 
         private void WriteWorkbook()
         {
-            using (System.IO.StreamWriter pckRootWrtr = new System.IO.StreamWriter(_Archiv.CreateEntry("xl\\workbook.xml").Open(), Encoding.UTF8))
+            using (System.IO.StreamWriter pckRootWrtr = new System.IO.StreamWriter(_Archiv.CreateEntry("xl/workbook.xml").Open(), Encoding.UTF8))
             {
                 pckRootWrtr.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
                 pckRootWrtr.WriteLine("<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\">");
