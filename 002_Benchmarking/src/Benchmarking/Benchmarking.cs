@@ -10,9 +10,9 @@ using Benchmarking.Dialogs;
 using System.Runtime.InteropServices;
 using VelvoBex.Automatization.Contracts;
 using System.IO;
-using VelvoBex.Contracts;
-using VelvoBex.EVRENO;
-using VelvoBex.EVRENO.Contracts.Filters;
+using VelvoBex.Automatization.Contracts;
+using EVRENO;
+using EVRENO.Contracts;
 
 namespace Benchmarking
 {
@@ -78,6 +78,11 @@ namespace Benchmarking
         public string[,] getAdditionalRows()
         {
             return new string[,] { { "Programmierer", "Erika Muster" } };
+        }
+
+        public EVRENO_PluginAnalyzer_Type[] UseableFor()
+        {
+            return new EVRENO_PluginAnalyzer_Type[] { EVRENO_PluginAnalyzer_Type.ptKompGüteDiagEx };
         }
 
         public string getMenuItemString()
@@ -212,6 +217,20 @@ namespace Benchmarking
         public override UserControl getXamlWizzard()
         {
             return jobView;
+        }
+
+        public override System.Windows.Forms.UserControl getFormsWizard()
+        {
+            return null;
+        }
+
+        public override bool doCancel()
+        {
+            if (!_running || dlg == null)
+                return false;
+            dlg.Dispatcher.Invoke(() => dlg.CancelWork());
+            _running = false;
+            return true;
         }
 
         void _NameHasChanged(object sender, EventArgs e)
@@ -354,7 +373,7 @@ namespace Benchmarking
 
         protected override AutoWizzType getWizzType()
         {
-            return AutoWizzType.Xaml;
+            return AutoWizzType.XamlWizzard;
         }
 
         public override bool needSTAThread()

@@ -35,6 +35,11 @@ namespace WpfFeatures
             min = 1;
         }
 
+        public EVRENO_PluginVisulizer_Type[] UseableFor()
+        {
+            return new EVRENO_PluginVisulizer_Type[] { EVRENO_PluginVisulizer_Type.ptvEmptyResult };
+        }
+
         public string getVisName()
         {
             return "empty";

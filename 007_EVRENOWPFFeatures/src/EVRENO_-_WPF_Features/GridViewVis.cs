@@ -63,6 +63,11 @@ namespace WpfFeatures
             min = 1;
         }
 
+        public EVRENO_PluginVisulizer_Type[] UseableFor()
+        {
+            return new EVRENO_PluginVisulizer_Type[] { EVRENO_PluginVisulizer_Type.ptvTestAuswertung };
+        }
+
         public string getVisName()
         {
             return "Tabelle (einfach)";

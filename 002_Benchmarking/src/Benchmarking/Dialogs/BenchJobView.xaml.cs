@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using EVRENO;
 using EVRENO.Contracts;
-using VelvoBex.EVRENO;
+using EVRENO;
 using TestDataUnitOfWork = EVRENO.Contracts.TestDataSet;
 
 namespace Benchmarking.Dialogs
@@ -93,7 +93,7 @@ namespace Benchmarking.Dialogs
                         string matchString = cfg.generateMatchingString(komp.Name,false);
                         if (cfg.validationSource == BenchmarkWizzard.ConfigClass.ValidationSource.MatchScore)
                 {
-                                    EVRENO_ResultData resi = Dispatcher("kompMatch",matchString) as EVRENO_ResultData;
+                                    EVRENO_ResultData resi = Dispatcher("matchKomp",matchString) as EVRENO_ResultData;
                                     resi.Title = komp.Name;
                                     Vali.Add(resi);
                 }

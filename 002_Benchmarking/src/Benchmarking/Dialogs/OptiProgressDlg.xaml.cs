@@ -675,6 +675,16 @@ namespace Benchmarking.Dialogs
             }
         }
 
+        /// <summary>
+        /// Bricht die laufende Optimierung ohne Rückfrage ab.
+        /// </summary>
+        public void CancelWork()
+        {
+            _CancelThreads = true;
+            cancel = true;
+            StatLbl.Content = "Breche den Vorgang ab!";
+        }
+
         private void CloseBtn_Click(object sender, RoutedEventArgs e)
         {
             Close();

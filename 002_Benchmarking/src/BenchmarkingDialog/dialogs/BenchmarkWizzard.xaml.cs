@@ -220,8 +220,6 @@ namespace Benchmarking.Dialogs
         #region ValidationData
         private EVRENO.Contracts.EVRENO_ResultData GenerateResultData(ConfigClass.ValidationSource source, ConfigClass.TrialProcessing processing, bool realMax, EVRENO.Contracts.TestDataSet[] Data, bool Aufgabenweise)
         {
-            _callback(EVRENO.Contracts.EVRENO_CallbackTypes.enumTeilnehmer);
-
             var efun = _callback(EVRENO.Contracts.EVRENO_CallbackTypes.ptgetTeilnehmerById) as EVRENO.Contracts.EVRENO_getTeilnehmerById;
 
             int[] dataTN = Data.Select(x => x.Teilnehmer).Distinct().ToArray();
@@ -905,7 +903,7 @@ namespace Benchmarking.Dialogs
                 return;
             }
             vtrainCount.Tag = Decimal.One;
-            ValConfig.modell = ConfigClass.Modell.Elo;
+            ValConfig.vmodell = ConfigClass.Modell.Elo;
             if (vBCVal_Model.SelectedIndex == 1)
             {
                 vValConfigParam.Visibility = Visibility.Visible;
@@ -913,9 +911,9 @@ namespace Benchmarking.Dialogs
                 vk1Value.Tag = new Decimal(1, 0, 0, false, 1);
                 vk2Value.Text = "1,1";
                 vk2Value.Tag = new Decimal(1, 0, 0, false, 1);
-                ValConfig._tk1 = 0.8;
-                ValConfig._tk2 = 1.1;
-                ValConfig.modell = ConfigClass.Modell.EloK;
+                ValConfig._vk1 = 0.8;
+                ValConfig._vk2 = 1.1;
+                ValConfig.vmodell = ConfigClass.Modell.EloK;
             }
             else if (vBCVal_Model.SelectedIndex == 2)
             {
@@ -924,9 +922,9 @@ namespace Benchmarking.Dialogs
                 vk1Value.Tag = new Decimal(1, 0, 0, false, 1);
                 vk2Value.Text = "0,05";
                 vk2Value.Tag = new Decimal(1, 0, 0, false, 2);
-                ValConfig._tk1 = 1.0;
-                ValConfig._tk2 = 0.05;
-                ValConfig.modell = ConfigClass.Modell.EloUN;
+                ValConfig._vk1 = 1.0;
+                ValConfig._vk2 = 0.05;
+                ValConfig.vmodell = ConfigClass.Modell.EloUN;
             }
             else if (vBCVal_Model.SelectedIndex == 3)
             {
@@ -935,9 +933,9 @@ namespace Benchmarking.Dialogs
                 vk1Value.Tag = Decimal.One;
                 vk2Value.Text = "1";
                 vk2Value.Tag = new Decimal(1, 0, 0, false, 1);
-                ValConfig._tk1 = 245.0;
-                ValConfig._tk2 = 1.0;
-                ValConfig.modell = ConfigClass.Modell.GlickoV1;
+                ValConfig._vk1 = 245.0;
+                ValConfig._vk2 = 1.0;
+                ValConfig.vmodell = ConfigClass.Modell.GlickoV1;
             }
             else if (vBCVal_Model.SelectedIndex == 4)
             {
@@ -946,9 +944,9 @@ namespace Benchmarking.Dialogs
                 vk1Value.Tag = Decimal.One;
                 vk2Value.Text = "0,5";
                 vk2Value.Tag = new Decimal(1, 0, 0, false, 1);
-                ValConfig._tk1 = 300.0;
-                ValConfig._tk2 = 1.0;
-                ValConfig.modell = ConfigClass.Modell.WholeHistory;
+                ValConfig._vk1 = 300.0;
+                ValConfig._vk2 = 1.0;
+                ValConfig.vmodell = ConfigClass.Modell.WholeHistory;
             }
             else if (vBCVal_Model.SelectedIndex == 5)
             {
@@ -957,9 +955,9 @@ namespace Benchmarking.Dialogs
                 vk1Value.Tag = Decimal.One;
                 vk2Value.Text = "4,2";
                 vk2Value.Tag = new Decimal(1, 0, 0, false, 1);
-                ValConfig._tk1 = 25.0;
-                ValConfig._tk2 = 4.2;
-                ValConfig.modell = ConfigClass.Modell.TrueSkill;
+                ValConfig._vk1 = 25.0;
+                ValConfig._vk2 = 4.2;
+                ValConfig.vmodell = ConfigClass.Modell.TrueSkill;
             }
             else if (vBCVal_Model.SelectedIndex == 6)
             {
@@ -968,9 +966,9 @@ namespace Benchmarking.Dialogs
                 vk1Value.Tag = Decimal.One;
                 vk2Value.Text = "4,2";
                 vk2Value.Tag = new Decimal(1, 0, 0, false, 1);
-                ValConfig._tk1 = 25.0;
-                ValConfig._tk2 = 4.2;
-                ValConfig.modell = ConfigClass.Modell.TrueSkillTeam;
+                ValConfig._vk1 = 25.0;
+                ValConfig._vk2 = 4.2;
+                ValConfig.vmodell = ConfigClass.Modell.TrueSkillTeam;
             }
             else if(vBCVal_Model.SelectedIndex == 7)
             {
@@ -979,9 +977,9 @@ namespace Benchmarking.Dialogs
                 vk1Value.Tag = Decimal.One;
                 vk2Value.Text = "4,2";
                 vk2Value.Tag = new Decimal(1, 0, 0, false, 1);
-                ValConfig._tk1 = 25.0;
-                ValConfig._tk2 = 4.2;
-                ValConfig.modell = ConfigClass.Modell.TrueSkill3Teams;
+                ValConfig._vk1 = 25.0;
+                ValConfig._vk2 = 4.2;
+                ValConfig.vmodell = ConfigClass.Modell.TrueSkill3Teams;
             }
         }
 
@@ -1488,7 +1486,7 @@ namespace Benchmarking.Dialogs
 
             Modell ParseModellString(string s)
             {
-                switch(Array.IndexOf( new string[] { "ELO", "ELO-K", "ELO-UN", "GlickoV1", "WholeHistory", "TrueSkill" }, s))
+                switch(Array.IndexOf( new string[] { "ELO", "ELO-K", "ELO-UN", "GlickoV1", "WholeHistory", "TrueSkill", "TrueSkillTeam", "TrueSkill3Teams" }, s))
                 {
                     case 0: 
                         return Modell.Elo;
@@ -1502,6 +1500,10 @@ namespace Benchmarking.Dialogs
                         return Modell.WholeHistory;
                     case 5:
                         return Modell.TrueSkill;
+                    case 6:
+                        return Modell.TrueSkillTeam;
+                    case 7:
+                        return Modell.TrueSkill3Teams;
                     default:
                         return Modell.Elo;
                 }
