@@ -69,6 +69,23 @@ namespace Tests
         }
 
         [Fact]
+        public void DeletedParticipantsRowsAreDroppedAndEmptyTextsSaved()
+        {
+            var p = MakeProjekt();
+            p.Teilnehmer.AddNew();
+            p.Teilnehmer.Remove(p.Teilnehmer[0]);
+            p.AufgabenTypen.AddNew().Name = "ohne Beschreibung";
+            var m = new MemoryStream();
+            p.WriteToFile(new BinaryWriter(m));
+            m.Position = 0;
+            var r = EVRENO_Projekt.ReadFromFile(m);
+
+            Assert.Equal(p.Data.Skip(2).Select(d => d.getDataSet()), r.Data.Select(d => d.getDataSet()));
+            Assert.Equal("", r.AufgabenTypen[1].Beschreibung);
+            Assert.Equal("", r.Teilnehmer[2].Name);
+        }
+
+        [Fact]
         public void FileWithWrongSignatureIsRefused()
         {
             var m = new MemoryStream();

@@ -780,6 +780,7 @@ namespace VelvoBex
             }
             if (data is EmptyResult)
             {
+                if (!(data as EmptyResult).ShowAlert) return;
                 visTyp = EVRENO_PluginVisulizer_Type.ptvEmptyResult;
             }
 
@@ -954,6 +955,7 @@ namespace VelvoBex
                     }
                     EVRENO.Contracts.EVRENO_TestData data = com.ImportTest(fs);
                     fs.Close();
+                    if (data == null) continue;
                     if ((data.Name ?? "").Length == 0)
                     {
                         FileInfo fi = new FileInfo(fn);

@@ -69,6 +69,12 @@ namespace VelvoBex.Automatization
             Hide();
         }
 
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            e.Cancel = true;
+            Hide();
+        }
+
         private void NeuerJob_Click(object sender, RoutedEventArgs e)
         {
             SelectNewJob dlg = new SelectNewJob(AutoJobs.ToArray(), _callback);

@@ -106,6 +106,8 @@ namespace VelvoBex.Dialogs
 
             if( _storage != null)
                 LocalizeMe.Localizer.Localize(_storage, this);
+            if (_storage == null)
+                _storage = LocalizeMe.Localizer.DeriveLocStorage(this);
 
             UserList = new System.ComponentModel.BindingList<UserDataClass>();
             UserListe.ItemsSource = UserList;

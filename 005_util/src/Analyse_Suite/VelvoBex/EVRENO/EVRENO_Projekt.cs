@@ -217,7 +217,7 @@ namespace EVRENO
             for (int i = 0; i < tempint; i++)
             {
                 EVRENO_TestData t = EVRENO_TestData.ReadFromBinary(result, br);
-                result.Data.Add(t);
+                if (t != null) result.Data.Add(t);
             }
 
             return result;

@@ -20,8 +20,8 @@ namespace EVRENO
         public void WriteToStream(BinaryWriter bw)
         {
             bw.Write(this.ID);
-            bw.Write(this.Name);
-            bw.Write(this.Beschreibung);
+            bw.Write(this.Name ?? "");
+            bw.Write(this.Beschreibung ?? "");
         }
 
         public static EVRENO_Task ReadFromStream(BinaryReader br, EVRENO_Projekt Projekt)

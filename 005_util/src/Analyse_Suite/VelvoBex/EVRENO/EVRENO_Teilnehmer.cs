@@ -20,7 +20,7 @@ namespace EVRENO
         public String Name { get; set; }
         public string Kennung { get; set; }
 
-        public string[] Zusatz { get; set; }
+        public string[] Zusatz { get; set; } = new string[0];
 
         public string getSpecialText(SpecialTexts specialText, Boolean noneIsNull = false)
         {
@@ -53,8 +53,8 @@ namespace EVRENO
         public void WriteToStream(BinaryWriter bw)
         {
             bw.Write(this.ID);
-            bw.Write(this.Name);
-            bw.Write(this.Kennung);
+            bw.Write(this.Name ?? "");
+            bw.Write(this.Kennung ?? "");
             byte l = Zusatz == null ? (byte)0 : (byte)Zusatz.Count();
             bw.Write(l);
             for (int i = 0; i < l; i++)

@@ -40,16 +40,17 @@ namespace EVRENO
             EVRENO_TestData r = new EVRENO_TestData(projekt);
 
             int id = br.ReadInt32();
-            if (!projekt.Teilnehmer.Any(a => a.ID == id)) return null;
-            r.teilnehmer = projekt.Teilnehmer.First(a => a.ID == id);
-            
-            id = br.ReadInt32();
-            if (!projekt.Aufgaben.Any(a => a.ID == id)) return null;
-            r.aufgaben = projekt.Aufgaben.First(a => a.ID == id);
+            int aid = br.ReadInt32();
 
             r.Versuch = br.ReadByte();
 
             r.Punkte = br.ReadDouble();
+
+            if (!projekt.Teilnehmer.Any(a => a.ID == id)) return null;
+            r.teilnehmer = projekt.Teilnehmer.First(a => a.ID == id);
+            
+            if (!projekt.Aufgaben.Any(a => a.ID == aid)) return null;
+            r.aufgaben = projekt.Aufgaben.First(a => a.ID == aid);
             return r;
         }
     }
