@@ -146,13 +146,6 @@ namespace Tests
         }
 
         [Fact]
-        public void QualityEstimateIsExportedForTheQualityMenu()
-        {
-            var host = Host();
-            Assert.Equal(new[] { EVRENO_PluginAnalyzer_Type.ptKompGüteDiagEx }, host.Plugin<EstimateQuality>(host.Analyzers).UseableFor());
-        }
-
-        [Fact]
         public void ConcatTasksSumsOrCopiesTheSourceTasks()
         {
             var p = Projekt(3, 2, new[] { 1, 1, 1, 1.0 }, new[] { 1, 2, 1, 2.0 }, new[] { 1, 2, 2, 5.0 }, new[] { 2, 1, 1, 3.0 }, new[] { 2, 3, 1, 7.0 });

@@ -64,6 +64,7 @@ namespace Tests
             var loader = Host().Plugin<ILIASAufgabenAusZip>(Host().AufgabenLoaders);
             Assert.False(loader.canUseForFile(Zip("1_2_tst_3/1_2__qti_3.xml", "<questestinterop/>")));
             Assert.False(loader.canUseForFile(Zip("bericht.xml", "<x/>")));
+            Assert.False(loader.canUseForFile(new MemoryStream(Encoding.UTF8.GetBytes("Kennung;Punkte"))));
         }
 
         [Fact]

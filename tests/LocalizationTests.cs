@@ -20,9 +20,9 @@ namespace Tests
         public void CatalogeInTabbedTextIsLoadedAgain()
         {
             var cat = new LocalizationStorageCataloge();
-            var a = new LocalizationStorage("Kapitel1", new CultureInfo("de-DE"));
+            var a = new LocalizationStorage("Kapitel1", new CultureInfo("en-GB"));
             a.AddLocalMessage("gruss", "Hallo\nWelt");
-            var b = new LocalizationStorage("Kapitel2", new CultureInfo("de-DE"));
+            var b = new LocalizationStorage("Kapitel2", new CultureInfo("en-GB"));
             b.AddLocalMessage("ende", "Tschüss");
             cat.AddCataloge(a);
             cat.AddCataloge(b);
@@ -31,9 +31,10 @@ namespace Tests
 
             var r = LocalizationStorageCataloge.LoadFromFile(file, LocalizationStorageCataloge.LocalizationStorageCatalogeFormat.lsf_TabbedText);
             File.Delete(file);
-            Assert.Equal(new CultureInfo("de-DE").NativeName, r.LanguageName);
+            Assert.Equal(new CultureInfo("en-GB").NativeName, r.LanguageName);
             Assert.Equal("Hallo\nWelt", r.getCataloge("Kapitel1").GetLocalMessage("gruss"));
             Assert.Equal("Tschüss", r.getCataloge("Kapitel2").GetLocalMessage("ende"));
+            Assert.Equal("en-GB", r.getCataloge("Kapitel2").getLanguage().Name);
         }
 
         [Fact]

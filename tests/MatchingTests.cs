@@ -71,6 +71,16 @@ namespace Tests
             Assert.NotEqual(all, tasks);
         }
 
+        [Theory]
+        [InlineData("trueskill")]
+        [InlineData("trueskillteam")]
+        [InlineData("trueskill3")]
+        public void TrueSkillBetaIsTakenFromK2(string typ)
+        {
+            string line = "name:Mathe;typ:" + typ + "; k1:25; k2:{0};";
+            Assert.NotEqual(Teilnehmer(Run(Host(), string.Format(line, "2"))), Teilnehmer(Run(Host(), string.Format(line, "8"))));
+        }
+
         [Fact]
         public void MalformedCommandLineIsRefused()
         {

@@ -93,6 +93,8 @@ namespace Tests
             Eval("$$summe = (2+3)*4");
             Assert.Equal(22, Eval("$$summe + 2"));
             Assert.Equal(2, Eval("$$summe % 6"));
+            Assert.Equal(10, Eval("((10 - 3) - 2) * 2"));
+            Assert.Equal(false, Eval("! true"));
             ExpressionClass c;
             Assert.True(ExpressionCompiler.CompileExpression("3 <= 5", out c));
             Assert.True(c.ExecuteBool());

@@ -1140,7 +1140,7 @@ namespace BasicFeatures
 				}
 
 				initialMean = (item.k1.HasValue ? item.k1.Value : Moserware.Skills.GameInfo.DefaultGameInfo.InitialMean);
-				beta = (item.train_k2.HasValue ? item.train_k2.Value : Moserware.Skills.GameInfo.DefaultGameInfo.Beta);
+				beta = (item.k2.HasValue ? item.k2.Value : Moserware.Skills.GameInfo.DefaultGameInfo.Beta);
 
 				initialDeviation = (item.k3.HasValue ? item.k3.Value : Moserware.Skills.GameInfo.DefaultGameInfo.InitialStandardDeviation);
 
@@ -1325,7 +1325,7 @@ namespace BasicFeatures
 				}
 
 				initialMean = (item.k1.HasValue ? item.k1.Value : Moserware.Skills.GameInfo.DefaultGameInfo.InitialMean);
-				beta = (item.train_k2.HasValue ? item.train_k2.Value : Moserware.Skills.GameInfo.DefaultGameInfo.Beta);
+				beta = (item.k2.HasValue ? item.k2.Value : Moserware.Skills.GameInfo.DefaultGameInfo.Beta);
 
 				initialDeviation = (item.k3.HasValue ? item.k3.Value : Moserware.Skills.GameInfo.DefaultGameInfo.InitialStandardDeviation);
 
@@ -1526,7 +1526,7 @@ namespace BasicFeatures
 				}
 
 				initialMean = (item.k1.HasValue ? item.k1.Value : Moserware.Skills.GameInfo.DefaultGameInfo.InitialMean);
-				beta = (item.train_k2.HasValue ? item.train_k2.Value : Moserware.Skills.GameInfo.DefaultGameInfo.Beta);
+				beta = (item.k2.HasValue ? item.k2.Value : Moserware.Skills.GameInfo.DefaultGameInfo.Beta);
 
 				initialDeviation = (item.k3.HasValue ? item.k3.Value : Moserware.Skills.GameInfo.DefaultGameInfo.InitialStandardDeviation);
 

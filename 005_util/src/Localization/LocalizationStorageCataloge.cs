@@ -201,7 +201,7 @@ namespace LocalizeMe
 					{
 						var chapter = l.Substring("!!chapter!".Length);
 						if (current != null) AddCataloge(current);
-						current = new LocalizationStorage(chapter);
+						current = new LocalizationStorage(chapter, _language);
 						current.setLanguage(_language);
 						messageMode = false;
 					}

@@ -33,7 +33,7 @@ namespace SnippetEngine
                         left += part + ' ';
                     }
 
-                    left = left.Substring(0, left.Length - 1);
+                    if (left.Length > 0) left = left.Substring(0, left.Length - 1);
 
                     right = "";
                     foreach (string part in items.Skip(i + 1))
@@ -69,6 +69,7 @@ namespace SnippetEngine
                         newBrackets.Add(new ExpressionBracket(text, false));
                         text = "";
                     }
+                    else text += expression[i];
 
                     counter++;
                 }
@@ -84,6 +85,7 @@ namespace SnippetEngine
                     {
                         throw new ExpressionCompilationException("Die Klammern sind im Ausdruck nicht ausgeglichen. Es gibt mehr schließende als öffnende Klammern.");
                     }
+                    else text += expression[i];
                 }
                 else
                 {

@@ -46,6 +46,8 @@ namespace BasicFeatures.Dialogs
             Button abbrechen = new Button() { Text = "Abbrechen", Left = 295, Top = 370, Width = 75, DialogResult = DialogResult.Cancel };
             AcceptButton = ok;
             CancelButton = abbrechen;
+            // OK nur mit mindestens einer gewählten Aufgabe
+            FormClosing += (s, e) => e.Cancel = DialogResult == DialogResult.OK && aufgabenListe.CheckedItems.Count == 0;
 
             Controls.AddRange(new Control[] { aufgabenListe, zielAuswahl, zielName, aufsummieren, ok, abbrechen });
         }

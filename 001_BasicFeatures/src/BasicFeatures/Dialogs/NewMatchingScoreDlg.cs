@@ -54,7 +54,8 @@ namespace BasicFeatures.Dialogs
                 if (dlg.ShowDialog() != DialogResult.OK)
                     return null;
                 addQuote = dlg.quote.Checked;
-                return dlg.items.ToArray();
+                // GlickoV2 berechnet Matching nicht
+                return dlg.items.Where(i => i.Type != ScoreTaskItem.ScoreTaskType.GlickoV2).ToArray();
             }
         }
 

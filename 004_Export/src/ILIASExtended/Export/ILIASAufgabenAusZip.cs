@@ -15,8 +15,15 @@ namespace ILIASExtendedImports
     {
         public bool canUseForFile(Stream m)
         {
-            ScormReader reader = new ScormReader(m);
-            return reader.SeemsValid;
+            try
+            {
+                ScormReader reader = new ScormReader(m);
+                return reader.SeemsValid;
+            }
+            catch (InvalidDataException)
+            {
+                return false;
+            }
         }
 
         #region Info-Methoden
