@@ -259,6 +259,8 @@ namespace Benchmarking
             FileInfo fi = new FileInfo(jobView.SavePath);
             if (fi.Extension == ".csv")
                 filters.First(x => (x.isApplicable(data) && x.getPluginName() == "Export to CSV")).Execute(data, 0, null, _getDelegate);
+            else if (fi.Extension == ".xlsx")
+                filters.First(x => (x.isApplicable(data) && x.getPluginName() == "Export to Excel")).Execute(data, 0, null, _getDelegate);
             dlg.Close();
             return true;
         }
@@ -289,6 +291,8 @@ namespace Benchmarking
             var komps = jobView.getGrundKomp();
             var valis = jobView.getValiKomp(cfg);
             dlg = new OptiProgressDlg(_getDelegate, cfg, komps, valis);
+            // ein geschlossener Fortschrittsdialog beendet den Job
+            dlg.Closed += (s, e) => _running = false;
             dlg.Show();
             dlg.FillWorker();
         }

@@ -76,6 +76,8 @@ namespace VelvoBex.Automatization
 		}
 
 		BindingList<JobVisualClass> jobs = new BindingList<JobVisualClass>();
+		bool _cancel = false;
+		AutoJob _current = null;
 
 		public PerformCronJobs(AutoJob[] job)
 		{
@@ -101,9 +103,16 @@ namespace VelvoBex.Automatization
 					}));
 		}
 
+		private void CancelBtn_Click(object sender, RoutedEventArgs e)
+		{
+			_cancel = true;
+			AddLog(null, "Abbruch...");
+			if (_current != null) _current.doCancel();
+		}
+
 		public async void Exec()
 		{
-			for (int i = 0; i < jobs.Count; i++)
+			for (int i = 0; i < jobs.Count && !_cancel; i++)
 			{
 				jobs[i].isUpcomingRunning = true;
 				jobs.ResetItem(i);
@@ -111,6 +120,7 @@ namespace VelvoBex.Automatization
 					jobList.SelectedIndex = i;
 				}));
 				AddLog(null, "starte... " + jobs[i].Name );
+				_current = jobs[i].Job;
 				string err = null;
 				if (jobs[i].Job.needSTAThread())
 				{

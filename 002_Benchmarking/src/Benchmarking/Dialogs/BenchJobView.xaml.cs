@@ -90,7 +90,7 @@ namespace Benchmarking.Dialogs
             List<EVRENO_ResultData> Vali = new List<EVRENO_ResultData>();
             foreach (var komp in komps.Where(x=>x.Cont))
             {
-                        string matchString = cfg.generateMatchingString(komp.Name,false);
+                        string matchString = cfg.generateMatchingControlString(komp.Name);
                         if (cfg.validationSource == BenchmarkWizzard.ConfigClass.ValidationSource.MatchScore)
                 {
                                     EVRENO_ResultData resi = Dispatcher("matchKomp",matchString) as EVRENO_ResultData;
@@ -100,7 +100,7 @@ namespace Benchmarking.Dialogs
                 else
                 {
                     var Datasets = komp.komp.gatherKompData();
-                    EVRENO_ResultData resi = GenerateResultData(cfg.validationSource, cfg.trialProcessing, cfg.RealMax, Datasets, false);
+                    EVRENO_ResultData resi = GenerateResultData(cfg.validationSource, cfg.trialProcessing, cfg.RealMax, Datasets, cfg.Aufgabenweise);
                     resi.Title = komp.Name;
                     Vali.Add(resi);
                 }
@@ -202,7 +202,9 @@ namespace Benchmarking.Dialogs
                         if (realMax)
                         {
                             int pos2 = Array.IndexOf(Sums, result);
-                            MaxScore[pos] = MaximalPoints[pos2];
+                            if (processing == BenchmarkWizzard.ConfigClass.TrialProcessing.mfMittel) MaxScore[pos] = MaximalPoints.Average();
+                            else if (processing == BenchmarkWizzard.ConfigClass.TrialProcessing.mfQuadrMittel) MaxScore[pos] = Math.Sqrt(MaximalPoints.Average((double x) => x * x));
+                            else MaxScore[pos] = MaximalPoints[pos2];
                         }
                         else
                             MaxScore[pos] = AufgabenMax.Sum();

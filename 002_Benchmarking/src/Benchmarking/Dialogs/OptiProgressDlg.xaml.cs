@@ -200,7 +200,7 @@ namespace Benchmarking.Dialogs
                     for (int i = 0; i < ordi.RowNames.Count(); i++)
                     {
                         int a = Array.IndexOf(other.RowNames, ordi.RowNames[i]);
-                        if (a == -1)
+                        if (a == -1 || !(temp1[i, 0] is double) || !(temp2[a, 0] is double))
                             continue;
 
                         var aMax = (double)temp1[i, 0];
@@ -217,11 +217,9 @@ namespace Benchmarking.Dialogs
                         index++;
                     }
 
-                    if (ignore > 0)
-                    {
-                        buffer1 = buffer1.Take(buffer1.Count()-ignore).ToArray();
-                        buffer2 = buffer2.Take(buffer2.Count() - ignore).ToArray();
-                    }
+                    // nur die zugeordneten Paare gehen in die Korrelation ein
+                    buffer1 = buffer1.Take(index).ToArray();
+                    buffer2 = buffer2.Take(index).ToArray();
 
                     switch (Mode)
                     {

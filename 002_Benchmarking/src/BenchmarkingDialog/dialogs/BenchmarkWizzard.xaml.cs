@@ -197,7 +197,7 @@ namespace Benchmarking.Dialogs
 
         private void Verfahren_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (Verfahren.SelectedIndex == -1)
+            if (Verfahren.SelectedIndex <= 0)
             {
                 return;
             }
@@ -335,7 +335,9 @@ namespace Benchmarking.Dialogs
                         if (realMax)
                         {
                             int loc = Array.IndexOf(punkte, val);
-                            totalMax[mypos] = maxima[loc];
+                            if (processing == ConfigClass.TrialProcessing.mfMittel) totalMax[mypos] = maxima.Average();
+                            else if (processing == ConfigClass.TrialProcessing.mfQuadrMittel) totalMax[mypos] = Math.Sqrt(maxima.Average(x => x * x));
+                            else totalMax[mypos] = maxima[loc];
                         }
                         else
                         {
@@ -488,7 +490,7 @@ namespace Benchmarking.Dialogs
                 if (krit._selected.GetValueOrDefault())
                 {
                     // generate result data by control-type (matching or western-control[ELO-??, Glicko supported])
-                    String cmd = ValConfig.generateMatchingString(krit.NameText, true);
+                    String cmd = ValConfig.generateMatchingControlString(krit.NameText);
                     
                     if(ValConfig.validationSource == ConfigClass.ValidationSource.MatchScore)
                     {
@@ -542,7 +544,7 @@ namespace Benchmarking.Dialogs
             {
                 if (krit._selected.GetValueOrDefault())
                 {
-                    String cmd = ValConfig.generateMatchingString(krit.NameText);
+                    String cmd = ValConfig.generateMatchingControlString(krit.NameText);
                     DatenStore ntask = new DatenStore();
                     ntask.Name = krit.NameText;
                     ntask.typ = DatenStore.Typ.control;
@@ -716,7 +718,7 @@ namespace Benchmarking.Dialogs
                     for (int k = 0; k < bet1.RowNames.Count(); k++)
                     {
                         int pos = Array.IndexOf(bet2.RowNames, bet1.RowNames[k]);
-                        if (pos != -1)
+                        if (pos != -1 && b1[k, 0] is double && b2[pos, 0] is double)
                         {
                             double vg = (double)b1[k, 0];
                             double vc = (double)b2[pos, 0];
@@ -726,6 +728,9 @@ namespace Benchmarking.Dialogs
                             cnt++;
                         }
                     }
+                    // nur die zugeordneten Paare gehen in die Korrelation ein
+                    Array.Resize(ref cv, cnt);
+                    Array.Resize(ref cb1, cnt);
 
                     pearson.Add(CalcPearsonR(cv, cb1));
                     qcr.Add(MakeQCR(cv, cb1));
@@ -945,7 +950,7 @@ namespace Benchmarking.Dialogs
                 vk2Value.Text = "0,5";
                 vk2Value.Tag = new Decimal(1, 0, 0, false, 1);
                 ValConfig._vk1 = 300.0;
-                ValConfig._vk2 = 1.0;
+                ValConfig._vk2 = 0.5;
                 ValConfig.vmodell = ConfigClass.Modell.WholeHistory;
             }
             else if (vBCVal_Model.SelectedIndex == 5)
@@ -1540,7 +1545,7 @@ namespace Benchmarking.Dialogs
                 {
                     trialProcessing = TrialProcessing.mfSchlechter;
                 }
-                br.ReadBoolean();
+                Aufgabenweise = br.ReadBoolean();
                 br.ReadBoolean();
 
                 RealMax = br.ReadBoolean();
@@ -1650,7 +1655,7 @@ namespace Benchmarking.Dialogs
                 {
                     trialProcessing = TrialProcessing.mfSchlechter;
                 }
-                br.ReadBoolean();
+                Aufgabenweise = br.ReadBoolean();
                 br.ReadBoolean();
 
                 RealMax = br.ReadBoolean();
@@ -1913,6 +1918,8 @@ namespace Benchmarking.Dialogs
             public TrialProcessing trialProcessing { get; set; }
 
             public bool RealMax { get; set; }
+
+            public bool Aufgabenweise { get; set; }
 
             public Modell vmodell { get; set; }
 
@@ -2232,9 +2239,9 @@ namespace Benchmarking.Dialogs
                 switch(typ)
                 {
                     case Typ.validation:
+                    case Typ.control:
                         val_perform();
                         break;
-                    case Typ.control:
                     case Typ.optimation:
                         break;
                 }
