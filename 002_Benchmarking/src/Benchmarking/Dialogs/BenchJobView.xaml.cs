@@ -201,10 +201,9 @@ namespace Benchmarking.Dialogs
 
                         if (realMax)
                         {
-                            int pos2 = Array.IndexOf(Sums, result);
                             if (processing == BenchmarkWizzard.ConfigClass.TrialProcessing.mfMittel) MaxScore[pos] = MaximalPoints.Average();
                             else if (processing == BenchmarkWizzard.ConfigClass.TrialProcessing.mfQuadrMittel) MaxScore[pos] = Math.Sqrt(MaximalPoints.Average((double x) => x * x));
-                            else MaxScore[pos] = MaximalPoints[pos2];
+                            else MaxScore[pos] = MaximalPoints[Array.IndexOf(Sums, result)];
                         }
                         else
                             MaxScore[pos] = AufgabenMax.Sum();

@@ -196,7 +196,6 @@ namespace Benchmarking.Dialogs
                     var buffer1 = new double[bufferWidth];
                     var buffer2 = new double[bufferWidth];
                     int index = 0;
-                    int ignore = 0;
                     for (int i = 0; i < ordi.RowNames.Count(); i++)
                     {
                         int a = Array.IndexOf(other.RowNames, ordi.RowNames[i]);
@@ -208,7 +207,6 @@ namespace Benchmarking.Dialogs
 
                         if (double.IsNaN(aMax) || double.IsNaN(bMax))
                         {
-                            ignore++;
                             continue;
                         }
 

@@ -334,10 +334,9 @@ namespace Benchmarking.Dialogs
 
                         if (realMax)
                         {
-                            int loc = Array.IndexOf(punkte, val);
                             if (processing == ConfigClass.TrialProcessing.mfMittel) totalMax[mypos] = maxima.Average();
                             else if (processing == ConfigClass.TrialProcessing.mfQuadrMittel) totalMax[mypos] = Math.Sqrt(maxima.Average(x => x * x));
-                            else totalMax[mypos] = maxima[loc];
+                            else totalMax[mypos] = maxima[Array.IndexOf(punkte, val)];
                         }
                         else
                         {
