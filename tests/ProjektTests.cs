@@ -86,6 +86,40 @@ namespace Tests
         }
 
         [Fact]
+        public void EveryAttemptOfAParticipantIsReported()
+        {
+            var p = MakeProjekt();
+            p.Data.Add(new EVRENO_TestData(p) { teilnehmer = p.Teilnehmer[0], aufgaben = p.Aufgaben[0], Versuch = 2, Punkte = 7 });
+            var info = p.Tests[0].exTeilnehmerInfo;
+            Assert.Equal(new byte[] { 1, 2, 1, 1 }, info.Select(i => i.Versuch));
+            Assert.Equal(new double[] { 3, 7, 6, 9 }, info.Select(i => i.Max));
+        }
+
+        [Fact]
+        public void MailIsTheExtraValueWithADotAfterTheAt()
+        {
+            var t = MakeProjekt().Teilnehmer[0];
+            t.Zusatz = new[] { "@", "tn1@uni.com" };
+            Assert.Equal("tn1@uni.com", t.getSpecialText(EVRENO_Teilnehmer.SpecialTexts.Mail, true));
+            t.Zusatz = new[] { "tn1@localhost" };
+            Assert.Null(t.getSpecialText(EVRENO_Teilnehmer.SpecialTexts.Mail, true));
+        }
+
+        class KleineHappenStream : MemoryStream
+        {
+            public KleineHappenStream(byte[] data) : base(data) { }
+            public override bool CanSeek { get { return false; } }
+            public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, 100)); }
+        }
+
+        [Fact]
+        public void BlobKeepsAllOfAStreamReadInSmallPieces()
+        {
+            var data = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
+            Assert.Equal(data, new EVRENO_Blob(10, new KleineHappenStream(data)).getData());
+        }
+
+        [Fact]
         public void FileWithWrongSignatureIsRefused()
         {
             var m = new MemoryStream();

@@ -52,6 +52,7 @@ namespace VelvoBex.Automatization
 				System.Drawing.Bitmap b = _statusImage();
 				MemoryStream s = new MemoryStream();
 				b.Save(s, ImageFormat.Bmp);
+				b.Dispose();
 				BitmapImage image = new BitmapImage();
 				image.BeginInit();
 				s.Seek(0, SeekOrigin.Begin);

@@ -209,7 +209,7 @@ namespace LocalizeMe
 					{
 						messageMode = true;
 					}
-					else
+					else if (l.Contains("\t"))
 					{
 						var path = l.Substring(0, l.IndexOf("\t"));
 						System.Diagnostics.Debugger.Log(0,"loc",path);

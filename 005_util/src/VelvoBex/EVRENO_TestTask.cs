@@ -31,7 +31,7 @@ namespace EVRENO
             }
         }
 
-        private int _TaskID;
+        private int _TaskID = -1;
 
         public int ID { get; internal set; }
 

@@ -242,7 +242,7 @@ namespace VelvoBex
                     bool apply = true;
                     bool applyAny = false;
 
-                    if (EVRENO_AnalyzeFilter_Source.EVRENO_ResultData.HasFlag(af.Sources()))
+                    if (af.Sources().HasFlag(EVRENO_AnalyzeFilter_Source.EVRENO_ResultData))
                     {
                         EVRENO_ResultData ard = ((BerichtMenü.Tag as VisPageData).VisIntf as EVRENO_Visualization).getResult();
                         bool c = af.isApplicable(ard);
@@ -271,7 +271,7 @@ namespace VelvoBex
                 return;
             }
 
-            if (EVRENO_AnalyzeFilter_Source.EVRENO_ResultData.HasFlag(af.Sources()))
+            if (af.Sources().HasFlag(EVRENO_AnalyzeFilter_Source.EVRENO_ResultData))
             {
                 VisPageData vpd = (BerichtMenü.Tag)as VisPageData;
                 EVRENO_ResultData ard = (vpd.VisIntf as EVRENO_Visualization).getResult();
@@ -282,7 +282,7 @@ namespace VelvoBex
                     (vpd.VisIntf as EVRENO_Visualization).InvokeResults(res);
                 }
             }
-            else if (EVRENO_AnalyzeFilter_Source.EVRENO_Task.HasFlag(af.Sources()))
+            else if (af.Sources().HasFlag(EVRENO_AnalyzeFilter_Source.EVRENO_Task))
             {
                 EVRENO.EVRENO_TestTask aufg = (AufgabenTabelle.SelectedItem as EVRENO.EVRENO_TestTask);
                 af.Execute(aufg, (aufg != null) ? aufg.ID : -1, new EVRENO_getDelegate(getDelegate));
@@ -427,27 +427,27 @@ namespace VelvoBex
 
         private void UpdateUIElementes(EVRENO.Contracts.EVRENO_UpdateUIVis uiElements)
         {
-            if (EVRENO.Contracts.EVRENO_UpdateUIVis.Aufgaben.HasFlag(uiElements))
+            if (uiElements.HasFlag(EVRENO.Contracts.EVRENO_UpdateUIVis.Aufgaben))
             {
                 Projekt.Aufgaben.ResetBindings();
             }
-            if (EVRENO.Contracts.EVRENO_UpdateUIVis.AufgabenTypen.HasFlag(uiElements))
+            if (uiElements.HasFlag(EVRENO.Contracts.EVRENO_UpdateUIVis.AufgabenTypen))
             {
                 Projekt.AufgabenTypen.ResetBindings();
             }
-            if (EVRENO.Contracts.EVRENO_UpdateUIVis.Berichte.HasFlag(uiElements))
+            if (uiElements.HasFlag(EVRENO.Contracts.EVRENO_UpdateUIVis.Berichte))
             {
 
             }
-            if (EVRENO.Contracts.EVRENO_UpdateUIVis.Kriterien.HasFlag(uiElements))
+            if (uiElements.HasFlag(EVRENO.Contracts.EVRENO_UpdateUIVis.Kriterien))
             {
                 Projekt.Kompetenzen.ResetBindings();
             }
-            if (EVRENO.Contracts.EVRENO_UpdateUIVis.teilnehmer.HasFlag(uiElements))
+            if (uiElements.HasFlag(EVRENO.Contracts.EVRENO_UpdateUIVis.teilnehmer))
             {
                 Projekt.Teilnehmer.ResetBindings();
             }
-            if (EVRENO.Contracts.EVRENO_UpdateUIVis.Tests.HasFlag(uiElements))
+            if (uiElements.HasFlag(EVRENO.Contracts.EVRENO_UpdateUIVis.Tests))
             {
                 Projekt.Tests.ResetBindings();
             }
@@ -663,7 +663,7 @@ namespace VelvoBex
             int[] teilId = test.Teilnehmer.Select(a => a.ID).ToArray();
 
 
-            TestDataSet[] data = Projekt.Data.Where(a => aufId.Contains(a.aufgaben.ID)).Select(a => new TestDataSet()
+            TestDataSet[] data = Projekt.Data.Where(a => a.aufgaben != null && a.teilnehmer != null && aufId.Contains(a.aufgaben.ID)).Select(a => new TestDataSet()
             {
                 Aufgaben = a.aufgaben.ID,
                 Teilnehmer = a.teilnehmer.ID,
@@ -709,7 +709,7 @@ namespace VelvoBex
 
                 int[] aufId = kk.AufgabenIDs;
 
-                TestDataSet[] data = Projekt.Data.Where(a => a != null && aufId.Contains(a.aufgaben.ID))
+                TestDataSet[] data = Projekt.Data.Where(a => a != null && a.aufgaben != null && a.teilnehmer != null && aufId.Contains(a.aufgaben.ID))
                                                        .Select(a => new TestDataSet()
                                                        {
                                                            Aufgaben = a.aufgaben.ID,
@@ -941,6 +941,7 @@ namespace VelvoBex
                     FileStream fs = new FileStream(fn, FileMode.Open, FileAccess.Read);
                     if (!com.canUseForFile(fs))
                     {
+                        fs.Close();
                         MessageBox.Show(_storage.GetLocalMessage("err5") + fn, _storage.GetLocalMessage("Error!"), MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }
@@ -996,6 +997,7 @@ namespace VelvoBex
                     FileStream fs = new FileStream(fn, FileMode.Open, FileAccess.Read);
                     if (!taskLoader.canUseForFile(fs))
                     {
+                        fs.Close();
                         MessageBox.Show(_storage.GetLocalMessage("err5") + fn, _storage.GetLocalMessage("Error!"), MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }
@@ -1062,6 +1064,7 @@ namespace VelvoBex
                 FileStream fs = new FileStream(ofd.FileName, FileMode.Open, FileAccess.Read);
                 if (!teiLoader.canUseForFile(fs))
                 {
+                    fs.Close();
                     MessageBox.Show(_storage.GetLocalMessage("err5") + ofd.FileName, _storage.GetLocalMessage("Error!"), MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1466,7 +1469,7 @@ namespace VelvoBex
             ip.NewPlugTreeNode(_storage.GetLocalMessage("Scripting", "Scripting"), SkriptCommands.ToArray());
             ip.NewPlugTreeNode(_storage.GetLocalMessage("Filter", "Filter"), Filters.ToArray());
 
-            ip.NewPlugTreeNode(_storage.GetLocalMessage("Automatizaton", "Automatisierung"), CronjobDlg.getInstance().getPlugins());
+            ip.NewPlugTreeNode(_storage.GetLocalMessage("Automatization", "Automatisierung"), CronjobDlg.getInstance().getPlugins());
 
             ip.Show();
         }
@@ -1518,7 +1521,7 @@ namespace VelvoBex
             stor.AddLocalMessage("Bericht", "Bericht");
 
             stor.AddLocalMessage("LocSave", "Übersetzungsdatei speichern...");
-            stor.AddLocalMessage("LocSaveFilter", "Tabbed Text (*.txt)|*.txt|CSV-Datei (*.csv)|*.csv");
+            stor.AddLocalMessage("LocSaveFilter", "Tabbed Text (*.txt)|*.txt|Sprachdatei (*.lng)|*.lng");
 
             stor.AddLocalMessage("UserImport", "Teilnehmerimport");
 
@@ -1717,7 +1720,7 @@ namespace VelvoBex
             {
                 LocalizationStorageCataloge lsc = ExportLanguage();
                 FileInfo fi = new FileInfo(ofd.FileName);
-                if (fi.Extension == ".txt" || fi.Extension == ".lng")
+                if (fi.Extension.ToLower() == ".txt" || fi.Extension.ToLower() == ".lng")
                 {
                     lsc.WriteToFile(ofd.FileName, LocalizationStorageCataloge.LocalizationStorageCatalogeFormat.lsf_TabbedText);
                 }

@@ -81,6 +81,7 @@ namespace VelvoBex.Automatization
             dlg.ShowDialog();
             if( dlg.DialogResult.HasValue && dlg.DialogResult.Value)
             {
+                dlg.Job.NameHasChanged += JobNameChanged;
                 jobsData.Add(new JobClass(dlg.Job));
             }
         }
@@ -273,7 +274,14 @@ namespace VelvoBex.Automatization
             openFile.Filter = "RALVONO Job Liste (*.lmjl)|*.lmjl|Alle Dateien (*.*)|*.*";
             if (openFile.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                OpenFile(openFile.OpenFile());
+                try
+                {
+                    OpenFile(openFile.OpenFile());
+                }
+                catch (Exception ex)
+                {
+                    System.Windows.MessageBox.Show(ex.Message, "Fehler", MessageBoxButton.OK, MessageBoxImage.Hand);
+                }
             }
             openFile.Dispose();
         }

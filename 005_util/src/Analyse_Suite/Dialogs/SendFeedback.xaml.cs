@@ -185,8 +185,10 @@ namespace VelvoBex.Dialogs
 
         private void ReadInDirectory(string s)
         {
-            var di = new DirectoryInfo(s);
-            if (!di.Exists )
+            DirectoryInfo di = null;
+            try { di = new DirectoryInfo(s); }
+            catch (Exception) { }
+            if (di == null || !di.Exists )
             {
                 statLabel.Content = _storage.GetLocalMessage("noValidDir", "Kein gültiges Verzeichnis");
                 statLabel.Foreground = System.Windows.Media.Brushes.Red;
@@ -271,6 +273,7 @@ namespace VelvoBex.Dialogs
                 System.Net.NetworkCredential basicAuthenticationInfo = new
                    NetworkCredential(_username, _userpass);
                 smtp.Credentials = basicAuthenticationInfo;
+                smtp.EnableSsl = true;
             }
             
             string sender= "none";
@@ -324,8 +327,10 @@ namespace VelvoBex.Dialogs
                     SendingLog.Dispatcher.Invoke(() => { SendingLog.Items.Add("Error: " + u.Mail + " "); });
                 }
 
+                mail.Dispose();
                 pBar.Dispatcher.Invoke(()=>{ pBar.Value += 1; });
             }
+            smtp.Dispose();
             SendBtn.Dispatcher.Invoke(() => { SendBtn.Visibility = System.Windows.Visibility.Collapsed; });
 
             SendingLog.Dispatcher.Invoke(() =>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -342,7 +343,7 @@ namespace LocalizeMe
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.TabControl, ClassPath);
                 bool ret1 = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.TabControl).Items)
+                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.TabControl).Items.OfType<System.Windows.UIElement>())
                 {
                     ret1 &= LocWindowClassCore(ret, currentElemet, ClassPath, Names);
                 }
@@ -357,7 +358,7 @@ namespace LocalizeMe
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.Menu, ClassPath);
                 bool ret1 = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.Menu).Items)
+                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.Menu).Items.OfType<System.Windows.UIElement>())
                 {
                     ret1 &= LocWindowClassCore(ret, currentElemet, ClassPath, Names);
                 }
@@ -367,7 +368,7 @@ namespace LocalizeMe
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.MenuItem, ClassPath);
                 ret.AddLocalString(ClassPath, (element as System.Windows.Controls.MenuItem).Header as String);
                 bool ret1 = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.MenuItem).Items)
+                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.MenuItem).Items.OfType<System.Windows.UIElement>())
                 {
                     ret1 &= LocWindowClassCore(ret, currentElemet, ClassPath, Names);
                 }
@@ -470,7 +471,7 @@ namespace LocalizeMe
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.TabControl, ClassPath);
                 bool ret = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.TabControl).Items)
+                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.TabControl).Items.OfType<System.Windows.UIElement>())
                 {
                     ret &= ReLocWindowClassCore(store, currentElemet, ClassPath, Names);
                 }
@@ -486,7 +487,7 @@ namespace LocalizeMe
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.Menu, ClassPath);
                 bool ret = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.Menu).Items)
+                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.Menu).Items.OfType<System.Windows.UIElement>())
                 {
                     ret &= ReLocWindowClassCore(store, currentElemet, ClassPath, Names);
                 }
@@ -497,7 +498,7 @@ namespace LocalizeMe
                 if (store.HasLocalString(ClassPath))
                     (element as System.Windows.Controls.MenuItem).Header = store.GetLocalString(ClassPath);
                 bool ret = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.MenuItem).Items)
+                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.MenuItem).Items.OfType<System.Windows.UIElement>())
                 {
                     ret &= ReLocWindowClassCore(store, currentElemet, ClassPath, Names);
                 }

@@ -120,13 +120,14 @@ namespace VelvoBex
             lbl_CpuCount.Content = lbl_CpuCount.Content + _storage.GetLocalMessage("Cores") + " " + cpu.Cores.ToString() + "   " + _storage.GetLocalMessage("virCores") + " " + cpu.Threads.ToString() + " @" + cpu.SpeedMHz.ToString() + "MHz (" + cpu.Architecture.ToString() + ")";
 
             MemoryInformation m = new MemoryInformation();
+            if (m.Banks.Length == 0) return;
 
             String Typen = "";
-            foreach (var T in m.Banks[0].TypeDetail)
+            foreach (var T in m.Banks[0].TypeDetail ?? new MemoryInformation.TypeDetails[0])
             {
                 Typen = Typen + T.ToString() + " ";
             }
-            Typen = Typen.Substring(0, Typen.Length - 1);
+            Typen = Typen.TrimEnd();
 
             lbl_Arbeitsspeicher.Content = _storage.GetLocalMessage("ram") + " " + (m.MaxMem() / (1024 * 1024 * 1024)).ToString() + " Gb (" + m.Banks[0].MemoryType.ToString() + " " + Typen + " " + m.Banks[0].FormFactor.ToString() + ") x" + m.Banks.Count().ToString() + " \"" + m.Banks[0].Manufacturer + "\"";
         }
@@ -148,7 +149,9 @@ namespace VelvoBex
 
             public OS()
             {
-                var os = (from ManagementObject temp in new ManagementObjectSearcher("select * from Win32_OperatingSystem").Get()
+                using var searcher = new ManagementObjectSearcher("select * from Win32_OperatingSystem");
+                using var col = searcher.Get();
+                var os = (from ManagementObject temp in col
                           select temp).First();
                 Name = ((String)os["Caption"]).Trim();
                 Version = (String)os["Version"];
@@ -179,7 +182,9 @@ namespace VelvoBex
 
             public CPUInformation()
             {
-                var cpu = (from ManagementObject temp in new ManagementObjectSearcher("select * from Win32_Processor").Get()
+                using var searcher = new ManagementObjectSearcher("select * from Win32_Processor");
+                using var col = searcher.Get();
+                var cpu = (from ManagementObject temp in col
                            select temp).First();
                 ID = (String)cpu["ProcessorId"];
                 Socket = (String)cpu["SocketDesignation"];
@@ -224,8 +229,8 @@ namespace VelvoBex
             public MemoryInformation()
             {
                 var list = new List<MemoryInformationRec>();
-                var mc = new ManagementObjectSearcher("select * from Win32_PhysicalMemory");
-                var col = mc.Get();
+                using var mc = new ManagementObjectSearcher("select * from Win32_PhysicalMemory");
+                using var col = mc.Get();
                 foreach (var mo in col.Cast<ManagementObject>())
                 {
                     var pdc = mo.Properties;
@@ -256,7 +261,7 @@ namespace VelvoBex
                                 rec.CreationClassName = (String)mo["CreationClassName"];
                                 break;
                             case "DataWidth":
-                                rec.DataWidth = (UInt16)mo["DataWidth"];
+                                rec.DataWidth = (UInt16?)mo["DataWidth"];
                                 break;
                             case "Description":
                                 rec.Description = (String)mo["Description"];
@@ -265,7 +270,7 @@ namespace VelvoBex
                                 rec.DeviceLocator = (String)mo["DeviceLocator"];
                                 break;
                             case "FormFactor":
-                                rec.FormFactor = (FormFactors)(UInt16)mo["FormFactor"];
+                                rec.FormFactor = (FormFactors)((UInt16?)mo["FormFactor"] ?? 0);
                                 break;
                             case "HotSwappable":
                                 rec.HotSwappable = (Boolean?)mo["HotSwappable"];
@@ -274,7 +279,7 @@ namespace VelvoBex
                                 rec.InstallDate = (DateTime?)mo["InstallDate"] ?? new DateTime();
                                 break;
                             case "InterleaveDataDepth":
-                                rec.InterleaveDataDepth = (UInt16)mo["InterleaveDataDepth"];
+                                rec.InterleaveDataDepth = (UInt16?)mo["InterleaveDataDepth"];
                                 break;
                             case "InterleavePosition":
                                 rec.InterleavePosition = (UInt32?)mo["InterleavePosition"];
@@ -286,7 +291,7 @@ namespace VelvoBex
                                 rec.MaxVoltage = (UInt32?)mo["MaxVoltage"];
                                 break;
                             case "MemoryType":
-                                rec.MemoryType = (MemoryTypes)((UInt16?)mo["MemoryType"]).Value;
+                                rec.MemoryType = (MemoryTypes)((UInt16?)mo["MemoryType"] ?? 0);
                                 break;
                             case "MinVoltage":
                                 rec.MinVoltage = (UInt32?)mo["MinVoltage"];
@@ -368,7 +373,7 @@ namespace VelvoBex
                 UInt64 ret = 0;
                 foreach (var Bank in Banks)
                 {
-                    ret += Bank.Capacity.Value;
+                    ret += Bank.Capacity ?? 0;
                 }
                 return ret;
             }

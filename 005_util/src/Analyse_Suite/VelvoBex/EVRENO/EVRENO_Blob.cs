@@ -51,7 +51,7 @@ namespace EVRENO
                 int read = 0;
                 int toOrder = 1024;
 
-                while (toOrder == 1024)
+                while (toOrder > 0)
                 {
                     toOrder = m.Read(buff, 0, 1024);
                     t.Write(buff, 0, toOrder);
@@ -73,15 +73,15 @@ namespace EVRENO
             else return _RawData.Clone() as byte[];
         }
 
-        public Stream getStream() { return new MemoryStream(this._RawData); }
+        public Stream getStream() { return new MemoryStream(this._RawData ?? new byte[0]); }
 
         public void WriteData(BinaryWriter bw)
         {
             bw.Write((byte)55);
             bw.Write(_Id);
-            int l = _RawData.Count();
-            bw.Write(l);
-            bw.Write(_RawData);
+            byte[] data = _RawData ?? new byte[0];
+            bw.Write(data.Length);
+            bw.Write(data);
         }
 
         private void LoadData(BinaryReader br)

@@ -40,7 +40,7 @@ namespace EVRENO
                     if (Zusatz == null) break;
                     foreach (string zusatz in Zusatz)
                     {
-                        if (zusatz.Contains("@") && zusatz.Substring(zusatz.Length - 3).Contains("."))
+                        if (zusatz.Contains("@") && zusatz.Substring(zusatz.IndexOf("@")).Contains("."))
                             result = zusatz;
                     }
                     break;

@@ -66,17 +66,17 @@ namespace EVRENO
             var all = Projekt.Data.Where(a => a.teilnehmer.Kennung == teilnehmer.Kennung).ToList();
             byte maxVersuch = all.Count == 0 ? (byte)0 : all.Max(a => a.Versuch);
             if (maxVersuch == 0) return new exEVRENO_TestTeilnehmerInfo[0];
-            exEVRENO_TestTeilnehmerInfo[] result = new exEVRENO_TestTeilnehmerInfo[maxVersuch - 1];
+            exEVRENO_TestTeilnehmerInfo[] result = new exEVRENO_TestTeilnehmerInfo[maxVersuch];
 
             double gesMax = Aufgaben.Sum(a => a.Maximal);
 
-            for (byte durchgang = 1; durchgang < maxVersuch; durchgang++)
+            for (int durchgang = 1; durchgang <= maxVersuch; durchgang++)
             {
                 result[durchgang - 1] = new exEVRENO_TestTeilnehmerInfo();
 
                 result[durchgang - 1].Name = teilnehmer.Name;
 
-                result[durchgang - 1].Versuch = durchgang;
+                result[durchgang - 1].Versuch = (byte)durchgang;
                 result[durchgang - 1].Erreichbar = gesMax;
 
                 result[durchgang - 1].Max = all.Where(a => a.Versuch == durchgang).Sum(a => a.Punkte);

@@ -149,7 +149,7 @@ namespace VelvoBex
         public void BevorLocalization(LocalizationStorage stor)
         {
             stor.AddLocalMessage("SaveLocTitle", "Localisierungsdatei anlegen...");
-            stor.AddLocalMessage("LocSaveFilter", "Tabbed Text (*.txt)|*.txt|CSV-Datei (*.csv)|*.csv");
+            stor.AddLocalMessage("LocSaveFilter", "Tabbed Text (*.txt)|*.txt|Sprachdatei (*.lng)|*.lng");
             stor.AddLocalMessage("afterSaveText", "Nach dem Bearbeiten der Sprach-Datei speichern Sie diese bitte in folgendem Unterverzeichnis:");
             stor.AddLocalMessage("afterSaveCap", "Sprach-Datei gespeichert");
             stor.AddLocalMessage("yes", "ja");
@@ -206,12 +206,12 @@ namespace VelvoBex
 
                 FileInfo fi = new FileInfo(dlg.FileName);
 
-                if (fi.Extension == ".txt" || fi.Extension == ".lng")
+                if (fi.Extension.ToLower() == ".txt" || fi.Extension.ToLower() == ".lng")
                 {
                     catlg.WriteToFile(dlg.FileName, LocalizationStorageCataloge.LocalizationStorageCatalogeFormat.lsf_TabbedText);
-                }
 
-                MessageBox.Show(_storage.GetLocalMessage("afterSaveText") + "\n" + (pi._plugin as LocalizeInterface).getCatalogFolder(), _storage.GetLocalMessage("afterSaveCap"), MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(_storage.GetLocalMessage("afterSaveText") + "\n" + (pi._plugin as LocalizeInterface).getCatalogFolder(), _storage.GetLocalMessage("afterSaveCap"), MessageBoxButton.OK, MessageBoxImage.Information);
+                }
                 ;
             }
         }
