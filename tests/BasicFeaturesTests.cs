@@ -146,6 +146,15 @@ namespace Tests
         }
 
         [Fact]
+        public void SpearmanGivesTiedValuesTheirAverageRank()
+        {
+            var p = Projekt(2, 4, new[] { 1, 1, 1, 1.0 }, new[] { 1, 2, 1, 1.0 }, new[] { 2, 1, 1, 1.0 }, new[] { 2, 2, 1, 2.0 }, new[] { 3, 1, 1, 2.0 }, new[] { 3, 2, 1, 3.0 }, new[] { 4, 1, 1, 3.0 }, new[] { 4, 2, 1, 4.0 });
+            var host = Host(p);
+            var r = (AnalyzerResult)host.Plugin<CovAnalyse>(host.Analyzers).AnalyzeTestTasks(new[] { 1, 2 }, new[] { 1, 2, 3, 4 }, Daten(p), host.Callback);
+            Assert.Equal(Math.Sqrt(0.9), (double)r.NextResult.NextResult.Data[0, 1], 9);
+        }
+
+        [Fact]
         public void ConcatTasksSumsOrCopiesTheSourceTasks()
         {
             var p = Projekt(3, 2, new[] { 1, 1, 1, 1.0 }, new[] { 1, 2, 1, 2.0 }, new[] { 1, 2, 2, 5.0 }, new[] { 2, 1, 1, 3.0 }, new[] { 2, 3, 1, 7.0 });

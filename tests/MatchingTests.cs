@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using BasicFeatures;
+using BasicFeatures.Dialogs;
 using EVRENO;
 using EVRENO.Contracts;
 using Xunit;
@@ -79,6 +80,48 @@ namespace Tests
         {
             string line = "name:Mathe;typ:" + typ + "; k1:25; k2:{0};";
             Assert.NotEqual(Teilnehmer(Run(Host(), string.Format(line, "2"))), Teilnehmer(Run(Host(), string.Format(line, "8"))));
+        }
+
+        [Fact]
+        public void TaskThatNobodySolvedLeavesTheRatingsNumbers()
+        {
+            var host = Host();
+            var p = host.Projekt;
+            var a5 = p.Aufgaben.AddNew();
+            a5.Name = "A5";
+            foreach (var tn in p.Teilnehmer)
+                p.Data.Add(new EVRENO.EVRENO_TestData(p) { teilnehmer = tn, aufgaben = a5, Versuch = 1, Punkte = 0 });
+            p.Kompetenzen[0].AufgabenIDs = p.Aufgaben.Select(a => a.ID).ToArray();
+            var s = Teilnehmer(Run(host, "name:Mathe;typ:elo; k1:0.8; k2:1.1;"));
+            Assert.True(s[0] > s[1] && s[1] > s[2], string.Join(" ", s));
+        }
+
+        [Fact]
+        public void ThreeTeamTrueSkillDrawsTasksAsHardAsTheParticipant()
+        {
+            // jeder löst jede Aufgabe in einem von zwei Versuchen: keine Aufgabe gewinnt oder verliert, es gibt kein Spiel
+            var host = Host();
+            foreach (var d in host.Projekt.Data) d.Punkte = d.Versuch == 1 ? 1 : 0;
+            Assert.Equal(new double[] { 25, 25, 25 }, Teilnehmer(Run(host, "name:Mathe;typ:trueskill3; k1:25; k2:4;")));
+        }
+
+        [Fact]
+        public void TasksLeftOutBySamplingAreNotANumber()
+        {
+            var host = Host();
+            var data = host.Projekt.Kompetenzen[0].gatherKompData();
+            var item = new ScoreTaskItem { Name = "elo", Type = ScoreTaskItem.ScoreTaskType.ELOk, shotgun = ScoreTaskItem.ScoreShotgunType.full, ShootgunCount = 1 };
+            var r = new Matching().AnalyzeTestTasks(host.Projekt.Aufgaben.Select(a => a.ID).ToArray(), host.Projekt.Teilnehmer.Select(t => t.ID).ToArray(), data, host.Callback, item);
+            Assert.Equal(3, Enumerable.Range(0, 4).Count(i => double.IsNaN((double)r.Data[i, 0])));
+        }
+
+        [Fact]
+        public void ClearedDialogFieldsLeaveTheParametersUnset()
+        {
+            var item = new ScoreTaskItem { k1 = 1, k2 = 1, k3 = 1, train_k1 = 1, train_k2 = 1, train_k3 = 1 };
+            foreach (var prop in typeof(ScoreTaskItem).GetProperties().Where(pr => pr.PropertyType == typeof(decimal?)))
+                prop.SetValue(item, null);
+            Assert.Equal(new double?[6], new[] { item.k1, item.k2, item.k3, item.train_k1, item.train_k2, item.train_k3 });
         }
 
         [Fact]

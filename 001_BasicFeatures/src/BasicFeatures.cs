@@ -61,7 +61,7 @@ namespace BasicFeatures
                         for (int i = 0; i < mw.Count(); i++)
                         {
                              var daten = data.Where(a => a.Aufgaben == aufgabenID[i]).ToArray();
-                            if (daten. Count() > 0)
+                            if (daten. Count() > 0 && daten.Max(a => a.Punkte) != 0)
                             {
                                 mw[i] = daten.Max(a => a.Punkte);
                                 ew[i] = daten.Sum(a => a.Punkte / mw[i]) / daten.Count();

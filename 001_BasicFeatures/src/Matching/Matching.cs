@@ -59,7 +59,8 @@ namespace BasicFeatures
 			for (int i = 0; i < data.Count(); i++)
             {
 				TestDataSet x = data[i];
-				x.Punkte /= MaxPunkteProAufgabe[x.Aufgaben];
+				if (MaxPunkteProAufgabe[x.Aufgaben] != 0)
+					x.Punkte /= MaxPunkteProAufgabe[x.Aufgaben];
 				data[i] = x;
             }
 
@@ -101,8 +102,8 @@ namespace BasicFeatures
 			for (int i = 0; i < aufgabenID.Count(); i++)
 			{
 				nList.Add(getTask(aufgabenID[i]).Name);
-				r.Data[i, 0] = s.Tasks.First(k => k.ID == aufgabenID[i]).Score;
-				r.NextResult.Data[i, 0] = s.Tasks.First(k => k.ID == aufgabenID[i]).zScore;
+				r.Data[i, 0] = (s.Tasks.Any(k => k.ID == aufgabenID[i]) ? s.Tasks.First(k => k.ID == aufgabenID[i]).Score : Double.NaN);
+				r.NextResult.Data[i, 0] = (s.Tasks.Any(k => k.ID == aufgabenID[i]) ? s.Tasks.First(k => k.ID == aufgabenID[i]).zScore : Double.NaN);
 			}
 			nList.Add("");
 			for (int i = 0; i < 1; i++)
@@ -138,7 +139,8 @@ namespace BasicFeatures
 			for (int i = 0; i < data.Count(); i++)
 			{
 				TestDataSet x = data[i];
-				x.Punkte /= MaxPunkteProAufgabe[x.Aufgaben];
+				if (MaxPunkteProAufgabe[x.Aufgaben] != 0)
+					x.Punkte /= MaxPunkteProAufgabe[x.Aufgaben];
 				data[i] = x;
 			}
 
@@ -196,8 +198,8 @@ namespace BasicFeatures
 				nList.Add(getTask(aufgabenID[i]).Name);
 				for(int j = 0; j < Sets.Count(); j++)
                 {
-					r.Data[i, j] = Sets[j].Tasks.First(k => k.ID == aufgabenID[i]).Score;
-					r.NextResult.Data[i, j] = Sets[j].Tasks.First(k => k.ID == aufgabenID[i]).zScore;
+					r.Data[i, j] = (Sets[j].Tasks.Any(k => k.ID == aufgabenID[i]) ? Sets[j].Tasks.First(k => k.ID == aufgabenID[i]).Score : Double.NaN);
+					r.NextResult.Data[i, j] = (Sets[j].Tasks.Any(k => k.ID == aufgabenID[i]) ? Sets[j].Tasks.First(k => k.ID == aufgabenID[i]).zScore : Double.NaN);
 				}
 			}
 			nList.Add("");
@@ -313,7 +315,8 @@ namespace BasicFeatures
 				for (int i = 0; i < data.Count(); i++)
 				{
 					TestDataSet a = data[i];
-					a.Punkte /= MaxPunkteProAufgabe[a.Aufgaben];
+					if (MaxPunkteProAufgabe[a.Aufgaben] != 0)
+						a.Punkte /= MaxPunkteProAufgabe[a.Aufgaben];
 					data[i] = a;
 				}
 
@@ -1094,7 +1097,7 @@ namespace BasicFeatures
 						sd.ID = -(int)kvp.Key.Id - 1;
 						sd.Score = kvp.Value.Mean;
 						sd.temp1 = kvp.Value.StandardDeviation;
-						sd.Games = data.Where(x => x.Teilnehmer == sd.ID).Count();
+						sd.Games = data.Where(x => x.Aufgaben == sd.ID).Count();
 						Tasks = Tasks.Concat(new ScoreData[] { sd }).ToArray();
 					}
 				}
@@ -1279,7 +1282,7 @@ namespace BasicFeatures
 						sd.ID = -(int)kvp.Key.Id - 1;
 						sd.Score = kvp.Value.Mean;
 						sd.temp1 = kvp.Value.StandardDeviation;
-						sd.Games = data.Where(x => x.Teilnehmer == sd.ID).Count();
+						sd.Games = data.Where(x => x.Aufgaben == sd.ID).Count();
 						Tasks = Tasks.Concat(new ScoreData[] { sd }).ToArray();
 					}
 				}
@@ -1403,9 +1406,9 @@ namespace BasicFeatures
 							continue;
 						double taskQuote = tempArr.Average();
 						taskQuote = 1 - taskQuote;
-						if (taskQuote + 0.15 > quote)
+						if (taskQuote - 0.15 > quote)
 							teamAufgabe.Add(kvp2.Key, kvp2.Value);
-						else if (taskQuote - 0.15 < quote)
+						else if (taskQuote + 0.15 < quote)
 							teamTeilnehmerMehr.Add(kvp2.Key, kvp2.Value);
 						else
 							teamSchueler.Add(kvp2.Key, kvp2.Value);
@@ -1480,7 +1483,7 @@ namespace BasicFeatures
 						sd.ID = -(int)kvp.Key.Id - 1;
 						sd.Score = kvp.Value.Mean;
 						sd.temp1 = kvp.Value.StandardDeviation;
-						sd.Games = data.Where(x => x.Teilnehmer == sd.ID).Count();
+						sd.Games = data.Where(x => x.Aufgaben == sd.ID).Count();
 						Tasks = Tasks.Concat(new ScoreData[] { sd }).ToArray();
 					}
 				}

@@ -53,37 +53,37 @@ namespace BasicFeatures.Dialogs
         public Decimal? deck1
         {
             get { return k1 == null ? null : (Decimal?) Convert.ToDecimal(k1); }
-            set { k1 = Convert.ToDouble(value); }
+            set { k1 = (Double?)value; }
         }
 
         public Decimal? deck2
         {
             get { return k2 == null ? null : (Decimal?) Convert.ToDecimal(k2); }
-            set { k2 = Convert.ToDouble(value); }
+            set { k2 = (Double?)value; }
         }
 
         public Decimal? deck3
         {
             get { return k3 == null ? null : (Decimal?) Convert.ToDecimal(k3); }
-            set { k3 = Convert.ToDouble(value); }
+            set { k3 = (Double?)value; }
         }
 
         public Decimal? dectrain_k1
         {
             get { return train_k1 == null ? null : (Decimal?) Convert.ToDecimal(train_k1); }
-            set { train_k1 = Convert.ToDouble(value); }
+            set { train_k1 = (Double?)value; }
         }
 
         public Decimal? dectrain_k2
         {
             get { return train_k2 == null ? null : (Decimal?) Convert.ToDecimal(train_k2); }
-            set { train_k2 = Convert.ToDouble(value); }
+            set { train_k2 = (Double?)value; }
         }
 
         public Decimal? dectrain_k3
         {
             get { return train_k3 == null ? null : (Decimal?) Convert.ToDecimal(train_k3); }
-            set { train_k3 = Convert.ToDouble(value); }
+            set { train_k3 = (Double?)value; }
         }
 
         public override string ToString()

@@ -250,7 +250,7 @@ namespace BasicFeatures
                 AufgabenNamen = tasks.ToArray(),
                 Beschreibung = "",
                 Name = "",
-                PublishDate = dates.Min(),
+                PublishDate = dates.DefaultIfEmpty().Min(),
                 TeilnehmerKennungen = clients.ToArray(),
                 VersuchDatum = dates.ToArray(),
                 Data = data.ToArray()
@@ -350,7 +350,7 @@ namespace BasicFeatures
                 AufgabenNamen = tasks.ToArray(),
                 Beschreibung = "",
                 Name = "",
-                PublishDate = dates.Min(),
+                PublishDate = dates.DefaultIfEmpty().Min(),
                 TeilnehmerKennungen = clients.ToArray(),
                 VersuchDatum = dates.ToArray(),
                 Data = data.ToArray()

@@ -16,7 +16,8 @@ namespace BasicFeatures
 
         public EVRENO.Contracts.EVRENO_ResultData Execute(EVRENO.Contracts.EVRENO_ResultData data, int subIndex, string Instance, EVRENO.Contracts.EVRENO_getDelegate callback)
         {
-            Task.Run(() => DoTheJob(data, subIndex, Instance, callback));
+            Task.Run(() => DoTheJob(data, subIndex, Instance, callback)).ContinueWith(t => System.Windows.Forms.MessageBox.Show(t.Exception.InnerException.Message, "Fehler",
+                MessageBoxButtons.OK, MessageBoxIcon.Error), TaskContinuationOptions.OnlyOnFaulted);
             return null;
         }
 
@@ -54,21 +55,26 @@ namespace BasicFeatures
                                 true);
 
 
-                string filename = dialog(EVRENO.Contracts.EVRENO_DialogTyp.FileSave, 
-                                        result.Title + " als CSV speichern...", 
-                                        "comma separated values (*.csv)|*.csv|Alle Dateien (*.*)|*.*");
-                if (filename != null) 
+                try
                 {
-                    WriteDataToFile(result, filename, statComm);
-                    if (Instance != null)
+                    string filename = dialog(EVRENO.Contracts.EVRENO_DialogTyp.FileSave, 
+                                            result.Title + " als CSV speichern...", 
+                                            "comma separated values (*.csv)|*.csv|Alle Dateien (*.*)|*.*");
+                    if (filename != null) 
                     {
-                        System.Windows.Forms.MessageBox.Show(result.Title + "\n" + "wurde erfolgreich gespeichert.","Erfolg",
-                            MessageBoxButtons.OK,
-                            MessageBoxIcon.Information);
+                        WriteDataToFile(result, filename, statComm);
+                        if (Instance != null)
+                        {
+                            System.Windows.Forms.MessageBox.Show(result.Title + "\n" + "wurde erfolgreich gespeichert.","Erfolg",
+                                MessageBoxButtons.OK,
+                                MessageBoxIcon.Information);
+                        }
                     }
                 }
-
-                statComm.Dispose();
+                finally
+                {
+                    statComm.Dispose();
+                }
             }
             return data;
         }
@@ -89,7 +95,7 @@ namespace BasicFeatures
             sw.Write(";");
             for (int i = 0; i < data.ColumNames.Count();i++ )
             {
-                sw.Write("\"" + data.ColumNames[i] + "\";");
+                sw.Write("\"" + (data.ColumNames[i] + "").Replace("\"", "\"\"") + "\";");
             }
             sw.WriteLine();
             for (int j = 0; j < data.Data.GetLength(0); j++)
@@ -97,9 +103,9 @@ namespace BasicFeatures
                 for (int i = 0; i < data.Data.GetLength(1)+1; i++)
                 {
                     if(i==0)
-                        sw.Write("\"" + data.RowNames[j] + "\";");
+                        sw.Write("\"" + (data.RowNames[j] + "").Replace("\"", "\"\"") + "\";");
                     else
-                        sw.Write("\"" + data.Data[j, i-1] + "\";");
+                        sw.Write("\"" + (data.Data[j, i-1] + "").Replace("\"", "\"\"") + "\";");
                 }
                 sw.WriteLine();
                 statComm.incProgValue(1);

@@ -152,7 +152,10 @@ namespace BasicFeatures
                 else
                 {
                     if (s[i] == '\"')
+                    {
+                        if (i > 0 && s[i - 1] == '\"') curValue += "\"";
                         inQuotes = true;
+                    }
                     else if (s[i] == sepChar)
                     {
                         ar.Add(curValue);

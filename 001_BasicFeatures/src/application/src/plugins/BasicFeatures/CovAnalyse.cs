@@ -196,17 +196,14 @@ namespace BasicFeatures
 
     DataRow[] rankData(DataRow[] data)
     {
-      DataRow[] d = data.OrderBy(x => x.a).ToArray();
-
-      List<double> A = d.Select(x => x.a).Distinct().OrderBy(x => x).ToList();
-      List<double> B = d.Select(x => x.b).Distinct().OrderBy(x => x).ToList();
-
       var Ausgabe = new DataRow[data.Count()];
       for (int i = 0; i < data.Count(); i++)
       {
         var dat = data[i];
 
-        Ausgabe[i] = new DataRow(A.IndexOf(dat.a), B.IndexOf(dat.b));
+        // gemittelte Ränge bei Bindungen
+        Ausgabe[i] = new DataRow(data.Count(x => x.a < dat.a) + (data.Count(x => x.a == dat.a) - 1) / 2.0,
+                                 data.Count(x => x.b < dat.b) + (data.Count(x => x.b == dat.b) - 1) / 2.0);
       }
 
       return Ausgabe;
