@@ -107,6 +107,31 @@ namespace Tests
         }
 
         [Fact]
+        public void ComparisonsAndBitwiseNotGiveTheRightResult()
+        {
+            ExpressionClass c;
+            Assert.True(ExpressionCompiler.CompileExpression("3 > 2", out c));
+            Assert.Contains(c.Code, e => e.expressionType == ExpressionType.etMore);
+            Assert.True(c.ExecuteBool());
+            Assert.True(ExpressionCompiler.CompileExpression("3 < 2", out c));
+            Assert.Contains(c.Code, e => e.expressionType == ExpressionType.etLess);
+            Assert.False(c.ExecuteBool());
+            Assert.Equal(-1, Eval("! 0"));
+        }
+
+        [Fact]
+        public void ExpressionEndingInAnOperatorCompilesLikeOneEndingInABlank()
+        {
+            foreach (var text in new[] { "3 +", "3 >=" })
+            {
+                ExpressionClass c, mitLeerzeichen;
+                Assert.True(ExpressionCompiler.CompileExpression(text + " ", out mitLeerzeichen));
+                Assert.True(ExpressionCompiler.CompileExpression(text, out c));
+                Assert.Equal(mitLeerzeichen.ExpressionSource, c.ExpressionSource);
+            }
+        }
+
+        [Fact]
         public void CompiledExpressionIsSavedAndLoadedAgain()
         {
             ExpressionClass c;
@@ -134,6 +159,17 @@ namespace Tests
             exe.Execute(o => { output.Add(o); return true; }, s => null);
             Assert.Equal(new object[] { "gross" }, output);
             Assert.Equal(5, Eval("$$wert"));
+        }
+
+        [Fact]
+        public void IfElseWithOneBranchUnwiredIsReported()
+        {
+            var sheet = Sheet("Halb", true, new[] {
+                StartSnip(1), Snip(IfElse, bw => { bw.Write("1 == 1"); Plugs(new long[] { 2 }, 3, 4)(bw); }), ExitSnip(5)
+            }.Concat(Wire(1, 2)).Concat(Wire(3, 5)));
+            var log = new List<string>();
+            Assert.Null(Compile(sheet, log));
+            Assert.Contains(log, l => l.StartsWith("outbox empty"));
         }
 
         [Fact]

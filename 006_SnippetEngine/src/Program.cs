@@ -131,7 +131,7 @@ namespace SnippetEngine
                             object a = stack.Pop();
                             object b = stack.Pop();
 
-                            a = ExpressionExecutionEngine._MORE(a, b);
+                            a = ExpressionExecutionEngine._MORE(b, a);
 
                             stack.Push(a);
                         }
@@ -142,7 +142,7 @@ namespace SnippetEngine
                             object a = stack.Pop();
                             object b = stack.Pop();
 
-                            a = ExpressionExecutionEngine._LESS(a, b);
+                            a = ExpressionExecutionEngine._LESS(b, a);
 
                             stack.Push(a);
                         }

@@ -89,12 +89,12 @@ namespace SnippetEngine
                         x++;
                     }
 
-                    if (toret[x + 1] == '=')
+                    if (x + 1 < toret.Length && toret[x + 1] == '=')
                     {
                         x++;
                     }
 
-                    if (toret[x + 1] != ' ')
+                    if (x + 1 < toret.Length && toret[x + 1] != ' ')
                     {
                         toret = toret.Substring(0, x + 1) + " " + toret.Substring(x + 1);
                         x++;
@@ -409,11 +409,11 @@ namespace SnippetEngine
                 }
                 else if (textOperator == ">")
                 {
-                    et = ExpressionType.etLess;
+                    et = ExpressionType.etMore;
                 }
                 else if (textOperator == "<")
                 {
-                    et = ExpressionType.etMore;
+                    et = ExpressionType.etLess;
                 }
                 else if (textOperator == "!")
                 {

@@ -41,7 +41,7 @@ namespace SnippetEngine
                         right += part + ' ';
                     }
 
-                    right = right.Substring(0, right.Length - 1);
+                    if (right.Length > 0) right = right.Substring(0, right.Length - 1);
 
                     op = items[i];
                     return true;

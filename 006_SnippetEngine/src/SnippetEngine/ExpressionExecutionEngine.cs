@@ -202,19 +202,19 @@ namespace SnippetEngine
                     if (a is long)
                     {
                         long l = Convert.ToInt64(a);
-                        l = l ^ (long.MaxValue);
+                        l = ~l;
                         return l;
                     }
                     else if (a is int)
                     {
                         int l = Convert.ToInt32(a);
-                        l = l ^ (int.MaxValue);
+                        l = ~l;
                         return l;
                     }
                     else if (a is short)
                     {
                         short l = Convert.ToInt16(a);
-                        l = (short)(l ^ ((short)0x7FFF));
+                        l = (short)~l;
                         return l;
                     }
                     else

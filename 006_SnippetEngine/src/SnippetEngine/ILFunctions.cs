@@ -45,6 +45,7 @@ namespace SnippetEngine
         public CompilationErrorType compilationErrorType;
     }
 
+    [Serializable()]
     public class SnippetCompilationException : Exception
     {
         private CompilationErrorPosition errorPosition;

@@ -61,7 +61,16 @@ namespace SnippetEngine
             callback("Schreibe ByteCode", new CompilationErrorPosition("compile", -1, CompilationErrorPosition.CompilationErrorType.NoError));
 
             object[] RessourceList;
-            SnippetExecutionInstruction[] codeBlock = CompileIt(css, callback,out RessourceList);
+            SnippetExecutionInstruction[] codeBlock;
+            try
+            {
+                codeBlock = CompileIt(css, callback,out RessourceList);
+            }
+            catch (SnippetCompilationException ex)
+            {
+                callback(ex.Message, ex.ErrorPosition);
+                return null;
+            }
 
             callback("ByteCode erzeugt...", new CompilationErrorPosition("compile done", -1, CompilationErrorPosition.CompilationErrorType.NoError));
             ExecutableByteCode ebc = new ExecutableByteCode(codeBlock, RessourceList);

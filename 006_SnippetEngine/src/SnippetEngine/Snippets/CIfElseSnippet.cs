@@ -57,10 +57,10 @@ namespace SnippetEngine.Snippets
 				throw new SnippetCompilationException("Konnte den Ausdruck nicht kompilieren.", new CompilationErrorPosition("compile expression failed.", Id, CompilationErrorPosition.CompilationErrorType.ExpressionCompilation));
 			}
 
-			//sicherheitsnetz: wenn inbox verbunden, muss auch outbox verbunden sein.
+			//sicherheitsnetz: wenn inbox verbunden, müssen auch beide outboxen verbunden sein.
 			if (getPlugs().Any((Plugs p) => { return ((p.plugboxType & Plugs.PlugboxType.pt_Inbox) > 0) && p.connectedClass != null; }))
 			{ //wenn eingang angeschlossen
-				b = getPlugs().Any((Plugs p) => { return ((p.plugboxType & Plugs.PlugboxType.pt_Outbox) > 0) && p.connectedClass != null; });
+				b = getPlugs().Where((Plugs p) => { return (p.plugboxType & Plugs.PlugboxType.pt_Outbox) > 0; }).All((Plugs p) => { return p.connectedClass != null; });
 				if (!b)
 				{
 					throw new SnippetCompilationException("Die Befehlskette endet nicht an einem End-Punkt", new CompilationErrorPosition("outbox empty", Id, CompilationErrorPosition.CompilationErrorType.WrongWireSetting));
