@@ -131,6 +131,21 @@ namespace Tests
         }
 
         [Fact]
+        public void SheetsKeepTheTitlesTheyAreAddedWith()
+        {
+            var m = new MemoryStream();
+            var writer = DirtyXlsxWriter.Create(m);
+            writer.AddSheet("Erstes").Dispose();
+            writer.AddSheet("Zweites").Dispose();
+            writer.Dispose();
+            using (var za = new ZipArchive(new MemoryStream(m.ToArray())))
+            {
+                XNamespace x = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+                Assert.Equal(new[] { "Erstes", "Zweites" }, Entry(za, "xl/workbook.xml").Descendants(x + "sheet").Select(s => s.Attribute("name").Value));
+            }
+        }
+
+        [Fact]
         public void WholeReportChainIsExportedAsSheetsOfOneXlsx()
         {
             var host = Host();

@@ -47,18 +47,19 @@ namespace ExtendedInteropFeatures
                             ammount++;
                         }
 
-                        DirtyXlsxWriter MyWriter = DirtyXlsxWriter.Create(Lcoation);
-                        statCom.setValue(StatCommPartID.StatusLabel, StatCommValueID.Value, "Speichere Arbeitsblätter");
-                        statCom.setValue(StatCommPartID.StatusLabel, StatCommValueID.Visibility, true);
-                        statCom.setValue(StatCommPartID.ProgressBar, StatCommValueID.Visibility, true);
-                        statCom.setValue(StatCommPartID.ProgressBar, StatCommValueID.MaxValue, ammount);
-                        while (TheData != null)
+                        using (DirtyXlsxWriter MyWriter = DirtyXlsxWriter.Create(Lcoation))
                         {
-                            WriteDataToFile(TheData, MyWriter, statCom);
-                            statCom.incProgValue(1);
-                            TheData = TheData.NextResult;
+                            statCom.setValue(StatCommPartID.StatusLabel, StatCommValueID.Value, "Speichere Arbeitsblätter");
+                            statCom.setValue(StatCommPartID.StatusLabel, StatCommValueID.Visibility, true);
+                            statCom.setValue(StatCommPartID.ProgressBar, StatCommValueID.Visibility, true);
+                            statCom.setValue(StatCommPartID.ProgressBar, StatCommValueID.MaxValue, ammount);
+                            while (TheData != null)
+                            {
+                                WriteDataToFile(TheData, MyWriter, statCom);
+                                statCom.incProgValue(1);
+                                TheData = TheData.NextResult;
+                            }
                         }
-                        MyWriter.Dispose();
                         MessageBox.Show("Die Berichte wurden erfolgreich gespeichert.", "Erfolg", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                 }

@@ -17,7 +17,8 @@ namespace ExtendedInteropFeatures
         public EVRENO_ResultData Execute(EVRENO_ResultData data, int subIndex, string Instance, EVRENO_getDelegate callback)
         {
 
-            Task.Run(() => { DirtyJob(data, subIndex, Instance, callback); });
+            Task.Run(() => { DirtyJob(data, subIndex, Instance, callback); }).ContinueWith(t => MessageBox.Show(t.Exception.InnerException.Message, "Fehler!",
+                MessageBoxButtons.OK, MessageBoxIcon.Error), TaskContinuationOptions.OnlyOnFaulted);
             return null;
 
         }
@@ -37,12 +38,11 @@ namespace ExtendedInteropFeatures
                 {
                     TheData = TheData.NextResult != null ? TheData.NextResult : TheData;
                 }
-                string NameOfFile = MyDialog(EVRENO_DialogTyp.FileSave, TheData.Title ?? @" als xlsx speichern...", @"Excel-Arbeitsmappe (*.xlsx)|*.xlsx|Alle Dateien (*.*)|*.*");
+                string NameOfFile = MyDialog(EVRENO_DialogTyp.FileSave, TheData.Title + @" als xlsx speichern...", @"Excel-Arbeitsmappe (*.xlsx)|*.xlsx|Alle Dateien (*.*)|*.*");
                 if (NameOfFile != null)
                 {
-                    DirtyXlsxWriter dw = DirtyXlsxWriter.Create(NameOfFile);
-                    WriteDataToFile(TheData, dw);
-                    dw.Dispose();
+                    using (DirtyXlsxWriter dw = DirtyXlsxWriter.Create(NameOfFile))
+                        WriteDataToFile(TheData, dw);
                     MessageBox.Show(TheData.Title+"\nwurde erfolgreich gespeichert.", "Erfolg", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             }

@@ -207,6 +207,7 @@ namespace DirtyXlsx
             System.IO.Stream s = _Archiv.CreateEntry(fileName).Open();
 
             DirtyXlsxSheet Sheet = new DirtyXlsxSheet(s, fileName, this);
+            Sheet.Title = Title;
 
             _sheets.Add(Sheet);
             return Sheet;
