@@ -58,6 +58,7 @@ namespace WpfFeatures
     {
         EVRENO.Contracts.EmptyResult Data;
         int _UniqueID;
+        static int _LastUniqueID = Environment.TickCount;
         String title;
 
         public override string UniqueID()
@@ -70,7 +71,7 @@ namespace WpfFeatures
             this.Data = data;
             this.title = "Nachricht";
 
-            _UniqueID = Environment.TickCount;
+            _UniqueID = System.Threading.Interlocked.Increment(ref _LastUniqueID);
         }
 
         public override void Dispose()

@@ -116,6 +116,7 @@ namespace WpfFeatures
         LocalizationStorage _storage;
         internal static LocalizationStorageCataloge _cataloge;
         int _UniqueID;
+        static int _LastUniqueID = Environment.TickCount;
 
         EVRENO.Contracts.AnalyzerResult data;
         readonly String Title;
@@ -144,7 +145,7 @@ namespace WpfFeatures
             this.Title = Data.Title;
             _callback = callback;
            
-            _UniqueID = Environment.TickCount;
+            _UniqueID = System.Threading.Interlocked.Increment(ref _LastUniqueID);
 
             if (_storage == null && _cataloge != null)
             {

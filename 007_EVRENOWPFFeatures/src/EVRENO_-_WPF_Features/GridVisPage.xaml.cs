@@ -135,6 +135,8 @@ namespace WpfFeatures
 
             for (int i = 0; i < gridData.Count; ++i)
             {
+                if (gridData[i].noSortingMove)
+                    continue;
                 int on = i;
                 double? biggest = null;
 
