@@ -280,7 +280,6 @@ namespace Benchmarking
 
         public override void RunJob()
         {
-            _running = true;
             var cfg=new BenchmarkWizzard.ConfigClass();
 
             if (!File.Exists(jobView.JobPath))
@@ -290,6 +289,7 @@ namespace Benchmarking
 
             var komps = jobView.getGrundKomp();
             var valis = jobView.getValiKomp(cfg);
+            _running = true;
             dlg = new OptiProgressDlg(_getDelegate, cfg, komps, valis);
             // ein geschlossener Fortschrittsdialog beendet den Job
             dlg.Closed += (s, e) => _running = false;

@@ -161,9 +161,9 @@ namespace Benchmarking.Dialogs
                     }
                     values[pos, 0] = result;
                     if (realMax)
-                        MaxScore[pos] = AufgabenMax.Sum();
-                    else
                         MaxScore[pos] = resultMax;
+                    else
+                        MaxScore[pos] = AufgabenMax.Sum();
                 }
                 else
                 {

@@ -110,6 +110,8 @@ namespace Benchmarking.Dialogs
 
             private double CalcPearsonR(double[] a, double[] b)
             {
+                if (a.Count() == 0)
+                    return double.NaN;
                 var avgA = a.Average();
                 var avgB = b.Average();
 
@@ -152,6 +154,8 @@ namespace Benchmarking.Dialogs
 
             private double MakeQCR(double[] a, double[] b)
             {
+                if (a.Count() == 0)
+                    return double.NaN;
                 var temp = a.OrderBy(x => x).ToArray();
                 double A=0, B=0;
 
@@ -510,7 +514,7 @@ namespace Benchmarking.Dialogs
                        if (cancel)
                        {
                             if (!k.IsStopped)
-                               k.Break();
+                               k.Stop();
                        }
 
                 });
@@ -519,7 +523,7 @@ namespace Benchmarking.Dialogs
 
             pBar.IsIndeterminate = true;
 
-            if (cancel)
+            if (cancel || _CancelThreads)
                 return;
 
             StatLbl.Content = "Erstelle Ergebnisansicht...";
@@ -529,6 +533,12 @@ namespace Benchmarking.Dialogs
             var temp = (from x in work
                         orderby x.AverageCorel descending
                         select new ResultStruct(x)).ToArray();
+
+            if (temp.Count() == 0)
+            {
+                StatLbl.Content = "Kein Modell lieferte ein Ergebnis.";
+                return;
+            }
 
             avgCorrel.Content = "Durchschnitt: " + temp[0].avgCorrel.ToString();
             maxCorrel.Content = "Maximum: " + temp[0].maxCorrel.ToString();

@@ -38,7 +38,7 @@ namespace Benchmarking.Dialogs
         public void BeforeLocalization(LocalizeMe.LocalizationStorage stor)
         {
             stor.AddLocalMessage("err1", "BenchmakWizzard::init> EVRENO_getDelegate cannot be null.");
-            stor.AddLocalMessage("tasks", "Aufgaben:");
+            stor.AddLocalMessage("tasks", "Aufgaben");
             stor.AddLocalMessage("points", "Punkte");
            
             stor.AddLocalMessage("err2", "Es konnten nicht alle Parameter auf der Validierungsseite gelesen werde. Ungültiges Zahlenformat.");
@@ -285,11 +285,11 @@ namespace Benchmarking.Dialogs
 
                     if (realMax)
                     {
-                        totalMax[mypos] = aufgabenMax.Sum();
+                        totalMax[mypos] = myTotal;
                     }
                     else
                     {
-                        totalMax[mypos] = myTotal;
+                        totalMax[mypos] = aufgabenMax.Sum();
                     }
                 }
                 else
@@ -383,7 +383,7 @@ namespace Benchmarking.Dialogs
             return ret;
         }
         #endregion
-        private void StoreParamTripple()
+        private bool StoreParamTripple()
         {
             try
             {
@@ -431,10 +431,12 @@ namespace Benchmarking.Dialogs
                 {
                     ValConfig.TK2 = null;
                 }
+                return true;
             }
             catch
             {
-                MessageBox.Show(_storage.GetLocalMessage("err2"), _storage.GetLocalMessage("Konvertierungsfehler"), MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(_storage.GetLocalMessage("err2"), _storage.GetLocalMessage("ConvertError"), MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
         }
 
@@ -451,7 +453,8 @@ namespace Benchmarking.Dialogs
             }
             else
             {
-                StoreParamTripple();
+                if (!StoreParamTripple())
+                    return;
                 Result = new EVRENO.Contracts.EmptyResult(false, "Result will be invoked later.");
 
                 DialogResult = true;
@@ -583,6 +586,8 @@ namespace Benchmarking.Dialogs
 
         private double CalcPearsonR(double[] a, double[] b)
         {
+            if (a.Count() == 0)
+                return double.NaN;
             double avgA = a.Average();
             double avgB = b.Average();
 
@@ -635,6 +640,8 @@ namespace Benchmarking.Dialogs
 
         private double MakeQCR(double[] a, double[] b)
         {
+            if (a.Count() == 0)
+                return double.NaN;
             //calc medians:
             double[] t = a.OrderBy(x => x).ToArray();
             double ma = 0.0;
@@ -772,7 +779,8 @@ namespace Benchmarking.Dialogs
             tb.BeginChange();
 
             var val = tb.Tag as Decimal?;
-            decimal dec = Decimal.Parse(tb.Text);
+            decimal dec;
+            Decimal.TryParse(tb.Text, out dec);
             dec += val.HasValue ? val.Value : (new Decimal(1, 0, 0, false, 1));
 
             tb.Text = (dec).ToString();
@@ -796,7 +804,8 @@ namespace Benchmarking.Dialogs
             tb.BeginChange();
 
             var val = tb.Tag as Decimal?;
-            decimal dec = Decimal.Parse(tb.Text);
+            decimal dec;
+            Decimal.TryParse(tb.Text, out dec);
             dec -= val.HasValue ? val.Value : (new Decimal(1, 0, 0, false, 1));
 
             tb.Text = (dec).ToString();
@@ -1050,7 +1059,14 @@ namespace Benchmarking.Dialogs
             {
                 if (open.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    LoadProfile(open.FileName);
+                    try
+                    {
+                        LoadProfile(open.FileName);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(ex.Message, _storage.GetLocalMessage("ConvertError"), MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 }
             }
         }
@@ -1926,7 +1942,7 @@ namespace Benchmarking.Dialogs
 
             public string vk1
             {
-                get { return _vk1.ToString(); }
+                get { return _vk1.ToString(new System.Globalization.CultureInfo("de-DE")); }
                 set
                 {
                     double v;
@@ -1941,7 +1957,7 @@ namespace Benchmarking.Dialogs
 
             public string vk2
             {
-                get { return _vk2.ToString(); }
+                get { return _vk2.ToString(new System.Globalization.CultureInfo("de-DE")); }
                 set
                 {
                     double v;
@@ -1956,7 +1972,7 @@ namespace Benchmarking.Dialogs
 
             public string vtk1
             {
-                get { return _vtk1.ToString(); }
+                get { return _vtk1.ToString(new System.Globalization.CultureInfo("de-DE")); }
                 set
                 {
                     double v;
@@ -1972,7 +1988,7 @@ namespace Benchmarking.Dialogs
 
             public string vtk2
             {
-                get { return _vtk2.ToString(); }
+                get { return _vtk2.ToString(new System.Globalization.CultureInfo("de-DE")); }
                 set
                 {
                     double v;
@@ -1987,7 +2003,7 @@ namespace Benchmarking.Dialogs
 
             public String vtrain
             {
-                get { return _vtrain.ToString(); }
+                get { return _vtrain.ToString(new System.Globalization.CultureInfo("de-DE")); }
                 set
                 {
 
