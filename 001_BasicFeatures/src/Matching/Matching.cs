@@ -134,7 +134,7 @@ namespace BasicFeatures
 			Dictionary<int, double> MaxPunkteProAufgabe = new Dictionary<int, double>();
 			for (int i = 0; i < aufgabenID.Count(); i++)
 			{
-				MaxPunkteProAufgabe.Add(aufgabenID[i], data.Where(x => x.Aufgaben == aufgabenID[i]).Max(x => x.Punkte));
+				MaxPunkteProAufgabe.Add(aufgabenID[i], data.Where(x => x.Aufgaben == aufgabenID[i]).Select(x => x.Punkte).DefaultIfEmpty(0).Max());
 			}
 			for (int i = 0; i < data.Count(); i++)
 			{
