@@ -363,7 +363,6 @@ namespace VelvoBex
                     }
                     list.Add(rec);
                 }
-                col.Dispose();
 
                 this.Banks = list.ToArray();
             }
