@@ -95,7 +95,7 @@ namespace BasicFeatures
             sw.Write(";");
             for (int i = 0; i < data.ColumNames.Count();i++ )
             {
-                sw.Write("\"" + (data.ColumNames[i] + "").Replace("\"", "\"\"") + "\";");
+                sw.Write(CsvFeld(data.ColumNames[i]));
             }
             sw.WriteLine();
             for (int j = 0; j < data.Data.GetLength(0); j++)
@@ -103,13 +103,19 @@ namespace BasicFeatures
                 for (int i = 0; i < data.Data.GetLength(1)+1; i++)
                 {
                     if(i==0)
-                        sw.Write("\"" + (data.RowNames[j] + "").Replace("\"", "\"\"") + "\";");
+                        sw.Write(CsvFeld(data.RowNames[j]));
                     else
-                        sw.Write("\"" + (data.Data[j, i-1] + "").Replace("\"", "\"\"") + "\";");
+                        sw.Write(CsvFeld(data.Data[j, i-1]));
                 }
                 sw.WriteLine();
                 statComm.incProgValue(1);
             }
+        }
+
+        // Feld in Anführungszeichen, eingebettete Anführungszeichen verdoppelt
+        static string CsvFeld(object value)
+        {
+            return "\"" + (value + "").Replace("\"", "\"\"") + "\";";
         }
 
         public EVRENO.Contracts.EVRENO_AnalyzeFilter_RequireFlags Flags()
