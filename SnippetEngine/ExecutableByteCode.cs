@@ -296,14 +296,13 @@ namespace SnippetEngine
 
             for (int i = 0; i < count; i++)
             {
-                var ct = new byte[2];
-                ct = br.ReadBytes(2);
+                var ct = br.ReadBytes(2);
 
-                var szx = SnippetExecutionInstruction.CalcSize(ct);
-                byte[] sep = br.ReadBytes(szx - 2);
+                var size = SnippetExecutionInstruction.CalcSize(ct);
+                byte[] sep = br.ReadBytes(size - 2);
 
 
-                byte[] theins = new byte[szx];
+                byte[] theins = new byte[size];
                 ct.CopyTo(theins, 0);
                 sep.CopyTo(theins, 2);
 
@@ -326,14 +325,13 @@ namespace SnippetEngine
 
             for (int i = 0; i < count; i++)
             {
-                var ct = new byte[2];
-                ct = br.ReadBytes(2);
+                var ct = br.ReadBytes(2);
 
-                var szx = SnippetExecutionInstruction.CalcSize(ct);
-                byte[] sep = br.ReadBytes(szx - 2);
+                var size = SnippetExecutionInstruction.CalcSize(ct);
+                byte[] sep = br.ReadBytes(size - 2);
 
 
-                byte[] theins = new byte[szx];
+                byte[] theins = new byte[size];
                 ct.CopyTo(theins, 0);
                 sep.CopyTo(theins, 2);
 

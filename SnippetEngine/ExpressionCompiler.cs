@@ -232,21 +232,21 @@ namespace SnippetEngine
 
                     ExpressionBracket br = Brackets.First(b => !b.Bracket);
 
-                    int indax = Array.IndexOf(Brackets, br);
+                    int index = Array.IndexOf(Brackets, br);
 
-                    if (indax > 1)
+                    if (index > 1)
                     {
                         throw new ExpressionCompilationException("Kann Klammern nicht auflösen!\n" + BracketsToString());
                     }
 
-                    if (indax == 0)
+                    if (index == 0)
                     {
                         Expression = br.Expression;
                         Left = null;
                         Right = new ExprTree();
                         Right.Brackets = Brackets.Where(b => br != b).ToArray();
                     }
-                    else if (indax == 1)
+                    else if (index == 1)
                     {
                         Expression = br.Expression;
                         Left = new ExprTree();

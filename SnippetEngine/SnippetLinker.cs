@@ -132,7 +132,7 @@ namespace SnippetEngine
             bw.Write((SnippetExecutable.SnipExecSig.ToCharArray()));
 
             //2. format version
-            bw.Write((short)SnippetExecutable.SnipExecMinVersion);
+            bw.Write(SnippetExecutable.SnipExecMinVersion);
 
             //3. comp date
             bw.Write(DateTime.Now.Ticks);

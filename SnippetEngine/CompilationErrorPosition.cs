@@ -23,8 +23,8 @@ namespace SnippetEngine
 
         protected CompilationErrorPosition(SerializationInfo info, StreamingContext context)
         {
-            Raison = (string)info.GetString("Raison");
-            ID = (long)info.GetInt32("id");
+            Raison = info.GetString("Raison");
+            ID = info.GetInt32("id");
             compilationErrorType = (CompilationErrorType)info.GetInt16("cErrType");
         }
 
