@@ -51,7 +51,7 @@ namespace BasicFeatures
         public EVRENO_ResultData AnalyzeTestTasks(int[] aufgabenID, int[] teilnehmerID, TestDataSet[] data, EVRENO_getDelegate callback)
         {
                     AnalyzerResult erg = new AnalyzerResult();
-                    EVRENO_getTaskById getAuftagbe = (EVRENO_getTaskById)callback(EVRENO_CallbackTypes.ptgetTaskById);
+                    EVRENO_getTaskById getAufgabe = (EVRENO_getTaskById)callback(EVRENO_CallbackTypes.ptgetTaskById);
                     EVRENO_getTeilnehmerById getTeilnehmer = (EVRENO_getTeilnehmerById)callback(EVRENO_CallbackTypes.ptgetTeilnehmerById);
                     erg.ColumNames = new string[aufgabenID.Count() + 1];
                     erg.RowNames = new string[teilnehmerID.Count() + 1];
@@ -90,9 +90,9 @@ namespace BasicFeatures
                     //erg.RowNames, erg.ColumNames belegen
                     for (int i = 0; i < aufgabenID.Count(); i++)
                     {
-                        erg.ColumNames[i + 1] = getAuftagbe(aufgabenID[i]).Name;
-                        erg.NextResult.ColumNames[i + 1] = getAuftagbe(aufgabenID[i]).Name;
-                        erg.NextResult.NextResult.ColumNames[i + 1] = getAuftagbe(aufgabenID[i]).Name;
+                        erg.ColumNames[i + 1] = getAufgabe(aufgabenID[i]).Name;
+                        erg.NextResult.ColumNames[i + 1] = getAufgabe(aufgabenID[i]).Name;
+                        erg.NextResult.NextResult.ColumNames[i + 1] = getAufgabe(aufgabenID[i]).Name;
                     }
                     for (int i = 0; i < teilnehmerID.Count(); i++)
                     {

@@ -97,10 +97,10 @@ namespace BasicFeatures
 
         public TaskAnalyzerEx getExtendendIntf()
         {
-            return new ExifInfo();
+            return new ExtendedInfo();
         }
 
-        private class ExifInfo : TaskAnalyzerEx
+        private class ExtendedInfo : TaskAnalyzerEx
         {
             public bool canUseEmptyData()
             {

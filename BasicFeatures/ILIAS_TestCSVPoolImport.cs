@@ -29,9 +29,9 @@ namespace BasicFeatures
         {
             int i = 0;
             System.Text.Encoding codierung = System.Text.Encoding.ASCII;
-            bool Opend = false;
+            bool Opened = false;
             CSVFileReader reader = null;
-            while (!Opend)
+            while (!Opened)
             {
                 switch (i)
                 {
@@ -47,8 +47,8 @@ namespace BasicFeatures
                         return false;                        
                 }
                 reader = new CSVFileReader(m,codierung);
-                Opend = reader != null && this.TestCSVForEasyImport(reader);
-                if (!Opend)
+                Opened = reader != null && this.TestCSVForEasyImport(reader);
+                if (!Opened)
                     i++;
             }
             return true;
@@ -100,9 +100,9 @@ namespace BasicFeatures
         {
             int i = 0;
             System.Text.Encoding codierung = System.Text.Encoding.ASCII;
-            bool Opend = false;
+            bool Opened = false;
             CSVFileReader reader = null;
-            while (!Opend)
+            while (!Opened)
             {
                 switch (i)
                 {
@@ -118,8 +118,8 @@ namespace BasicFeatures
                         return null;
                 }
                 reader = new CSVFileReader(m,codierung);
-                Opend = reader != null && this.TestCSVForEasyImport(reader);
-                if (!Opend)
+                Opened = reader != null && this.TestCSVForEasyImport(reader);
+                if (!Opened)
                     i++;
             }
 
@@ -140,7 +140,7 @@ namespace BasicFeatures
 
             var dataFrames = new List<ImportTestdataClass>();
 
-            var ntr = new ImportTestdataClass();
+            var frame = new ImportTestdataClass();
 
             var Tasks = new List<string>();
             var User = new List<string>();
@@ -149,22 +149,22 @@ namespace BasicFeatures
             {
                 var temp = reader.getRow(irow);
                 var temp2 = reader.getRow(irow + 1);                                    
-                if(!ntr.ImportFrames(temp,temp2))
+                if(!frame.ImportFrames(temp,temp2))
                 {
-                    ntr.EnsureUser(ref User);
-                    ntr.EnsureTasks(ref Tasks);
+                    frame.EnsureUser(ref User);
+                    frame.EnsureTasks(ref Tasks);
 
-                    dataFrames.Add(ntr);
+                    dataFrames.Add(frame);
 
-                    ntr = new ImportTestdataClass();
-                    ntr.ImportFrames(temp, temp2);
+                    frame = new ImportTestdataClass();
+                    frame.ImportFrames(temp, temp2);
                 }
             }
 
-            ntr.EnsureUser(ref User);
-            ntr.EnsureTasks(ref Tasks);
+            frame.EnsureUser(ref User);
+            frame.EnsureTasks(ref Tasks);
 
-            dataFrames.Add(ntr);
+            dataFrames.Add(frame);
 
             Parallel.ForEach(dataFrames, x => x.Compute(importVariante));
 

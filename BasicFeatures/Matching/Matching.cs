@@ -791,10 +791,10 @@ namespace BasicFeatures
 					UDict[u.data.ID] = u;
 				}
 
-				List<GlickoScoreData> ttt = TDict.Values.ToList();
-				for (int i = 0; i < ttt.Count(); i++)
+				List<GlickoScoreData> scores = TDict.Values.ToList();
+				for (int i = 0; i < scores.Count(); i++)
 				{
-					GlickoScoreData x = ttt[i];
+					GlickoScoreData x = scores[i];
 					_GlickoV1_RateRD(ref x.data.temp1, t, c);
 					double NewRegValue = _GlickoV1_NewScore(
 						x.data.Score,
@@ -817,10 +817,10 @@ namespace BasicFeatures
 					TDict[x.data.ID] = x;
 				}
 
-				ttt = UDict.Values.ToList();
-				for (int i = 0; i < ttt.Count(); i++)
+				scores = UDict.Values.ToList();
+				for (int i = 0; i < scores.Count(); i++)
 				{
-					GlickoScoreData x = ttt[i];
+					GlickoScoreData x = scores[i];
 					_GlickoV1_RateRD(ref x.data.temp1, t, c);
 					double NewRegValue = _GlickoV1_NewScore(
 						x.data.Score,
@@ -944,7 +944,7 @@ namespace BasicFeatures
 
 
 				double w2;
-				int i3 = (item.train_k3.HasValue ? Convert.ToInt32(item.train_k3.Value) : 2);
+				int iterations = (item.train_k3.HasValue ? Convert.ToInt32(item.train_k3.Value) : 2);
 				double quote = (item.train_k2.HasValue ? item.train_k2.Value : 0.5);
 
 				if (item.training != ScoreTaskItem.ScoreTrainingType.none)
@@ -961,7 +961,7 @@ namespace BasicFeatures
 						for (int i = 0; i < item.TrainingCount; i++)
 						{
 							ScoreData[] tsk = Tasks.ToArray();
-							_WholeHistory(data, ref User, ref tsk, w2, quote, i3);
+							_WholeHistory(data, ref User, ref tsk, w2, quote, iterations);
 						}
 					}
 					else if (item.training == ScoreTaskItem.ScoreTrainingType.tasks)
@@ -969,15 +969,15 @@ namespace BasicFeatures
 						for (int i = 0; i < item.TrainingCount; i++)
 						{
 							ScoreData[] usr = Users.ToArray();
-							_WholeHistory(data, ref usr, ref Tasks, w2, quote, i3);
+							_WholeHistory(data, ref usr, ref Tasks, w2, quote, iterations);
 						}
 					}
 				}
 
 				w2 = (item.k1.HasValue ? item.k1.Value : 300);
 				quote = (item.k2.HasValue ? item.k2.Value : 0.5);
-				i3 = (item.k3.HasValue ? Convert.ToInt32(item.k3.Value) : 1);
-				_WholeHistory(data, ref User, ref Tasks, w2, quote, i3);
+				iterations = (item.k3.HasValue ? Convert.ToInt32(item.k3.Value) : 1);
+				_WholeHistory(data, ref User, ref Tasks, w2, quote, iterations);
 			}
 
 			#endregion
