@@ -123,16 +123,16 @@ namespace BasicFeatures
 
                                 if (daten.Count() == 0)
                                 {
-                                    ((object[,])erg.Data)[tid, aid] = 0d;
-                                    ((object[,])erg.NextResult.Data)[tid, aid] = 0d;
-                                    ((object[,])erg.NextResult.NextResult.Data)[tid, aid] = 0d;
+                                    erg.Data[tid, aid] = 0d;
+                                    erg.NextResult.Data[tid, aid] = 0d;
+                                    erg.NextResult.NextResult.Data[tid, aid] = 0d;
                                 }
                                 else
                                 {
                                     double d = daten.Max (a => a.Versuch);
-                                    ((object[,])erg.Data)[tid, aid] = d;
-                                    ((object[,])erg.NextResult.Data)[tid, aid] = d;
-                                    ((object[,])erg.NextResult.NextResult.Data)[tid, aid] = d;
+                                    erg.Data[tid, aid] = d;
+                                    erg.NextResult.Data[tid, aid] = d;
+                                    erg.NextResult.NextResult.Data[tid, aid] = d;
                                 }
                             }
                             else
@@ -140,15 +140,15 @@ namespace BasicFeatures
                                 var daten = data.Where(a => a.Aufgaben == aufgabenID[aid - 1] && a.Teilnehmer == teilnehmerID[tid]).ToArray();
                                 if (daten.Count() == 0)
                                 {
-                                    ((object[,])erg.Data)[tid, aid] = 0d;
-                                    ((object[,])erg.NextResult.Data)[tid, aid] = 0d;
-                                    ((object[,])erg.NextResult.NextResult.Data)[tid, aid] = 0d;
+                                    erg.Data[tid, aid] = 0d;
+                                    erg.NextResult.Data[tid, aid] = 0d;
+                                    erg.NextResult.NextResult.Data[tid, aid] = 0d;
                                 }
                                 else
                                 {
-                                    ((object[,])erg.Data)[tid, aid] = (sig[aid-1] != 0) ? ((daten.Max(a => a.Punkte) / mw[aid - 1] - ew[aid - 1]) / sig[aid - 1]) : 0; 
-                                    ((object[,])erg.NextResult.Data)[tid, aid] = (sig[aid - 1] != 0) ? ((daten.Min(a => a.Punkte) / mw[aid - 1] - ew[aid - 1]) / sig[aid - 1]) : 0; ;
-                                    ((object[,])erg.NextResult.NextResult.Data)[tid, aid] = (sig[aid - 1] != 0) ? ((daten.Average(a => a.Punkte) / mw[aid - 1] - ew[aid - 1]) / sig[aid - 1]) : 0; ;
+                                    erg.Data[tid, aid] = (sig[aid-1] != 0) ? ((daten.Max(a => a.Punkte) / mw[aid - 1] - ew[aid - 1]) / sig[aid - 1]) : 0; 
+                                    erg.NextResult.Data[tid, aid] = (sig[aid - 1] != 0) ? ((daten.Min(a => a.Punkte) / mw[aid - 1] - ew[aid - 1]) / sig[aid - 1]) : 0; ;
+                                    erg.NextResult.NextResult.Data[tid, aid] = (sig[aid - 1] != 0) ? ((daten.Average(a => a.Punkte) / mw[aid - 1] - ew[aid - 1]) / sig[aid - 1]) : 0; ;
                                 }
 
 
@@ -161,16 +161,16 @@ namespace BasicFeatures
                     {
                         if (aid == 0 || aid == erg.ColumNames.Count())
                         {
-                            ((object[,])erg.Data)[erg.RowNames.Count() - 1, aid] = null;
-                            ((object[,])erg.NextResult.Data)[erg.RowNames.Count() - 1, aid] = null;
-                            ((object[,])erg.NextResult.NextResult.Data)[erg.RowNames.Count() - 1, aid] = null;
+                            erg.Data[erg.RowNames.Count() - 1, aid] = null;
+                            erg.NextResult.Data[erg.RowNames.Count() - 1, aid] = null;
+                            erg.NextResult.NextResult.Data[erg.RowNames.Count() - 1, aid] = null;
                         }
 
                         else if (data.Where(a => a.Aufgaben == aufgabenID[aid - 1]).ToArray().Count() == 0)
                         {
-                            ((object[,])erg.Data)[erg.RowNames.Count() - 1, aid] = null;
-                            ((object[,])erg.NextResult.Data)[erg.RowNames.Count() - 1, aid] = null;
-                            ((object[,])erg.NextResult.NextResult.Data)[erg.RowNames.Count() - 1, aid] = null;
+                            erg.Data[erg.RowNames.Count() - 1, aid] = null;
+                            erg.NextResult.Data[erg.RowNames.Count() - 1, aid] = null;
+                            erg.NextResult.NextResult.Data[erg.RowNames.Count() - 1, aid] = null;
                         }
                            
 
@@ -178,9 +178,9 @@ namespace BasicFeatures
                         {
                             var d = sig[aid - 1];
 
-                            ((object[,])erg.Data)[erg.RowNames.Count() - 1, aid] = d;
-                            ((object[,])erg.NextResult.Data)[erg.RowNames.Count() - 1, aid] = d;
-                            ((object[,])erg.NextResult.NextResult.Data)[erg.RowNames.Count() - 1, aid] = d;
+                            erg.Data[erg.RowNames.Count() - 1, aid] = d;
+                            erg.NextResult.Data[erg.RowNames.Count() - 1, aid] = d;
+                            erg.NextResult.NextResult.Data[erg.RowNames.Count() - 1, aid] = d;
                         }
             }
 

@@ -56,53 +56,53 @@ namespace BasicFeatures
         TaskNames[j] = f(aufgabenID[j]).Name;
 
 
-      var ii = new List<WorkItem>();
+      var workItems = new List<WorkItem>();
 
 
       var work = new WorkItem();
       work.aufgabenID = aufgabenID.Clone() as int[];
       work.Data = data.Clone() as TestDataSet[];
       work.workerJob = GenCovTable;
-      ii.Add(work);
+      workItems.Add(work);
 
       work = new WorkItem();
       work.aufgabenID = aufgabenID.Clone() as int[];
       work.Data = data.Clone() as TestDataSet[];
       work.workerJob = GenPearsTable;
-      ii.Add(work);
+      workItems.Add(work);
 
       work = new WorkItem();
       work.aufgabenID = aufgabenID.Clone() as int[];
       work.Data = data.Clone() as TestDataSet[];
       work.workerJob = GenSpearmanTable;
-      ii.Add(work);
+      workItems.Add(work);
 
       work = new WorkItem();
       work.aufgabenID = aufgabenID.Clone() as int[];
       work.Data = data.Clone() as TestDataSet[];
       work.workerJob = GenQuadKorrelTable;
-      ii.Add(work);
+      workItems.Add(work);
 
 
-      Parallel.ForEach(ii, a => { a.doIt(); });
+      Parallel.ForEach(workItems, a => { a.doIt(); });
 
-      var i = ii[0].result;
-      i.ColumNames = TaskNames;
-      i.RowNames = TaskNames;
+      var result = workItems[0].result;
+      result.ColumNames = TaskNames;
+      result.RowNames = TaskNames;
 
-      i.NextResult = ii[1].result;
-      i.NextResult.ColumNames = TaskNames;
-      i.NextResult.RowNames = TaskNames;
+      result.NextResult = workItems[1].result;
+      result.NextResult.ColumNames = TaskNames;
+      result.NextResult.RowNames = TaskNames;
 
-      i.NextResult.NextResult = ii[2].result;
-      i.NextResult.NextResult.ColumNames = TaskNames;
-      i.NextResult.NextResult.RowNames = TaskNames;
+      result.NextResult.NextResult = workItems[2].result;
+      result.NextResult.NextResult.ColumNames = TaskNames;
+      result.NextResult.NextResult.RowNames = TaskNames;
 
-      i.NextResult.NextResult.NextResult = ii[3].result;
-      i.NextResult.NextResult.NextResult.ColumNames = TaskNames;
-      i.NextResult.NextResult.NextResult.RowNames = TaskNames;
+      result.NextResult.NextResult.NextResult = workItems[3].result;
+      result.NextResult.NextResult.NextResult.ColumNames = TaskNames;
+      result.NextResult.NextResult.NextResult.RowNames = TaskNames;
 
-      return i;
+      return result;
     }
 
     public EVRENO_PluginAnalyzer_Type[] UseableFor()
@@ -309,7 +309,7 @@ namespace BasicFeatures
       for (int i = 0; i < aufgabenId.Count(); i++)
         for (int j = i; j < aufgabenId.Count(); j++)
         {
-          (AR.Data as object[,])[i, j] = calcPearson(data, aufgabenId[i], aufgabenId[j]);
+          AR.Data[i, j] = calcPearson(data, aufgabenId[i], aufgabenId[j]);
         }
 
       return AR;
@@ -325,7 +325,7 @@ namespace BasicFeatures
       for (int i = 0; i < aufgabenId.Count(); i++)
         for (int j = i; j < aufgabenId.Count(); j++)
         {
-          (AR.Data as object[,])[i, j] = calcCov(data, aufgabenId[i], aufgabenId[j]);
+          AR.Data[i, j] = calcCov(data, aufgabenId[i], aufgabenId[j]);
         }
 
       return AR;
@@ -341,7 +341,7 @@ namespace BasicFeatures
       for (int i = 0; i < aufgabenId.Count(); i++)
         for (int j = i; j < aufgabenId.Count(); j++)
         {
-          (AR.Data as object[,])[i, j] = calcSpearman(data, aufgabenId[i], aufgabenId[j]);
+          AR.Data[i, j] = calcSpearman(data, aufgabenId[i], aufgabenId[j]);
         }
 
       return AR;
@@ -357,7 +357,7 @@ namespace BasicFeatures
       for (int i = 0; i < aufgabenId.Count(); i++)
         for (int j = i; j < aufgabenId.Count(); j++)
         {
-          (AR.Data as object[,])[i, j] = calcQuadKorrel(data, aufgabenId[i], aufgabenId[j]);
+          AR.Data[i, j] = calcQuadKorrel(data, aufgabenId[i], aufgabenId[j]);
         }
 
       return AR;
