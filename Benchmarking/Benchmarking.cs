@@ -10,9 +10,6 @@ using Benchmarking.Dialogs;
 using System.Runtime.InteropServices;
 using VelvoBex.Automatization.Contracts;
 using System.IO;
-using VelvoBex.Automatization.Contracts;
-using EVRENO;
-using EVRENO.Contracts;
 
 namespace Benchmarking
 {
@@ -186,9 +183,9 @@ namespace Benchmarking
 
         public AutoJob NewAutoJob(string Title,EVRENO_getDelegate callback)
         {
-            BenchJob buffer = new BenchJob(callback);
-                buffer.SetName(Title);
-            return buffer;
+            BenchJob job = new BenchJob(callback);
+                job.SetName(Title);
+            return job;
         }
 
         public string getJobTypeName()
@@ -353,10 +350,10 @@ namespace Benchmarking
                         }
                         if (komp != null)
                         {
-                            var kphP = new BenchJobView.BenchJobItem(komp);
-                            kphP.Base = isBase;
-                            kphP.Cont = isCont;
-                            jobView.komps.Add(kphP);
+                            var jobItem = new BenchJobView.BenchJobItem(komp);
+                            jobItem.Base = isBase;
+                            jobItem.Cont = isCont;
+                            jobView.komps.Add(jobItem);
                         }
                     }
                     jobView.komps.ResetBindings();

@@ -221,22 +221,22 @@ namespace Benchmarking.Dialogs
                 case BenchmarkWizzard.ConfigClass.ValidationSource.Summe:
                     break;
                 case BenchmarkWizzard.ConfigClass.ValidationSource.ZStandard:
-                    double Me = 0.0;
+                    double mean = 0.0;
                     double StAbw = 0.0;
                     for (int j = 0; j < TNIDs.Count(); j++)
                     {
                         values[j, 0] = (double)values[j, 0] / MaxScore[j];
-                        Me += (double)values[j, 0];
+                        mean += (double)values[j, 0];
                     }
-                    Me /= TNIDs.Count();
+                    mean /= TNIDs.Count();
                     for (int j = 0; j < TNIDs.Count(); j++)
                     {
-                        StAbw += Math.Pow((double)values[j, 0] - Me, 2);
+                        StAbw += Math.Pow((double)values[j, 0] - mean, 2);
                     }
                     StAbw = Math.Sqrt(StAbw / TNIDs.Count());
                     for (int j = 0; j < TNIDs.Count(); j++)
                     {
-                        values[j, 0] = ((double)values[j, 0] - Me) / StAbw;
+                        values[j, 0] = ((double)values[j, 0] - mean) / StAbw;
                     }
                     break;
             }

@@ -220,10 +220,10 @@ namespace Benchmarking.Dialogs
         #region ValidationData
         private EVRENO.Contracts.EVRENO_ResultData GenerateResultData(ConfigClass.ValidationSource source, ConfigClass.TrialProcessing processing, bool realMax, EVRENO.Contracts.TestDataSet[] Data, bool Aufgabenweise)
         {
-            var efun = _callback(EVRENO.Contracts.EVRENO_CallbackTypes.ptgetTeilnehmerById) as EVRENO.Contracts.EVRENO_getTeilnehmerById;
+            var getTeilnehmer = _callback(EVRENO.Contracts.EVRENO_CallbackTypes.ptgetTeilnehmerById) as EVRENO.Contracts.EVRENO_getTeilnehmerById;
 
             int[] dataTN = Data.Select(x => x.Teilnehmer).Distinct().ToArray();
-            string[] dataTNKennung = dataTN.Select(x => efun(x).Kennung).ToArray();
+            string[] dataTNKennung = dataTN.Select(x => getTeilnehmer(x).Kennung).ToArray();
 
             int[] aufgabenIDs = Data.Select(x => x.Aufgaben).Distinct().ToArray();
             double[] aufgabenMax = new double[aufgabenIDs.Count()];
@@ -281,7 +281,7 @@ namespace Benchmarking.Dialogs
                         }
                     }
 
-                    ((object[,])ret.Data)[mypos, 0] = val;
+                    ret.Data[mypos, 0] = val;
 
                     if (realMax)
                     {
@@ -343,7 +343,7 @@ namespace Benchmarking.Dialogs
                             totalMax[mypos] = aufgabenMax.Sum();
                         }
                     }
-                    ((object[,])ret.Data)[mypos, 0] = val;
+                    ret.Data[mypos, 0] = val;
                 }
             }
 
@@ -352,7 +352,7 @@ namespace Benchmarking.Dialogs
                 case ConfigClass.ValidationSource.Quote:
                     for (int i = 0; i < dataTN.Count(); i++)
                     {
-                        ((object[,])ret.Data)[i, 0] = (double)((object[,])ret.Data)[i, 0] / totalMax[i];
+                        ret.Data[i, 0] = (double)ret.Data[i, 0] / totalMax[i];
                     }
                     break;
                 case ConfigClass.ValidationSource.ZStandard:
@@ -360,20 +360,20 @@ namespace Benchmarking.Dialogs
                     double deviation = 0.0;
                     for(int i = 0; i < dataTN.Count();i++)
                     {
-                        ((object[,])ret.Data)[i, 0] = (double)((object[,])ret.Data)[i, 0] / totalMax[i];
-                        mean += (double)((object[,])ret.Data)[i, 0];
+                        ret.Data[i, 0] = (double)ret.Data[i, 0] / totalMax[i];
+                        mean += (double)ret.Data[i, 0];
                     }
                     mean /= dataTN.Count();
 
                     for(int i = 0; i < dataTN.Count(); i++)
                     {
-                       deviation += Math.Pow((double)((object[,])ret.Data)[i, 0] - mean, 2.0);
+                       deviation += Math.Pow((double)ret.Data[i, 0] - mean, 2.0);
                     }
                     deviation = Math.Sqrt(deviation / dataTN.Count());
 
                     for (int i = 0; i < dataTN.Count(); i++)
                     {
-                        ((object[,])ret.Data)[i, 0] = (((double)((object[,])ret.Data)[i, 0] - mean) / deviation);
+                        ret.Data[i, 0] = (((double)ret.Data[i, 0] - mean) / deviation);
                     }
                     break;
                 case ConfigClass.ValidationSource.Summe:
@@ -712,8 +712,8 @@ namespace Benchmarking.Dialogs
                     EVRENO.Contracts.AnalyzerResult bet2 = val[j].result as EVRENO.Contracts.AnalyzerResult;
 
                     Colnames.Add(grund[i].Name + "->" + val[j].Name);
-                    object[,] b1 = bet1.NextResult == null ? (object[,])bet1.Data : (object[,])bet1.NextResult.Data;
-                    object[,] b2 = bet2.NextResult == null ? (object[,])bet2.Data : (object[,])bet2.NextResult.Data;
+                    object[,] b1 = bet1.NextResult == null ? bet1.Data : bet1.NextResult.Data;
+                    object[,] b2 = bet2.NextResult == null ? bet2.Data : bet2.NextResult.Data;
                     
                     int df = Math.Min(b1.GetLength(0), b2.GetLength(0));
                     double[] cv = new double[df];
@@ -755,9 +755,9 @@ namespace Benchmarking.Dialogs
             ret.Data = new object[3, pearson.Count];
             for (int i = 0; i < pearson.Count(); i++)
             {
-                ((object[,])ret.Data)[0, i] = pearson[i];
-                ((object[,])ret.Data)[1, i] = spearman[i];
-                ((object[,])ret.Data)[2, i] = qcr[i];
+                ret.Data[0, i] = pearson[i];
+                ret.Data[1, i] = spearman[i];
+                ret.Data[2, i] = qcr[i];
             }
 
            

@@ -188,12 +188,12 @@ namespace Benchmarking.Dialogs
                 var ret = new double[Valis.Count()];
 
                 var ordi = ordinate as AnalyzerResult;
-                var temp1 = (ordi.NextResult == null) ? (object[,])ordi.Data : (object[,])ordi.NextResult.Data;
+                var temp1 = (ordi.NextResult == null) ? ordi.Data : ordi.NextResult.Data;
 
                 Parallel.For(0, ret.Count(), (x) =>
                 {
                     var other = Valis[x] as AnalyzerResult;
-                    var temp2 = (other.NextResult == null) ? (object[,])other.Data : (object[,])other.NextResult.Data;
+                    var temp2 = (other.NextResult == null) ? other.Data : other.NextResult.Data;
 
                     var bufferWidth = Math.Min(temp1.GetLength(0), temp2.GetLength(0));
 
@@ -331,12 +331,12 @@ namespace Benchmarking.Dialogs
         {
             List<WorkClass> ret = new List<WorkClass>();
 
-            var kok1 = cfg.K1.HasValue;
-            var kok2 = cfg.K2.HasValue;
+            var varyK1 = cfg.K1.HasValue;
+            var varyK2 = cfg.K2.HasValue;
 
-            var kotrain = cfg.TrainCount.HasValue;
-            var koktkk1 = cfg.TK1.HasValue;
-            var koktkk2 = cfg.TK2.HasValue;
+            var varyTrain = cfg.TrainCount.HasValue;
+            var varyTK1 = cfg.TK1.HasValue;
+            var varyTK2 = cfg.TK2.HasValue;
 
 
             double index_k1 = (cfg.K1.HasValue ) ? cfg.K1.Value.Start : cfg._k1;
@@ -366,7 +366,7 @@ namespace Benchmarking.Dialogs
 
                     buffer.LocalKompID = Array.IndexOf(KompNames, kompName);
                     buffer.cor = new Correlater();
-                    buffer.hasTrain = kotrain | koktkk1 | koktkk2;
+                    buffer.hasTrain = varyTrain | varyTK1 | varyTK2;
 
                     buffer.cmd = cfg.generateMatchingString(kompName, index_k1, index_k2, index_train, index_tk1, index_tk2);
                     buffer.exec = exec;
@@ -376,7 +376,7 @@ namespace Benchmarking.Dialogs
 
                     if (status == 0)
                     {
-                        if (kok1)
+                        if (varyK1)
                         {
                             index_k1 += cfg.K1.Value.Step;
 
@@ -392,7 +392,7 @@ namespace Benchmarking.Dialogs
 
                     if (status==1)
                     {                        
-                        if (kok2)
+                        if (varyK2)
                         {
                             index_k2 += cfg.K2.Value.Step;
                             if (index_k2 > cfg.K2.Value.End)
@@ -409,7 +409,7 @@ namespace Benchmarking.Dialogs
 
                     if (status==2)
                     {
-                        if(kotrain)
+                        if(varyTrain)
                         {
                             index_train += Convert.ToInt32(cfg.TrainCount.Value.Step);
                             if (index_train > cfg.TrainCount.Value.End)
@@ -426,7 +426,7 @@ namespace Benchmarking.Dialogs
 
                     if (status==3)
                     {
-                        if(koktkk1)
+                        if(varyTK1)
                         {
                             index_tk1 += (cfg.TK1.Value.Step);
                             if (index_tk1 > cfg.TK1.Value.End)
@@ -443,7 +443,7 @@ namespace Benchmarking.Dialogs
 
                     if (status==4)
                     {
-                        if(koktkk2)
+                        if(varyTK2)
                         {
                             index_tk2 += (cfg.TK2.Value.Step);
                             if (index_tk2 > cfg.TK2.Value.End)
@@ -633,11 +633,11 @@ namespace Benchmarking.Dialogs
                     {
                         ret[i].RowNames[j] = temp[j].MakeName();
 
-                        ((object[,])ret[i].Data)[j, 0] = temp[j].maxCorrel;
-                        ((object[,])ret[i].Data)[j, 1] = temp[j].avgCorrel;
+                        ret[i].Data[j, 0] = temp[j].maxCorrel;
+                        ret[i].Data[j, 1] = temp[j].avgCorrel;
 
-                        ((object[,])ret[i].Data)[j, 3] = temp[j].k1;
-                        ((object[,])ret[i].Data)[j, 4] = temp[j].k2;
+                        ret[i].Data[j, 3] = temp[j].k1;
+                        ret[i].Data[j, 4] = temp[j].k2;
                     }
                 }
                 else
@@ -649,15 +649,15 @@ namespace Benchmarking.Dialogs
                     {
                         ret[i].RowNames[j] = temp[j].MakeName();
 
-                        ((object[,])ret[i].Data)[j, 0] = temp[j].maxCorrel;
-                        ((object[,])ret[i].Data)[j, 1] = temp[j].avgCorrel;
+                        ret[i].Data[j, 0] = temp[j].maxCorrel;
+                        ret[i].Data[j, 1] = temp[j].avgCorrel;
 
-                        ((object[,])ret[i].Data)[j, 3] = temp[j].k1;
-                        ((object[,])ret[i].Data)[j, 4] = temp[j].k2;
+                        ret[i].Data[j, 3] = temp[j].k1;
+                        ret[i].Data[j, 4] = temp[j].k2;
 
-                        ((object[,])ret[i].Data)[j, 5] = temp[j].trainCount;
-                        ((object[,])ret[i].Data)[j, 6] = temp[j].tk1;
-                        ((object[,])ret[i].Data)[j, 7] = temp[j].tk2;
+                        ret[i].Data[j, 5] = temp[j].trainCount;
+                        ret[i].Data[j, 6] = temp[j].tk1;
+                        ret[i].Data[j, 7] = temp[j].tk2;
                     }
                 }
             }
