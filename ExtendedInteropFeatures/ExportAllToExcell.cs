@@ -32,27 +32,27 @@ namespace ExtendedInteropFeatures
             try
             {
                 statCom = getStatCom();
-                int? I = MyGetVar("visIndex", Instance) as int?;
-                if (I.HasValue)
+                int? visIndex = MyGetVar("visIndex", Instance) as int?;
+                if (visIndex.HasValue)
                 {
                     AnalyzerResult TheData = data as AnalyzerResult;
-                    string Lcoation = MyDialog(EVRENO_DialogTyp.FileSave, @"Berichte als xlsx speichern...", @"Excel-Arbeitsmappe (*.xlsx)|*.xlsx|Alle Dateien (*.*)|*.*");
-                    if (Lcoation != null)
+                    string location = MyDialog(EVRENO_DialogTyp.FileSave, @"Berichte als xlsx speichern...", @"Excel-Arbeitsmappe (*.xlsx)|*.xlsx|Alle Dateien (*.*)|*.*");
+                    if (location != null)
                     {
-                        AnalyzerResult I2 = TheData;
-                        int ammount = 1;
-                        while (I2.NextResult != null)
+                        AnalyzerResult last = TheData;
+                        int amount = 1;
+                        while (last.NextResult != null)
                         {
-                            I2 = I2.NextResult;
-                            ammount++;
+                            last = last.NextResult;
+                            amount++;
                         }
 
-                        using (DirtyXlsxWriter MyWriter = DirtyXlsxWriter.Create(Lcoation))
+                        using (DirtyXlsxWriter MyWriter = DirtyXlsxWriter.Create(location))
                         {
                             statCom.setValue(StatCommPartID.StatusLabel, StatCommValueID.Value, "Speichere Arbeitsblätter");
                             statCom.setValue(StatCommPartID.StatusLabel, StatCommValueID.Visibility, true);
                             statCom.setValue(StatCommPartID.ProgressBar, StatCommValueID.Visibility, true);
-                            statCom.setValue(StatCommPartID.ProgressBar, StatCommValueID.MaxValue, ammount);
+                            statCom.setValue(StatCommPartID.ProgressBar, StatCommValueID.MaxValue, amount);
                             while (TheData != null)
                             {
                                 WriteDataToFile(TheData, MyWriter, statCom);
@@ -64,9 +64,9 @@ namespace ExtendedInteropFeatures
                     }
                 }
             }
-            catch (Exception relev)
+            catch (Exception ex)
             {
-                MessageBox.Show("Es trat ein Fehler in der Verarbeitung auf!\n" + relev.GetType().Name + "\n" + relev.Message, "Fehler!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Es trat ein Fehler in der Verarbeitung auf!\n" + ex.GetType().Name + "\n" + ex.Message, "Fehler!", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {

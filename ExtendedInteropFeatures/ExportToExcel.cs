@@ -30,11 +30,11 @@ namespace ExtendedInteropFeatures
             EVRENO_FileDialog MyDialog = callback(EVRENO_CallbackTypes.ptFileDialog) as EVRENO_FileDialog;
 
 
-            int? I = MyGetVar("visIndex", Instance) as int?;
-            if (I.HasValue)
+            int? visIndex = MyGetVar("visIndex", Instance) as int?;
+            if (visIndex.HasValue)
             {
                 AnalyzerResult TheData = data as AnalyzerResult;
-                for (int i = 0; i < I.Value; i++)
+                for (int i = 0; i < visIndex.Value; i++)
                 {
                     TheData = TheData.NextResult != null ? TheData.NextResult : TheData;
                 }

@@ -95,7 +95,7 @@ namespace DirtyXlsx
 
         private static string IntToExcelCol(int i)
         {
-            string RowLk = "";
+            string column = "";
             i++;
             while (i > 0)
             {
@@ -105,36 +105,36 @@ namespace DirtyXlsx
 
                 switch (val)
                 {
-                    case 0: RowLk += "A"; break;
-                    case 1: RowLk += "B"; break;
-                    case 2: RowLk += "C"; break;
-                    case 3: RowLk += "D"; break;
-                    case 4: RowLk += "E"; break;
-                    case 5: RowLk += "F"; break;
-                    case 6: RowLk += "G"; break;
-                    case 7: RowLk += "H"; break;
-                    case 8: RowLk += "I"; break;
-                    case 9: RowLk += "J"; break;
-                    case 10: RowLk += "K"; break;
-                    case 11: RowLk += "L"; break;
-                    case 12: RowLk += "M"; break;
-                    case 13: RowLk += "N"; break;
-                    case 14: RowLk += "O"; break;
-                    case 15: RowLk += "P"; break;
-                    case 16: RowLk += "Q"; break;
-                    case 17: RowLk += "R"; break;
-                    case 18: RowLk += "S"; break;
-                    case 19: RowLk += "T"; break;
-                    case 20: RowLk += "U"; break;
-                    case 21: RowLk += "V"; break;
-                    case 22: RowLk += "W"; break;
-                    case 23: RowLk += "X"; break;
-                    case 24: RowLk += "Y"; break;
-                    case 25: RowLk += "Z"; break;
+                    case 0: column += "A"; break;
+                    case 1: column += "B"; break;
+                    case 2: column += "C"; break;
+                    case 3: column += "D"; break;
+                    case 4: column += "E"; break;
+                    case 5: column += "F"; break;
+                    case 6: column += "G"; break;
+                    case 7: column += "H"; break;
+                    case 8: column += "I"; break;
+                    case 9: column += "J"; break;
+                    case 10: column += "K"; break;
+                    case 11: column += "L"; break;
+                    case 12: column += "M"; break;
+                    case 13: column += "N"; break;
+                    case 14: column += "O"; break;
+                    case 15: column += "P"; break;
+                    case 16: column += "Q"; break;
+                    case 17: column += "R"; break;
+                    case 18: column += "S"; break;
+                    case 19: column += "T"; break;
+                    case 20: column += "U"; break;
+                    case 21: column += "V"; break;
+                    case 22: column += "W"; break;
+                    case 23: column += "X"; break;
+                    case 24: column += "Y"; break;
+                    case 25: column += "Z"; break;
                 }
             }
 
-            return new string(RowLk.Reverse().ToArray());
+            return new string(column.Reverse().ToArray());
         }
         #endregion Methoden
 
@@ -223,16 +223,16 @@ namespace DirtyXlsx
             }
 
             SharedStringLocation = "xl/sharedStrings.xml";
-            using (System.IO.StreamWriter writeer = new System.IO.StreamWriter(_Archiv.CreateEntry(SharedStringLocation).Open(), Encoding.UTF8))
+            using (System.IO.StreamWriter writer = new System.IO.StreamWriter(_Archiv.CreateEntry(SharedStringLocation).Open(), Encoding.UTF8))
             {
-                writeer.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
-                writeer.WriteLine("<sst xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\">");
+                writer.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
+                writer.WriteLine("<sst xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\">");
 
                 for (int i = 0; i < SharedStrings.Count(); i++)
                 {
-                    writeer.WriteLine("<si><t>" + System.Net.WebUtility.HtmlEncode(SharedStrings[i]) + "</t></si>");
+                    writer.WriteLine("<si><t>" + System.Net.WebUtility.HtmlEncode(SharedStrings[i]) + "</t></si>");
                 }
-                writeer.WriteLine("</sst>");
+                writer.WriteLine("</sst>");
             }
 
         }
@@ -302,16 +302,16 @@ namespace DirtyXlsx
 
         private void WriteWorkbook()
         {
-            using (System.IO.StreamWriter pckRootWrtr = new System.IO.StreamWriter(_Archiv.CreateEntry("xl/workbook.xml").Open(), Encoding.UTF8))
+            using (System.IO.StreamWriter workbook = new System.IO.StreamWriter(_Archiv.CreateEntry("xl/workbook.xml").Open(), Encoding.UTF8))
             {
-                pckRootWrtr.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
-                pckRootWrtr.WriteLine("<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\">");
-                pckRootWrtr.WriteLine("<sheets>");
+                workbook.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
+                workbook.WriteLine("<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\">");
+                workbook.WriteLine("<sheets>");
                 for (int i = 0; i < _sheets.Count(); i++)
                 {
-                    pckRootWrtr.WriteLine("<sheet r:id=\"rId" + (i + 1).ToString() + "\" sheetId=\"" + (i + 1).ToString() + "\" name=\"" + System.Net.WebUtility.HtmlEncode(UndecorateTableName(_sheets[i].Title)) + "\"/>");
+                    workbook.WriteLine("<sheet r:id=\"rId" + (i + 1).ToString() + "\" sheetId=\"" + (i + 1).ToString() + "\" name=\"" + System.Net.WebUtility.HtmlEncode(UndecorateTableName(_sheets[i].Title)) + "\"/>");
                 }
-                pckRootWrtr.WriteLine("</sheets></workbook>");
+                workbook.WriteLine("</sheets></workbook>");
             }
         }
 
