@@ -208,11 +208,11 @@ namespace ILIASExtendedImports
                 //Teilnehmer hinzufügen
                 if(name != null)
                 {
-                    EVRENO_Teilnehmer lt = new EVRENO_Teilnehmer();
-                    lt.Kennung = benutzer;
-                    lt.Name = name;
-                    lt.Zusatz = zusatz;
-                    ret.Add(lt);
+                    EVRENO_Teilnehmer teilnehmer = new EVRENO_Teilnehmer();
+                    teilnehmer.Kennung = benutzer;
+                    teilnehmer.Name = name;
+                    teilnehmer.Zusatz = zusatz;
+                    ret.Add(teilnehmer);
                 }
             }
 

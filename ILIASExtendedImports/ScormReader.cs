@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Xml;
-using System.Xml.Schema;
 using System.Xml.XPath;
 using EVRENO.Contracts;
 
@@ -23,10 +22,10 @@ namespace ILIASExtendedImports
 
         public ScormReader(Stream m)
         {
-            ZipArchive za = new ZipArchive(m, ZipArchiveMode.Read);
+            ZipArchive archive = new ZipArchive(m, ZipArchiveMode.Read);
             bool foundTest = false;
             bool foundQTI = false;
-            foreach (var item in za.Entries)
+            foreach (var item in archive.Entries)
             {
                 
                 if (item.FullName.EndsWith(".xml"))
@@ -46,7 +45,7 @@ namespace ILIASExtendedImports
                 }
             }
             SeemsValid = foundTest & foundQTI;
-            za.Dispose();
+            archive.Dispose();
         }
 
         public EVRENO.Contracts.EVRENO_TestTaskData[] Aufgaben
@@ -60,21 +59,15 @@ namespace ILIASExtendedImports
             if (!SeemsValid) return false;
             List<EVRENO_TestTaskData> res = new List<EVRENO_TestTaskData>();
 
-            XmlReaderSettings settings = new XmlReaderSettings();
-            settings.ConformanceLevel = ConformanceLevel.Document;
-            settings.DtdProcessing = DtdProcessing.Ignore;
-            settings.IgnoreComments = true;
-            settings.ValidationFlags = XmlSchemaValidationFlags.AllowXmlAttributes;
-
-            XmlDocument xrd = new XmlDocument();
-            xrd.XmlResolver = null;
+            XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
 
 
-            xrd.LoadXml(XMLData);
+            doc.LoadXml(XMLData);
 
             EVRENO_TestTaskData aufg = null;
 
-            XPathNavigator nav = xrd.ChildNodes[2].CreateNavigator();
+            XPathNavigator nav = doc.ChildNodes[2].CreateNavigator();
             while (nav.MoveToFollowing("section", ""))
             {
                 var elements = nav.CreateNavigator().SelectChildren(XPathNodeType.All);
