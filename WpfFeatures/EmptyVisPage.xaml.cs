@@ -41,10 +41,10 @@ namespace WpfFeatures
         public EmptyVisPage(string title, string Message, MessageBoxImage image, MessageBoxButton buttons)
         {
             this.InitializeComponent();
-            var iconas = GetIcon(image);
-            if (iconas != null)
+            var icon = GetIcon(image);
+            if (icon != null)
             {
-                this.imgBox.Source = iconas;
+                this.imgBox.Source = icon;
             }
             this.imgBox.Width = 64;
             this.imgBox.Height = 64;

@@ -245,17 +245,17 @@ namespace WpfFeatures
             {
                 for(var j = i+1; j < a.ColumNames.Count(); ++j)
                 {
-                    if ((a.Data as object[,])[i, j] is Double &&
-                        !Double.IsNaN((Double)(a.Data as object[,])[i, j]))
+                    if (a.Data[i, j] is Double &&
+                        !Double.IsNaN((Double)a.Data[i, j]))
                     {
-                        sum += (Double)(a.Data as object[,])[i, j];
+                        sum += (Double)a.Data[i, j];
                         ++n;
                     }
                 }
             }
 
-            var r_ = sum / n;
-            return a.RowNames.Count() * r_ / (1 + (a.RowNames.Count() - 1) * r_);
+            var meanCorrelation = sum / n;
+            return a.RowNames.Count() * meanCorrelation / (1 + (a.RowNames.Count() - 1) * meanCorrelation);
         }
 
         public override bool ProduceMainMenu(EVRENO.Contracts.RegisterEvent regMenu)

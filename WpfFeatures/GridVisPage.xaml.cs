@@ -112,7 +112,7 @@ namespace WpfFeatures
                 var newRow = new DataRow();
 
                 newRow._Name = data.RowNames[i];
-                newRow.rowData = readRow(i, (data.Data as object[,]), out newRow._rowData);
+                newRow.rowData = readRow(i, data.Data, out newRow._rowData);
 
                 if (data.noSortRows != null)
                 {
@@ -137,7 +137,7 @@ namespace WpfFeatures
             {
                 if (gridData[i].noSortingMove)
                     continue;
-                int on = i;
+                int biggestIndex = i;
                 double? biggest = null;
 
                 for (int j = i; j < gridData.Count; j++)
@@ -148,22 +148,22 @@ namespace WpfFeatures
                         if (biggest == null)
                         {
                             biggest = current;
-                            on = j;
+                            biggestIndex = j;
                         }
                         else if(biggest.Value < current.Value)
                         {
                             biggest = current;
-                            on = j;
+                            biggestIndex = j;
                         }
                     }
                 }
 
-                if (i != on)
+                if (i != biggestIndex)
                 {
                     var temp = gridData[i];
-                    var temp2 = gridData[on];
+                    var temp2 = gridData[biggestIndex];
                     gridData[i] = temp2;
-                    gridData[on] = temp;
+                    gridData[biggestIndex] = temp;
                 }
             }
 
