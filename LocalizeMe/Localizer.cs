@@ -19,17 +19,17 @@ namespace LocalizeMe
             LocalizationStorage ret = new LocalizationStorage(window.GetType().Name);
             LocWindowClassCore(ret, window, "", Names);
             ret.LocalizationProcess = false;
-            foreach (System.Reflection.MethodInfo currentMethool in window.GetType().GetMethods())
+            foreach (System.Reflection.MethodInfo currentMethod in window.GetType().GetMethods())
             {
                 bool FoundAttribute = false;
-                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethool))
+                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethod))
                 {
                     if (atr is BeforLocalizationAttribute)
                         FoundAttribute = true;
                 }
                 if (FoundAttribute)
                 {
-                    currentMethool.Invoke(window, new object[] { ret });
+                    currentMethod.Invoke(window, new object[] { ret });
                 }
             }
             return ret;
@@ -40,17 +40,17 @@ namespace LocalizeMe
             LocalizationStorage ret = new LocalizationStorage(control.GetType().Name);
             LocWindowClassCore(ret, control, "", Names);
             ret.LocalizationProcess = false;
-            foreach (System.Reflection.MethodInfo currentMethool in control.GetType().GetMethods())
+            foreach (System.Reflection.MethodInfo currentMethod in control.GetType().GetMethods())
             {
                 bool FoundAttribute = false;
-                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethool))
+                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethod))
                 {
                     if (atr is BeforLocalizationAttribute)
                         FoundAttribute = true;
                 }
                 if (FoundAttribute)
                 {
-                    currentMethool.Invoke(control, new object[] { ret });
+                    currentMethod.Invoke(control, new object[] { ret });
                 }
             }
             return ret;
@@ -61,36 +61,36 @@ namespace LocalizeMe
             LocalizationStorage ret = new LocalizationStorage(form.GetType().Name);
             LocWindowClassCoreForms(ret, form, "", Names);
             ret.LocalizationProcess = false;
-            foreach (System.Reflection.MethodInfo currentMethool in form.GetType().GetMethods())
+            foreach (System.Reflection.MethodInfo currentMethod in form.GetType().GetMethods())
             {
                 bool FoundAttribute = false;
-                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethool))
+                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethod))
                 {
                     if (atr is BeforLocalizationAttribute)
                         FoundAttribute = true;
                 }
                 if (FoundAttribute)
                 {
-                    currentMethool.Invoke(form, new object[] { ret });
+                    currentMethod.Invoke(form, new object[] { ret });
                 }
             }
             return ret;
         }
         public static LocalizationStorage DeriveLocStorageFromClass(object aClass)
         {
-            System.Reflection.MethodInfo[] currentMethool = aClass.GetType().GetMethods();
+            System.Reflection.MethodInfo[] methods = aClass.GetType().GetMethods();
             LocalizationStorage ret = new LocalizationStorage(aClass.GetType().Name);
-            foreach (System.Reflection.MethodInfo currentMethool1 in currentMethool)
+            foreach (System.Reflection.MethodInfo currentMethod in methods)
             {
                 bool FoundAttribute = false;
-                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethool1))
+                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethod))
                 {
                     if (atr is BeforLocalizationAttribute)
                         FoundAttribute = true;
                 }
                 if (FoundAttribute)
                 {
-                    currentMethool1.Invoke(aClass, new object[] { ret });
+                    currentMethod.Invoke(aClass, new object[] { ret });
                 }
             }
             return ret;
@@ -102,17 +102,17 @@ namespace LocalizeMe
             Dictionary<String, short> Names = new Dictionary<string, short>();
             storage.LocalizationProcess = true;
 
-            foreach (System.Reflection.MethodInfo currentMethool in window.GetType().GetMethods())
+            foreach (System.Reflection.MethodInfo currentMethod in window.GetType().GetMethods())
             {
                 bool FoundAttribute = false;
-                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethool))
+                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethod))
                 {
                     if (atr is BeforLocalizationAttribute)
                         FoundAttribute = true;
                 }
                 if (FoundAttribute)
                 {
-                    currentMethool.Invoke(window, new object[] { storage });
+                    currentMethod.Invoke(window, new object[] { storage });
                 }
             }
             return ReLocWindowClassCore(storage, window, "", Names);
@@ -123,17 +123,17 @@ namespace LocalizeMe
             Dictionary<String, short> Names = new Dictionary<string, short>();
             storage.LocalizationProcess = true;
 
-            foreach (System.Reflection.MethodInfo currentMethool in control.GetType().GetMethods())
+            foreach (System.Reflection.MethodInfo currentMethod in control.GetType().GetMethods())
             {
                 bool FoundAttribute = false;
-                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethool))
+                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethod))
                 {
                     if (atr is BeforLocalizationAttribute)
                         FoundAttribute = true;
                 }
                 if (FoundAttribute)
                 {
-                    currentMethool.Invoke(control, new object[] { storage });
+                    currentMethod.Invoke(control, new object[] { storage });
                 }
             }
             return ReLocWindowClassCore(storage, control, "", Names);
@@ -144,17 +144,17 @@ namespace LocalizeMe
             Dictionary<String, short> Names = new Dictionary<string, short>();
             storage.LocalizationProcess = true;
 
-            foreach (System.Reflection.MethodInfo currentMethool in form.GetType().GetMethods())
+            foreach (System.Reflection.MethodInfo currentMethod in form.GetType().GetMethods())
             {
                 bool FoundAttribute = false;
-                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethool))
+                foreach (System.Attribute atr in System.Reflection.CustomAttributeExtensions.GetCustomAttributes(currentMethod))
                 {
                     if (atr is BeforLocalizationAttribute)
                         FoundAttribute = true;
                 }
                 if (FoundAttribute)
                 {
-                    currentMethool.Invoke(form, new object[] { storage });
+                    currentMethod.Invoke(form, new object[] { storage });
                 }
             }
             return ReLocWindowClassCoreForms(storage, form, "", Names);
@@ -201,18 +201,18 @@ namespace LocalizeMe
             {
                 ClassPath += element.GetType().Name + ".";
                 ret.AddLocalString(ClassPath, (element as System.Windows.Forms.Form).Text);
-                foreach (System.Windows.Forms.Control currentElemet in (element as System.Windows.Forms.Form).Controls)
+                foreach (System.Windows.Forms.Control currentElement in (element as System.Windows.Forms.Form).Controls)
                 {
-                    LocWindowClassCoreForms(ret, currentElemet, ClassPath, Names);
+                    LocWindowClassCoreForms(ret, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Forms.GroupBox)
             {
                 ClassPath = GenWindowNameExForms(Names, element, ClassPath);
                 ret.AddLocalString(ClassPath, (element as System.Windows.Forms.GroupBox).Text);
-                foreach (System.Windows.Forms.Control currentElemet in (element as System.Windows.Forms.GroupBox).Controls)
+                foreach (System.Windows.Forms.Control currentElement in (element as System.Windows.Forms.GroupBox).Controls)
                 {
-                    LocWindowClassCoreForms(ret, currentElemet, ClassPath, Names);
+                    LocWindowClassCoreForms(ret, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Forms.Label)
@@ -242,9 +242,9 @@ namespace LocalizeMe
                     (element as System.Windows.Forms.Form).Text = store.GetLocalString(ClassPath);
                 }
                 bool ret = true;
-                foreach (System.Windows.Forms.Control currentElemet in element.Controls)
+                foreach (System.Windows.Forms.Control currentElement in element.Controls)
                 {
-                    ret &= ReLocWindowClassCoreForms(store, currentElemet, ClassPath, Names);
+                    ret &= ReLocWindowClassCoreForms(store, currentElement, ClassPath, Names);
                 }
                 return ret;
             }
@@ -256,9 +256,9 @@ namespace LocalizeMe
                     (element as System.Windows.Forms.GroupBox).Text = store.GetLocalString(ClassPath);
                 }
                 bool ret = true;
-                foreach (System.Windows.Forms.Control currentElemet in element.Controls)
+                foreach (System.Windows.Forms.Control currentElement in element.Controls)
                 {
-                    ret &= ReLocWindowClassCoreForms(store, currentElemet, ClassPath, Names);
+                    ret &= ReLocWindowClassCoreForms(store, currentElement, ClassPath, Names);
                 }
                 return ret;
             }
@@ -316,36 +316,36 @@ namespace LocalizeMe
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.Grid, ClassPath);
                 bool ret1 = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.Grid).Children)
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.Grid).Children)
                 {
-                    ret1 &= LocWindowClassCore(ret, currentElemet, ClassPath, Names);
+                    ret1 &= LocWindowClassCore(ret, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.DockPanel)
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.DockPanel, ClassPath);
                 bool ret1 = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.DockPanel).Children)
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.DockPanel).Children)
                 {
-                    ret1 &= LocWindowClassCore(ret, currentElemet, ClassPath, Names);
+                    ret1 &= LocWindowClassCore(ret, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.StackPanel)
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.StackPanel, ClassPath);
                 bool ret1 = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.StackPanel).Children)
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.StackPanel).Children)
                 {
-                    ret1 &= LocWindowClassCore(ret, currentElemet, ClassPath, Names);
+                    ret1 &= LocWindowClassCore(ret, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.TabControl)
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.TabControl, ClassPath);
                 bool ret1 = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.TabControl).Items.OfType<System.Windows.UIElement>())
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.TabControl).Items.OfType<System.Windows.UIElement>())
                 {
-                    ret1 &= LocWindowClassCore(ret, currentElemet, ClassPath, Names);
+                    ret1 &= LocWindowClassCore(ret, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.TabItem)
@@ -358,9 +358,9 @@ namespace LocalizeMe
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.Menu, ClassPath);
                 bool ret1 = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.Menu).Items.OfType<System.Windows.UIElement>())
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.Menu).Items.OfType<System.Windows.UIElement>())
                 {
-                    ret1 &= LocWindowClassCore(ret, currentElemet, ClassPath, Names);
+                    ret1 &= LocWindowClassCore(ret, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.MenuItem)
@@ -368,18 +368,18 @@ namespace LocalizeMe
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.MenuItem, ClassPath);
                 ret.AddLocalString(ClassPath, (element as System.Windows.Controls.MenuItem).Header as String);
                 bool ret1 = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.MenuItem).Items.OfType<System.Windows.UIElement>())
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.MenuItem).Items.OfType<System.Windows.UIElement>())
                 {
-                    ret1 &= LocWindowClassCore(ret, currentElemet, ClassPath, Names);
+                    ret1 &= LocWindowClassCore(ret, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.Primitives.ToolBarPanel)
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.Primitives.ToolBarPanel, ClassPath);
                 bool ret1 = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.Primitives.ToolBarPanel).Children)
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.Primitives.ToolBarPanel).Children)
                 {
-                    ret1 &= LocWindowClassCore(ret, currentElemet, ClassPath, Names);
+                    ret1 &= LocWindowClassCore(ret, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.Label)
@@ -410,11 +410,11 @@ namespace LocalizeMe
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.DataGrid, ClassPath);
                 int cnt = -1;
-                foreach (System.Windows.Controls.DataGridColumn currentElemet in (element as System.Windows.Controls.DataGrid).Columns)
+                foreach (System.Windows.Controls.DataGridColumn currentElement in (element as System.Windows.Controls.DataGrid).Columns)
                 {
                     cnt++;
-                    if (currentElemet.Header != null && currentElemet.Header is String)
-                        ret.AddLocalString(ClassPath + (cnt).ToString(), currentElemet.Header as String);
+                    if (currentElement.Header != null && currentElement.Header is String)
+                        ret.AddLocalString(ClassPath + (cnt).ToString(), currentElement.Header as String);
                 }
             }
             return false;
@@ -444,36 +444,36 @@ namespace LocalizeMe
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.Grid, ClassPath);
                 bool ret = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.Grid).Children)
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.Grid).Children)
                 {
-                    ret &= ReLocWindowClassCore(store, currentElemet, ClassPath, Names);
+                    ret &= ReLocWindowClassCore(store, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.DockPanel)
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.DockPanel, ClassPath);
                 bool ret = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.DockPanel).Children)
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.DockPanel).Children)
                 {
-                    ret &= ReLocWindowClassCore(store, currentElemet, ClassPath, Names);
+                    ret &= ReLocWindowClassCore(store, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.StackPanel)
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.StackPanel, ClassPath);
                 bool ret = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.StackPanel).Children)
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.StackPanel).Children)
                 {
-                    ret &= ReLocWindowClassCore(store, currentElemet, ClassPath, Names);
+                    ret &= ReLocWindowClassCore(store, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.TabControl)
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.TabControl, ClassPath);
                 bool ret = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.TabControl).Items.OfType<System.Windows.UIElement>())
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.TabControl).Items.OfType<System.Windows.UIElement>())
                 {
-                    ret &= ReLocWindowClassCore(store, currentElemet, ClassPath, Names);
+                    ret &= ReLocWindowClassCore(store, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.TabItem)
@@ -487,9 +487,9 @@ namespace LocalizeMe
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.Menu, ClassPath);
                 bool ret = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.Menu).Items.OfType<System.Windows.UIElement>())
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.Menu).Items.OfType<System.Windows.UIElement>())
                 {
-                    ret &= ReLocWindowClassCore(store, currentElemet, ClassPath, Names);
+                    ret &= ReLocWindowClassCore(store, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.MenuItem)
@@ -498,18 +498,18 @@ namespace LocalizeMe
                 if (store.HasLocalString(ClassPath))
                     (element as System.Windows.Controls.MenuItem).Header = store.GetLocalString(ClassPath);
                 bool ret = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.MenuItem).Items.OfType<System.Windows.UIElement>())
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.MenuItem).Items.OfType<System.Windows.UIElement>())
                 {
-                    ret &= ReLocWindowClassCore(store, currentElemet, ClassPath, Names);
+                    ret &= ReLocWindowClassCore(store, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.Primitives.ToolBarPanel)
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.Primitives.ToolBarPanel, ClassPath);
                 bool ret = true;
-                foreach (System.Windows.UIElement currentElemet in (element as System.Windows.Controls.Primitives.ToolBarPanel).Children)
+                foreach (System.Windows.UIElement currentElement in (element as System.Windows.Controls.Primitives.ToolBarPanel).Children)
                 {
-                    ret &= ReLocWindowClassCore(store, currentElemet, ClassPath, Names);
+                    ret &= ReLocWindowClassCore(store, currentElement, ClassPath, Names);
                 }
             }
             else if (element is System.Windows.Controls.Label)
@@ -540,11 +540,11 @@ namespace LocalizeMe
             {
                 ClassPath = GenWindowNameEx(Names, element as System.Windows.Controls.DataGrid, ClassPath);
                 int cnt = -1;
-                foreach (System.Windows.Controls.DataGridColumn currentElemet in (element as System.Windows.Controls.DataGrid).Columns)
+                foreach (System.Windows.Controls.DataGridColumn currentElement in (element as System.Windows.Controls.DataGrid).Columns)
                 {
                     cnt++;
                     if (store.HasLocalString(ClassPath + (cnt).ToString()))
-                        currentElemet.Header = store.GetLocalString(ClassPath + (cnt).ToString());
+                        currentElement.Header = store.GetLocalString(ClassPath + (cnt).ToString());
                 }
             }
             else return false;

@@ -88,7 +88,7 @@ namespace VelvoBex
             CronjobDlg.getInstance().setCallback(new EVRENO_getDelegate(getDelegate));
             ProduceFeedbackDlg.getDelegate = new EVRENO_getDelegate(getDelegate);
 
-            CollectLangauges();
+            CollectLanguages();
 
             CreateMenus();
 
@@ -102,7 +102,7 @@ namespace VelvoBex
             }
         }
 
-        private void CollectLangauges()
+        private void CollectLanguages()
         {
             DirectoryInfo di = new FileInfo(Assembly.GetExecutingAssembly().Location).Directory;
             di = new DirectoryInfo(di.FullName + "\\Languages");

@@ -22,14 +22,14 @@ namespace VelvoBex.Dialogs
             bool? r = dlg.ShowDialog();
             if (r == true)
             {
-                Auswahl = dlg.gewählt.Items.Cast<HelperClass>().Select(a => a.id).ToArray();
+                Auswahl = dlg.gewählt.Items.Cast<AufgabenSelectionItem>().Select(a => a.id).ToArray();
                 return true;
             }
             else
                 return false;
         }
 
-        private class HelperClass
+        private class AufgabenSelectionItem
         {
             public int id;
             public string Name;
@@ -85,11 +85,11 @@ namespace VelvoBex.Dialogs
                 if (selected.Contains(it.ID))
                 {
 
-                    gewählt.Items.Add(new HelperClass() { Name = it.Name, id = it.ID, Beschreibung = it.Beschreibung });
+                    gewählt.Items.Add(new AufgabenSelectionItem() { Name = it.Name, id = it.ID, Beschreibung = it.Beschreibung });
                 }
                 else
                 {
-                    Vorrat.Items.Add(new HelperClass() { Name = it.Name, id = it.ID, Beschreibung = it.Beschreibung });
+                    Vorrat.Items.Add(new AufgabenSelectionItem() { Name = it.Name, id = it.ID, Beschreibung = it.Beschreibung });
                 }
             }
         }

@@ -52,8 +52,8 @@ namespace VelvoBex
 
         private void GatherApplicationData()
         {
-            var ass = Assembly.GetExecutingAssembly();
-            var ver = ass.GetName().Version;
+            var assembly = Assembly.GetExecutingAssembly();
+            var ver = assembly.GetName().Version;
 
             var baseDate = new DateTime(2000, 1, 1);
             var BuildDT = baseDate.AddDays(ver.Build);
@@ -68,8 +68,8 @@ namespace VelvoBex
             lbl_EngineExecutableVersion.Content = _storage.GetLocalMessage("exeversion") + " " + SnippetEngine.SnippetEngineVersion.ExecutableMinimalVersion.ToString();
 
             long ram = GC.GetTotalMemory(true);
-            int cl = ass.GetExportedTypes().Count();
-            lbl_ProcessRam.Content = _storage.GetLocalMessage("processram") + " " + (ram / 1024 / 1024).ToString() + " " + _storage.GetLocalMessage("processram2") + " " + cl.ToString() + " " + _storage.GetLocalMessage("classes") + ".";
+            int classCount = assembly.GetExportedTypes().Count();
+            lbl_ProcessRam.Content = _storage.GetLocalMessage("processram") + " " + (ram / 1024 / 1024).ToString() + " " + _storage.GetLocalMessage("processram2") + " " + classCount.ToString() + " " + _storage.GetLocalMessage("classes") + ".";
         }
 
         [LocalizeMe.BeforLocalization]
