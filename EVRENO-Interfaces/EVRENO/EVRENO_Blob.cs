@@ -49,13 +49,13 @@ namespace EVRENO
                 MemoryStream t = new MemoryStream();
                 byte[] buff = new byte[1024];
                 int read = 0;
-                int toOrder = 1024;
+                int chunk = 1024;
 
-                while (toOrder > 0)
+                while (chunk > 0)
                 {
-                    toOrder = m.Read(buff, 0, 1024);
-                    t.Write(buff, 0, toOrder);
-                    read += toOrder;
+                    chunk = m.Read(buff, 0, 1024);
+                    t.Write(buff, 0, chunk);
+                    read += chunk;
                 }
 
                 t.Position = 0;
