@@ -7,8 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using EVRENO;
 using EVRENO.Contracts;
-using EVRENO;
-using TestDataUnitOfWork = EVRENO.Contracts.TestDataSet;
 
 namespace Benchmarking.Dialogs
 {
@@ -26,8 +24,8 @@ namespace Benchmarking.Dialogs
             var kompcol = (callback(EVRENO_CallbackTypes.ptgetKomps) as EVRENO_enumKompetenz)();
             foreach (var komp in kompcol)
             {
-                BenchJobItem test = new BenchJobItem(komp);
-                komps.Add(test);
+                BenchJobItem item = new BenchJobItem(komp);
+                komps.Add(item);
             }
             KompItems.ItemsSource = komps;
             komps.ResetBindings();
@@ -86,14 +84,14 @@ namespace Benchmarking.Dialogs
 
         public EVRENO_ResultData[] getValiKomp(BenchmarkWizzard.ConfigClass cfg)
         {
-            var Dispatcher = _callback(EVRENO_CallbackTypes.ptExecuteCmd) as EVRENO_ExecuteCommand;
+            var exec = _callback(EVRENO_CallbackTypes.ptExecuteCmd) as EVRENO_ExecuteCommand;
             List<EVRENO_ResultData> Vali = new List<EVRENO_ResultData>();
             foreach (var komp in komps.Where(x=>x.Cont))
             {
                         string matchString = cfg.generateMatchingControlString(komp.Name);
                         if (cfg.validationSource == BenchmarkWizzard.ConfigClass.ValidationSource.MatchScore)
                 {
-                                    EVRENO_ResultData resi = Dispatcher("matchKomp",matchString) as EVRENO_ResultData;
+                                    EVRENO_ResultData resi = exec("matchKomp",matchString) as EVRENO_ResultData;
                                     resi.Title = komp.Name;
                                     Vali.Add(resi);
                 }
